@@ -1,4 +1,3 @@
-using Exceptions;
 using System.Collections.Generic;
 
 internal class BTProtocol

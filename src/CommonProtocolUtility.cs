@@ -344,13 +344,13 @@ namespace calravia.DrariVel
                 // code. The header file Firmware_Filename_3 is not checked here; if it is absent,
                 // BuildBtwebImg throws a plain file exception instead of a BTException.
                 if (!File.Exists(Path.Combine(ProtocolHelper.TmpFrwFolder, CommonProtocolUtility.Firmware_Filename_Uboot_0)))
-                    throw new BTException(ErrorCodes.bif_Firmware_Filename_Uboot_0_Missing, "");
+                    throw new BTException((int)ErrorCodes.cantFindServicePackFile0, "");
 
                 if (!File.Exists(Path.Combine(ProtocolHelper.TmpFrwFolder, CommonProtocolUtility.Firmware_Filename_1)))
-                    throw new BTException(ErrorCodes.bif_Firmware_Filename_1_Missing, "");
+                    throw new BTException((int)ErrorCodes.cantFindServicePackFile1, "");
 
                 if (!File.Exists(Path.Combine(ProtocolHelper.TmpFrwFolder, CommonProtocolUtility.Firmware_Filename_2)))
-                    throw new BTException(ErrorCodes.bif_Firmware_Filename_2_Missing, "");
+                    throw new BTException((int)ErrorCodes.cantFindServicePackFile2, "");
                 #endregion
 
 
@@ -456,15 +456,15 @@ namespace calravia.DrariVel
             {
                 ProtocolHelper.MyLogger.LogException("[CommonProtocolUtility][EvalFirmwareUpdateType]", ex);
                 // The original exception is only logged; callers see the single code
-                // bif_FirmwareUpdateTypeFilure.
-                throw new BTException(ErrorCodes.bif_FirmwareUpdateTypeFilure, "");
+                // unvalidServicePackData.
+                throw new BTException((int)ErrorCodes.unvalidServicePackData, "");
             }
         }
 
         /// <summary>
         ///     estrae i dati dal file Info-Rel.txt
         /// </summary>
-        /// <see cref="Exceptions.ErrorCodes.bif_InfoRelRead_KO"/>
+        /// <see cref="Exceptions.ErrorCodes.unvalidServicePackData"/>
         internal static void GetInfoRelData()
         {
             try
@@ -515,9 +515,9 @@ namespace calravia.DrariVel
             catch (Exception ex)
             {
                 ProtocolHelper.MyLogger.LogException("[CommonProtocolUtility][GetInfoRelData]", ex);
-                // Every failure, including a missing entry, becomes bif_InfoRelRead_KO. The detail
+                // Every failure, including a missing entry, becomes unvalidServicePackData. The detail
                 // appears only in the log.
-                throw new BTException(ErrorCodes.bif_InfoRelRead_KO, "");
+                throw new BTException((int)ErrorCodes.unvalidServicePackData, "");
             }
         }
 

@@ -1,4 +1,3 @@
-using Exceptions;
 
 namespace calravia.DrariVel
 {
@@ -16,7 +15,7 @@ namespace calravia.DrariVel
         /// Full read form: ackStrings and nackStrings end the read early, resetTimerChars restart
         /// the timeout when received, and pollingMaxInterval bounds each poll.
         /// </summary>
-        string Read(int timeout, string[] ackStrings, string[] nackStrings, char[] resetTimerChars, int pollingMaxInterval);
+        string Read(int timeout, string[] ackStrings, string[] nackStrings = null, char[] resetTimerChars = null, int pollingMaxInterval = 0);
         int GetReadDefaultTimeout();
         int GetWriteDefaultTimeout();
 

@@ -6,14 +6,8 @@ using System.Timers;
 
 
 
-using calravia.BTUtils;
-using calravia.BTUSB;
 using calravia.common.Logging;
 using calravia.common.Exceptions;
-using calravia.esu.JSON;
-using calravia.AMS.Profile;
-using calravia.CRC32;
-using calravia.esu;
 
 
 

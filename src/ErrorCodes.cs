@@ -147,5 +147,12 @@ namespace calravia.DrariVel
         reqExtraInfoNotSupported = 1121,
         firstPartitionNotUpdatableInNormalMode = 1122,
         cantSendUnprotectCommand = 1123,
+        CONNECTION_TIMEOUT_EXPIRED = 1124,
+        INVALID_INCREMENTAL_FIRMWARE_VERSION = 1125,
+        NO_RESPONSE_DURING_FLASH_WRITE = 1126,
+        criticalErrorInUboot = 1127,
+        fwVersionTooOld = 1128,
+        parsingError = 1129,
+        unknownError = 1130,
     }
 }

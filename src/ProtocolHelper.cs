@@ -6,43 +6,12 @@ using System.Threading;
 using calravia.common.Exceptions;
 using calravia.common.utils;
 using AMS.Profile;
-using TextCodec;
 using System.IO;
 using AvailablePort = CommStudio.Serial.AvailablePort;
 using System.Runtime.InteropServices;
 namespace calravia.DrariVel
 {
-   public delegate void OnLogHandler(int curLevel, string text);
-
-   public delegate void EndFindAvailableSerialPortsHandler(OpResult operationResult, int resultCode);
-
-   public delegate void EndFindUSBDevicesHandler(OpResult operationResult, int resultCode);
-
-   public delegate void EndUploadConfigHandler(OpResult operationResult, int resultCode);
-
-   public delegate void EndDownloadConfigHandler(OpResult operationResult, int resultCode);
-
-   public delegate void EndDownloadExtraHandler(OpResult operationResult, int resultCode);
-
-   public delegate void EndRequestDeviceInfoHandler(OpResult operationResult, int resultCode);
-
-   public delegate void EndFirmwareUpdateHandler(OpResult operationResult, int resultCode, object[] args);
-
-
-   public delegate void EndFirmwareUpdateUbootHandler(OpResult operationResult, int resultCode);
-
-
-   public delegate void EndExecuteUbootCommandsHandler(OpResult operationResult, int resultCode);
-
    public delegate void EndFirmwareUpdateRecoveryHandler(OpResult operationResult, int resultCode);
-
-   public delegate void EndFirmwareUpdateFullEthHandler(OpResult operationResult, int resultCode);
-
-   public delegate void EndEnableLoggingHandler(OpResult operationResult, int resultCode);
-
-   public delegate void EndUploadExtraHandler(OpResult operationResult, int resultCode);
-
-   public delegate void EndRecoveryUpdateHandler(OpResult operationResult, int resultCode);
 
    [
 ClassInterface(ClassInterfaceType.None),
@@ -350,7 +319,7 @@ Guid("1D3A7B0A-6F44-45c1-B8D9-7CB43503ABEF"),
          string[] usbVIDPIDS)
       {
          // Any exception in setup, including logger or manager creation, is reported as
-         // filesystemerr.
+         // errorDuringInit.
          int retVal = 0;
 
          try
@@ -461,7 +430,7 @@ Guid("1D3A7B0A-6F44-45c1-B8D9-7CB43503ABEF"),
          }
          catch (System.Exception)
          {
-            retVal = (int)ErrorCodes.filesystemerr;
+            retVal = (int)ErrorCodes.errorDuringInit;
          }
 
          return retVal;
@@ -700,7 +669,7 @@ Guid("1D3A7B0A-6F44-45c1-B8D9-7CB43503ABEF"),
       /// <summary>
       /// This runs the progress handler on the calling thread. A slow handler slows the transfer.
       /// </summary>
-      internal static void CallReportProgressSynch(OpType operationType, int percentage, int operationCode, string arg)
+      internal static void CallReportProgressSynch(OpType operationType, int percentage, int operationCode = 0, string arg = "")
       {
          // This throws if no ProtocolHelper has been constructed yet, since _protocolHelper would
          // be null.
@@ -897,7 +866,7 @@ Guid("1D3A7B0A-6F44-45c1-B8D9-7CB43503ABEF"),
          // errors management
          if (hasError)
          {
-            EndOperation(ProtocolOperation.firmwareUpdateFull, OpResult.Error, (int)ErrorCodes.wrongParams, CommonProtocolUtility.FwUpdateHasStarted );
+            EndOperation(ProtocolOperation.firmwareUpdateFull, OpResult.Error, (int)ErrorCodes.invalidArguments, CommonProtocolUtility.FwUpdateHasStarted );
             return true;
          }
 
@@ -1021,7 +990,7 @@ Guid("1D3A7B0A-6F44-45c1-B8D9-7CB43503ABEF"),
          catch (System.Exception)
          {
             // On a parsing failure asynch may still be true, so the error goes out as a callback.
-            EndOperation(ProtocolOperation.firmwareUpdateFull, OpResult.Error, (int)ErrorCodes.generic, CommonProtocolUtility.FwUpdateHasStarted, asynch);
+            EndOperation(ProtocolOperation.firmwareUpdateFull, OpResult.Error, (int)ErrorCodes.genericError, CommonProtocolUtility.FwUpdateHasStarted, asynch);
          }
          return true;
       }
@@ -1043,7 +1012,7 @@ Guid("1D3A7B0A-6F44-45c1-B8D9-7CB43503ABEF"),
          // mode, asynch and flash size are optional.
          if (protocolArgs == null || protocolArgs.Length < 4)
          {
-            EndOperation(ProtocolOperation.firmwareUpdateUboot, OpResult.Error, (int)ErrorCodes.wrongParams, CommonProtocolUtility.FwUpdateHasStarted);
+            EndOperation(ProtocolOperation.firmwareUpdateUboot, OpResult.Error, (int)ErrorCodes.invalidArguments, CommonProtocolUtility.FwUpdateHasStarted);
             return true;
          }
 
@@ -1101,7 +1070,7 @@ Guid("1D3A7B0A-6F44-45c1-B8D9-7CB43503ABEF"),
          }
          catch (System.Exception)
          {
-            EndOperation(ProtocolOperation.firmwareUpdateUboot, OpResult.Error, (int)ErrorCodes.generic, CommonProtocolUtility.FwUpdateHasStarted);
+            EndOperation(ProtocolOperation.firmwareUpdateUboot, OpResult.Error, (int)ErrorCodes.genericError, CommonProtocolUtility.FwUpdateHasStarted);
          }
 
          return true;
@@ -1156,14 +1125,14 @@ Guid("1D3A7B0A-6F44-45c1-B8D9-7CB43503ABEF"),
                catch (BTException e)
                {
                   // upgrade in recovery mode is required
-                  if (e.ErrorCode == (int)ErrorCodes.recoveryUpdateRequired)
+                  if (e.ErrorCode == (int)ErrorCodes.operationNotAllowedInRecoveryCorruptedMode)
                   {
                      Log("[ProtocolHelper][UpdateFirmware] passaggio ad aggiornamento recovery...");
                      // proceed with update
                      UpdateFrwRecovery(false /* no service pack open required, it is already loaded */, true, true);
                   }
                   // full upgrade is required
-                  else if (e.ErrorCode == (int)ErrorCodes.fullUpdateRequired)
+                  else if (e.ErrorCode == (int)ErrorCodes.operationNotAllowedInRecoveryMode)
                   {
                      Log("[ProtocolHelper][UpdateFirmware] passaggio ad aggiornamento completo...");
                      if (_currentProtocol == Protocol.Ethernet)
@@ -1176,7 +1145,7 @@ Guid("1D3A7B0A-6F44-45c1-B8D9-7CB43503ABEF"),
                         UpdateFrwFullUSBSerial(true, asynch);
                      }
                   }
-                  else if (e.ErrorCode == (int)ErrorCodes.normalAppExtraCorrupted)
+                  else if (e.ErrorCode == (int)ErrorCodes.operationNotAllowedInExtraCorruptedMode)
                   {
                      // An extra-corrupted device waits out the pending device activity before the
                      // error reaches the caller.
@@ -1244,11 +1213,11 @@ Guid("1D3A7B0A-6F44-45c1-B8D9-7CB43503ABEF"),
                {
                   if (forceBootloaderMode)
                   {
-                     EndOperation(ProtocolOperation.firmwareUpdateUboot, OpResult.Error, (int)ErrorCodes.generic, e.StackTrace);
+                     EndOperation(ProtocolOperation.firmwareUpdateUboot, OpResult.Error, (int)ErrorCodes.genericError, e.StackTrace);
                   }
                   else
                   {
-                     EndOperation(ProtocolOperation.firmwareUpdateFull, OpResult.Error, (int)ErrorCodes.generic, null, asynch);
+                     EndOperation(ProtocolOperation.firmwareUpdateFull, OpResult.Error, (int)ErrorCodes.genericError, null, asynch);
                   }
                }
             }
@@ -1341,10 +1310,10 @@ Guid("1D3A7B0A-6F44-45c1-B8D9-7CB43503ABEF"),
          // previously opened pack.
          if (String.IsNullOrEmpty(file))
          {
-            throw new BTException((int)ErrorCodes.servicePackNotFound, "");
+            throw new BTException((int)ErrorCodes.servicePackFilenameNotValid, "");
          }
 
-         CallReportProgressSynch(OpType.ReportStatus, -1, (int)StatusCodes.downloadAndOpenServicePack, "");
+         CallReportProgressSynch(OpType.ReportStatus, -1, (int)StatusCodes.analyzingServicePack, "");
          CallReportProgressSynch(OpType.StartWait, -1, -1, "");
 
          // 1st level decompress
@@ -1365,7 +1334,7 @@ Guid("1D3A7B0A-6F44-45c1-B8D9-7CB43503ABEF"),
          // A pack without the info file is rejected before any parsing.
          if (!File.Exists(Path.Combine(TmpFrwFolder, CommonProtocolUtility.InfoFirmwareFilename)))
          {
-            throw new BTException((int)ErrorCodes.servicePackContentError, "");
+            throw new BTException((int)ErrorCodes.unvalidServicePackData, "");
          }
 
          try
@@ -1409,7 +1378,7 @@ Guid("1D3A7B0A-6F44-45c1-B8D9-7CB43503ABEF"),
                //
                if (CommonProtocolUtility.FrwVersionSP == string.Empty)
                {
-                  throw new BTException((int)ErrorCodes.firmwareContentError, "");
+                  throw new BTException((int)ErrorCodes.servicePackVerError, "");
                }
 
                // find firmware
@@ -1426,7 +1395,7 @@ Guid("1D3A7B0A-6F44-45c1-B8D9-7CB43503ABEF"),
                // check if the firmware is found
                if (innerfrwfile == string.Empty)
                {
-                  throw new BTException((int)ErrorCodes.servicePackContentError, "");
+                  throw new BTException((int)ErrorCodes.unvalidServicePackData, "");
                }               
             }
 
@@ -1472,7 +1441,7 @@ Guid("1D3A7B0A-6F44-45c1-B8D9-7CB43503ABEF"),
             // 2. per ogni file di cui fare l'update, uuencode + calcolo crc
             if (encodeContent)
             {
-               CallReportProgressSynch(OpType.ReportStatus, -1, (int)StatusCodes.encoding, "");
+               CallReportProgressSynch(OpType.ReportStatus, -1, (int)StatusCodes.encodeServicePackFiles, "");
 
                string encoding;
                string fileToUU;
@@ -1730,7 +1699,7 @@ Guid("1D3A7B0A-6F44-45c1-B8D9-7CB43503ABEF"),
             }
             else
             {
-               throw new BTException((int)ErrorCodes.generic, e.StackTrace);
+               throw new BTException((int)ErrorCodes.genericError, e.StackTrace);
             }
          }
          finally
@@ -1777,7 +1746,7 @@ Guid("1D3A7B0A-6F44-45c1-B8D9-7CB43503ABEF"),
                      case CommonProtocolUtility.TransferType.firmwareUpdate_full_Ethernet:
                         break;
                      default:
-                        throw new BTException((int)ErrorCodes.fullUpdateRequired, "");
+                        throw new BTException((int)ErrorCodes.operationNotAllowedInRecoveryMode, "");
                   }
                   break;
 
@@ -1794,7 +1763,7 @@ Guid("1D3A7B0A-6F44-45c1-B8D9-7CB43503ABEF"),
                      case CommonProtocolUtility.TransferType.firmwareUpdate_recovery:
                         break;
                      default:
-                        throw new BTException((int)ErrorCodes.recoveryUpdateRequired, "");
+                        throw new BTException((int)ErrorCodes.operationNotAllowedInRecoveryCorruptedMode, "");
                   }
                   break;
 
@@ -1821,7 +1790,7 @@ Guid("1D3A7B0A-6F44-45c1-B8D9-7CB43503ABEF"),
                         List<string> corruptedDirs = new List<string>(corruptedExtraDirs.Split('#'));
                         if (corruptedDirs.Contains(currentExtraDir))
                         {
-                           throw new BTException((int)ErrorCodes.normalAppExtraCorrupted);
+                           throw new BTException((int)ErrorCodes.operationNotAllowedInExtraCorruptedMode);
                         }
                         break;
                      case CommonProtocolUtility.TransferType.firmwareUpdate_full_Bootloader:
@@ -1833,11 +1802,11 @@ Guid("1D3A7B0A-6F44-45c1-B8D9-7CB43503ABEF"),
                         // it stays false.
                         if (!_ignoreExtraCorruptedError)
                         {
-                           throw new BTException((int)ErrorCodes.normalAppExtraCorrupted);
+                           throw new BTException((int)ErrorCodes.operationNotAllowedInExtraCorruptedMode);
                         }
                         break;
                      default:
-                        throw new BTException((int)ErrorCodes.normalAppExtraCorrupted, "");
+                        throw new BTException((int)ErrorCodes.operationNotAllowedInExtraCorruptedMode, "");
                   }
                   break;
 
@@ -1896,7 +1865,7 @@ Guid("1D3A7B0A-6F44-45c1-B8D9-7CB43503ABEF"),
          DeviceLoggingLauncher();
 
          // START Updating
-         CallReportProgressSynch(OpType.ReportStatusAndPercentage, 5, (int)StatusCodes.startingBootAndKernelUpdate, "");
+         CallReportProgressSynch(OpType.ReportStatusAndPercentage, 5, (int)StatusCodes.startFullKernelUpdate, "");
          CommunicationManager communicationManager = null;
          InitConnection(ProtocolOperation.firmwareUpdateFull, out communicationManager);
 
@@ -1949,7 +1918,7 @@ Guid("1D3A7B0A-6F44-45c1-B8D9-7CB43503ABEF"),
             ticks = (System.DateTime.Now - dt).TotalMilliseconds;
             if (CancellationPending)
             {
-               throw new BTException((int)ErrorCodes.operationAborted, "");
+               throw new BTException((int)ErrorCodes.abortedOp, "");
             }
          }
          while (ticks < time);
@@ -1962,7 +1931,7 @@ Guid("1D3A7B0A-6F44-45c1-B8D9-7CB43503ABEF"),
          _transferType = CommonProtocolUtility.TransferType.firmwareUpdate_full_Kernel;
 
          DeviceLoggingLauncher();
-         CallReportProgressSynch(OpType.ReportStatusAndPercentage, 30, (int)StatusCodes.queringDevice, "");
+         CallReportProgressSynch(OpType.ReportStatusAndPercentage, 30, (int)StatusCodes.checkDevice, "");
          object deviceInfo = CheckDeviceInfo(communicationManager, _transferType, new string[] { ProtocolHelper.GenAttributes.DeviceCodeSerialUSB, CommonProtocolUtility.FrwVersionSP, _macAddress });
          // The downgrade check runs only when neither no-check flag is set, because only then does
          // CheckDeviceInfo return a CheckResult that can be cast.
@@ -1973,7 +1942,7 @@ Guid("1D3A7B0A-6F44-45c1-B8D9-7CB43503ABEF"),
             {
                if (!CommonProtocolUtility.DowngradeAllowed)
                {
-                  throw new BTException((int)ErrorCodes.fwVersionCannotBeLessThanDevice, "");
+                  throw new BTException((int)ErrorCodes.downgradeNotAllowed, "");
                }
             }
          }
@@ -1985,7 +1954,7 @@ Guid("1D3A7B0A-6F44-45c1-B8D9-7CB43503ABEF"),
       {
          _transferType = CommonProtocolUtility.TransferType.firmwareUpdate_full_Bootloader;
 
-         CallReportProgressSynch(OpType.ReportStatusAndPercentage, 5, (int)StatusCodes.startingBootAndKernelUpdate, "");
+         CallReportProgressSynch(OpType.ReportStatusAndPercentage, 5, (int)StatusCodes.startFullKernelUpdate, "");
          CallReportProgressSynch(OpType.StartWait, -1, -1, "");
          object ret;
          SAXCommManager communicationManager = null;
@@ -2053,7 +2022,7 @@ Guid("1D3A7B0A-6F44-45c1-B8D9-7CB43503ABEF"),
          }
          catch
          {
-            throw new BTException((int)ErrorCodes.tempDirCannotBeCreated, "");
+            throw new BTException((int)ErrorCodes.cantCancelTmpDir, "");
          }
       }
 
@@ -2076,7 +2045,7 @@ Guid("1D3A7B0A-6F44-45c1-B8D9-7CB43503ABEF"),
          }
          catch
          {
-            throw new BTException((int)ErrorCodes.tempDirCannotBeCreated, "");
+            throw new BTException((int)ErrorCodes.cantCancelTmpDir, "");
          }
       }
 
@@ -2094,7 +2063,7 @@ Guid("1D3A7B0A-6F44-45c1-B8D9-7CB43503ABEF"),
 
          if (protocolArgs == null || protocolArgs.Length < 3)
          {
-            EndOperation(ProtocolOperation.executeUBootCommands, OpResult.Error, (int)ErrorCodes.wrongParams, null);
+            EndOperation(ProtocolOperation.executeUBootCommands, OpResult.Error, (int)ErrorCodes.invalidArguments, null);
             return true;
          }
 
@@ -2115,7 +2084,7 @@ Guid("1D3A7B0A-6F44-45c1-B8D9-7CB43503ABEF"),
          }
          catch (System.Exception e)
          {
-            EndOperation(ProtocolOperation.executeUBootCommands, OpResult.Error, (int)ErrorCodes.generic, e.StackTrace);
+            EndOperation(ProtocolOperation.executeUBootCommands, OpResult.Error, (int)ErrorCodes.genericError, e.StackTrace);
          }
          // This path returns false even on success, unlike the other Begin methods, so callers
          // cannot use the value to detect "already running".
@@ -2142,7 +2111,7 @@ Guid("1D3A7B0A-6F44-45c1-B8D9-7CB43503ABEF"),
          {
             Log("[ProtocolHelper][ExecuteUbootCommands] fine aggiornamento KO");
             LogException("[ProtocolHelper][ExecuteUbootCommands]", e);
-            int errorCode = (int)ErrorCodes.generic;
+            int errorCode = (int)ErrorCodes.genericError;
             OpResult opResult = OpResult.Error;
             if (!CancellationPending)
             {
@@ -2152,7 +2121,7 @@ Guid("1D3A7B0A-6F44-45c1-B8D9-7CB43503ABEF"),
                }
                else
                {
-                  errorCode = (int)ErrorCodes.generic;
+                  errorCode = (int)ErrorCodes.genericError;
                }
             }
             else
@@ -2201,7 +2170,7 @@ Guid("1D3A7B0A-6F44-45c1-B8D9-7CB43503ABEF"),
          //
          if (hasError)
          {
-            EndOperation(ProtocolOperation.uploadConfig, OpResult.Error, (int)ErrorCodes.wrongParams, null);
+            EndOperation(ProtocolOperation.uploadConfig, OpResult.Error, (int)ErrorCodes.invalidArguments, null);
             return true;
          }
 
@@ -2289,7 +2258,7 @@ Guid("1D3A7B0A-6F44-45c1-B8D9-7CB43503ABEF"),
             {
                innerExceptionCode = e.StackTrace;
             }
-            EndOperation(ProtocolOperation.uploadConfig, OpResult.Error, (int)ErrorCodes.generic, innerExceptionCode, asynch);
+            EndOperation(ProtocolOperation.uploadConfig, OpResult.Error, (int)ErrorCodes.genericError, innerExceptionCode, asynch);
          }
          return true;
       }
@@ -2320,7 +2289,7 @@ Guid("1D3A7B0A-6F44-45c1-B8D9-7CB43503ABEF"),
                case Protocol.Serial:
                case Protocol.USB:
                   ProtocolHelper.Log("[ProtocolHelper][UploadConfiguration][debug] start CheckDeviceInfo: params={0},{1},{2}", new string[] { GenAttributes.DeviceCodeSerialUSB, GenAttributes.ManagedFirmwareVersion, _macAddress });
-                  CallReportProgressSynch(OpType.ReportStatusAndPercentage, 40, (int)StatusCodes.queringDevice, "");
+                  CallReportProgressSynch(OpType.ReportStatusAndPercentage, 40, (int)StatusCodes.checkDevice, "");
                   CheckDeviceInfo(communicationManager, CommonProtocolUtility.TransferType.uploadConfiguration, new string[] { GenAttributes.DeviceCodeSerialUSB, GenAttributes.ManagedFirmwareVersion, _macAddress });
                   ProtocolHelper.Log("[ProtocolHelper][UploadConfiguration][debug] end CheckDeviceInfo");
                   break;
@@ -2367,7 +2336,7 @@ Guid("1D3A7B0A-6F44-45c1-B8D9-7CB43503ABEF"),
                }
                else
                {
-                  EndOperation(ProtocolOperation.uploadConfig, OpResult.Error, (int)ErrorCodes.generic, null, asynch);
+                  EndOperation(ProtocolOperation.uploadConfig, OpResult.Error, (int)ErrorCodes.genericError, null, asynch);
                }
             }
             else
@@ -2412,7 +2381,7 @@ Guid("1D3A7B0A-6F44-45c1-B8D9-7CB43503ABEF"),
          // errors management
          if (hasError)
          {
-            EndOperation(ProtocolOperation.downloadConfig, OpResult.Error, (int)ErrorCodes.wrongParams, null);
+            EndOperation(ProtocolOperation.downloadConfig, OpResult.Error, (int)ErrorCodes.invalidArguments, null);
             return true;
          }
 
@@ -2522,7 +2491,7 @@ Guid("1D3A7B0A-6F44-45c1-B8D9-7CB43503ABEF"),
             }
             // Setup errors here skip the callback, so they show up only through
             // GetOperationResult.
-            EndOperation(ProtocolOperation.downloadConfig, OpResult.Error, (int)ErrorCodes.generic, innerExceptionCode, false);
+            EndOperation(ProtocolOperation.downloadConfig, OpResult.Error, (int)ErrorCodes.genericError, innerExceptionCode, false);
          }
          return true;
       }
@@ -2542,20 +2511,20 @@ Guid("1D3A7B0A-6F44-45c1-B8D9-7CB43503ABEF"),
             // no device time.
             if (!System.IO.File.Exists(fileName))
             {
-               throw new BTException((int)ErrorCodes.fileToDownloadDoesNotExist, fileName );
+               throw new BTException((int)ErrorCodes.fileNotFound, fileName );
             }
 
             Log("[ProtocolHelper][DownloadConfiguration] file2Download: {0}", fileName);
 
             // START Downloading
-            CallReportProgressSynch(OpType.ReportStatusAndPercentage, 5, (int)StatusCodes.connecting, "");
+            CallReportProgressSynch(OpType.ReportStatusAndPercentage, 5, (int)StatusCodes.tryingToConnect, "");
             CommunicationManager communicationManager = null;
             InitConnection(ProtocolOperation.downloadConfig, out communicationManager );
             switch (_currentProtocol)
             {
                case Protocol.Serial:
                case Protocol.USB:
-                  CallReportProgressSynch(OpType.ReportStatusAndPercentage, 40, (int)StatusCodes.queringDevice, "");
+                  CallReportProgressSynch(OpType.ReportStatusAndPercentage, 40, (int)StatusCodes.checkDevice, "");
                   CheckDeviceInfo(communicationManager, CommonProtocolUtility.TransferType.downloadConfiguration, new string[] { GenAttributes.DeviceCodeSerialUSB, GenAttributes.ManagedFirmwareVersion, _macAddress });
                   break;
                case Protocol.Ethernet:
@@ -2602,7 +2571,7 @@ Guid("1D3A7B0A-6F44-45c1-B8D9-7CB43503ABEF"),
                }
                else
                {
-                  EndOperation(ProtocolOperation.downloadConfig, OpResult.Error, (int)ErrorCodes.generic, null, asynch);
+                  EndOperation(ProtocolOperation.downloadConfig, OpResult.Error, (int)ErrorCodes.genericError, null, asynch);
                }
             }
             else
@@ -2683,7 +2652,7 @@ Guid("1D3A7B0A-6F44-45c1-B8D9-7CB43503ABEF"),
                if (!macFound)
                {
                   ProtocolHelper.Log("[ProtocolHelper][InitConnection] mac address non trovato fra i dispositivi rilevati: {0}", _macAddress);
-                  throw new BTException((int)ErrorCodes.macNotFoundUsb, "");
+                  throw new BTException((int)ErrorCodes.noMatchingMacAddress, "");
                }
                communicationManager = _usbdrv;
                if (!USBProtocolUtility.InitUSB(op, _usbdrv))
@@ -2727,7 +2696,7 @@ Guid("1D3A7B0A-6F44-45c1-B8D9-7CB43503ABEF"),
          }
          catch (System.Exception)
          {
-            EndOperation(ProtocolOperation.findAvailableSerialPorts, OpResult.Error, (int)ErrorCodes.generic, null);
+            EndOperation(ProtocolOperation.findAvailableSerialPorts, OpResult.Error, (int)ErrorCodes.genericError, null);
          }
          return true;
       }
@@ -2738,14 +2707,14 @@ Guid("1D3A7B0A-6F44-45c1-B8D9-7CB43503ABEF"),
          try
          {
             _availablePorts = RS232ProtocolUtility.EnumSerialPorts(_serialConnection);
-            // An empty port list is treated as the noSerialPort error.
+            // An empty port list is treated as the cantFindComPorts error.
             if (_availablePorts != null && _availablePorts.Length > 0)
             {
                EndOperation(ProtocolOperation.findAvailableSerialPorts, OpResult.Success, (int)ErrorCodes.noError, null);
             }
             else
             {
-               throw new BTException((int)ErrorCodes.noSerialPort, "");
+               throw new BTException((int)ErrorCodes.cantFindComPorts, "");
             }
          }
          catch (System.Exception e)
@@ -2759,7 +2728,7 @@ Guid("1D3A7B0A-6F44-45c1-B8D9-7CB43503ABEF"),
                }
                else
                {
-                  EndOperation(ProtocolOperation.findAvailableSerialPorts, OpResult.Error, (int)ErrorCodes.generic, null);
+                  EndOperation(ProtocolOperation.findAvailableSerialPorts, OpResult.Error, (int)ErrorCodes.genericError, null);
                }
             }
             else
@@ -2793,7 +2762,7 @@ Guid("1D3A7B0A-6F44-45c1-B8D9-7CB43503ABEF"),
             bool hasError = false;
 
             // A null array still reaches the Length test below, and the NullReferenceException
-            // lands in the catch, giving generic instead of wrongParams.
+            // lands in the catch, giving genericError instead of invalidArguments.
             if (protocolArgs == null)
             {
                hasError = true;
@@ -2804,7 +2773,7 @@ Guid("1D3A7B0A-6F44-45c1-B8D9-7CB43503ABEF"),
             }
             if (hasError)
             {
-               EndOperation(ProtocolOperation.findUSBDevices, OpResult.Error, (int)ErrorCodes.wrongParams, null);
+               EndOperation(ProtocolOperation.findUSBDevices, OpResult.Error, (int)ErrorCodes.invalidArguments, null);
                return true;
             }
             int noCheckMode = 0;
@@ -2820,7 +2789,7 @@ Guid("1D3A7B0A-6F44-45c1-B8D9-7CB43503ABEF"),
          }
          catch (System.Exception)
          {
-            EndOperation(ProtocolOperation.findUSBDevices, OpResult.Error, (int)ErrorCodes.generic, null);
+            EndOperation(ProtocolOperation.findUSBDevices, OpResult.Error, (int)ErrorCodes.genericError, null);
          }
          return true;
       }
@@ -2842,7 +2811,7 @@ Guid("1D3A7B0A-6F44-45c1-B8D9-7CB43503ABEF"),
             if (foundDevices == null || foundDevices.Length == 0)
             {
                MyLogger.Log("[ProtocolHelper][FindAvailableUSBDevices][debug] nessun dispositivo rilevato 1");
-               throw new BTException((int)ErrorCodes.noUsbDeviceFound, "");
+               throw new BTException((int)ErrorCodes.noDeviceDetected, "");
             }
             MyLogger.Log("[ProtocolHelper][FindAvailableUSBDevices][debug] nr dispositivi rilevati: " + foundDevices.Length);
 
@@ -2867,7 +2836,7 @@ Guid("1D3A7B0A-6F44-45c1-B8D9-7CB43503ABEF"),
             if (macAddresses.Count == 0)
             {
                MyLogger.Log("[ProtocolHelper][FindAvailableUSBDevices][debug] nessun dispositivo rilevato 2");
-               throw new BTException((int)ErrorCodes.noUsbDeviceFound, "");
+               throw new BTException((int)ErrorCodes.noDeviceDetected, "");
             }
             _availableDevices = macAddresses.ToArray();
             // When called from InitConnection (transfer type set), this method raises no end
@@ -2895,14 +2864,14 @@ Guid("1D3A7B0A-6F44-45c1-B8D9-7CB43503ABEF"),
                }
                else
                {
-                  EndOperation(ProtocolOperation.findUSBDevices, OpResult.Error, (int)ErrorCodes.generic, null);
+                  EndOperation(ProtocolOperation.findUSBDevices, OpResult.Error, (int)ErrorCodes.genericError, null);
                }
             }
             else
             {
                if (_transferType != CommonProtocolUtility.TransferType.undefined)
                {
-                  throw new BTException((int)ErrorCodes.operationAborted, "");
+                  throw new BTException((int)ErrorCodes.abortedOp, "");
                }
                EndOperation(ProtocolOperation.findUSBDevices, OpResult.Aborted, 0, null);
             }
@@ -3034,7 +3003,7 @@ Guid("1D3A7B0A-6F44-45c1-B8D9-7CB43503ABEF"),
          if (hasError)
          {
             ProtocolHelper.Log("[ProtocolHelper][BeginRequestDeviceInfo] parametri non validi");
-            EndOperation(ProtocolOperation.requestDeviceInfo, OpResult.Error, (int)ErrorCodes.wrongParams, null);
+            EndOperation(ProtocolOperation.requestDeviceInfo, OpResult.Error, (int)ErrorCodes.invalidArguments, null);
             return true;
          }
 
@@ -3129,7 +3098,7 @@ Guid("1D3A7B0A-6F44-45c1-B8D9-7CB43503ABEF"),
             {
                innerExceptionCode = e.StackTrace;
             }
-            EndOperation(ProtocolOperation.requestDeviceInfo, OpResult.Error, (int)ErrorCodes.generic, innerExceptionCode, false);
+            EndOperation(ProtocolOperation.requestDeviceInfo, OpResult.Error, (int)ErrorCodes.genericError, innerExceptionCode, false);
          }
          return true;
       }
@@ -3174,7 +3143,7 @@ Guid("1D3A7B0A-6F44-45c1-B8D9-7CB43503ABEF"),
                }
                else
                {
-                  EndOperation(ProtocolOperation.requestDeviceInfo, OpResult.Error, (int)ErrorCodes.generic, e.StackTrace, asynch);
+                  EndOperation(ProtocolOperation.requestDeviceInfo, OpResult.Error, (int)ErrorCodes.genericError, e.StackTrace, asynch);
                }
             }
             else
@@ -3423,7 +3392,7 @@ Guid("1D3A7B0A-6F44-45c1-B8D9-7CB43503ABEF"),
          if (hasError)
          {
             ProtocolHelper.Log("[ProtocolHelper][BeginRequestExtraInfo] parametri non validi");
-            EndOperation(op, OpResult.Error, (int)ErrorCodes.wrongParams, null);
+            EndOperation(op, OpResult.Error, (int)ErrorCodes.invalidArguments, null);
             return true;
          }
 
@@ -3516,7 +3485,7 @@ Guid("1D3A7B0A-6F44-45c1-B8D9-7CB43503ABEF"),
             {
                innerExceptionCode = e.StackTrace;
             }
-            EndOperation(op, OpResult.Error, (int)ErrorCodes.generic, innerExceptionCode, false);
+            EndOperation(op, OpResult.Error, (int)ErrorCodes.genericError, innerExceptionCode, false);
          }
          return true;
       }
@@ -3574,7 +3543,7 @@ Guid("1D3A7B0A-6F44-45c1-B8D9-7CB43503ABEF"),
                }
                else
                {
-                  EndOperation(op, OpResult.Error, (int)ErrorCodes.generic, e.StackTrace, asynch);
+                  EndOperation(op, OpResult.Error, (int)ErrorCodes.genericError, e.StackTrace, asynch);
                }
             }
             else
@@ -3663,7 +3632,7 @@ Guid("1D3A7B0A-6F44-45c1-B8D9-7CB43503ABEF"),
          // errors management
          if (hasError)
          {
-            EndOperation(ProtocolOperation.enableLogging, OpResult.Error, (int)ErrorCodes.wrongParams, null);
+            EndOperation(ProtocolOperation.enableLogging, OpResult.Error, (int)ErrorCodes.invalidArguments, null);
             return true;
          }
 
@@ -3702,7 +3671,7 @@ Guid("1D3A7B0A-6F44-45c1-B8D9-7CB43503ABEF"),
             {
                innerExceptionCode = e.StackTrace;
             }
-            EndOperation(ProtocolOperation.enableLogging, OpResult.Error, (int)ErrorCodes.generic, innerExceptionCode, false);
+            EndOperation(ProtocolOperation.enableLogging, OpResult.Error, (int)ErrorCodes.genericError, innerExceptionCode, false);
          }
          return true;
       }
@@ -3779,7 +3748,7 @@ Guid("1D3A7B0A-6F44-45c1-B8D9-7CB43503ABEF"),
                }
                else
                {
-                  EndOperation(ProtocolOperation.enableLogging, OpResult.Error, (int)ErrorCodes.generic, null, asynch);
+                  EndOperation(ProtocolOperation.enableLogging, OpResult.Error, (int)ErrorCodes.genericError, null, asynch);
                }
             }
             else
@@ -3828,7 +3797,7 @@ Guid("1D3A7B0A-6F44-45c1-B8D9-7CB43503ABEF"),
          // errors management
          if (hasError)
          {
-            EndOperation(ProtocolOperation.downloadExtra, OpResult.Error, (int)ErrorCodes.wrongParams, null);
+            EndOperation(ProtocolOperation.downloadExtra, OpResult.Error, (int)ErrorCodes.invalidArguments, null);
             return true;
          }
 
@@ -3938,7 +3907,7 @@ Guid("1D3A7B0A-6F44-45c1-B8D9-7CB43503ABEF"),
             {
                innerExceptionCode = e.StackTrace;
             }
-            EndOperation(ProtocolOperation.downloadExtra, OpResult.Error, (int)ErrorCodes.generic, innerExceptionCode, false);
+            EndOperation(ProtocolOperation.downloadExtra, OpResult.Error, (int)ErrorCodes.genericError, innerExceptionCode, false);
          }
          return true;
       }
@@ -3965,7 +3934,7 @@ Guid("1D3A7B0A-6F44-45c1-B8D9-7CB43503ABEF"),
                   if (!File.Exists(fileName))
                   {
                      Log("[ProtocolHelper][DownloadExtra] file not found: {0}", fileName);
-                     throw new BTException((int)ErrorCodes.fileToDownloadDoesNotExist, fileName);
+                     throw new BTException((int)ErrorCodes.fileNotFound, fileName);
                   }
 
                   CallReportProgressSynch(OpType.ReportStatusAndPercentage, 0, 91, fileInfo.Name);
@@ -4002,7 +3971,7 @@ Guid("1D3A7B0A-6F44-45c1-B8D9-7CB43503ABEF"),
                   {
                      case Protocol.Serial:
                      case Protocol.USB:
-                        CallReportProgressSynch(OpType.ReportStatusAndPercentage, 40, (int)StatusCodes.queringDevice, "");
+                        CallReportProgressSynch(OpType.ReportStatusAndPercentage, 40, (int)StatusCodes.checkDevice, "");
                         string[] expected;
                         // With checkID, the extra's Id is added at index 3 of the expected values,
                         // which shifts ManagedFirmwareVersion to index 4.
@@ -4122,7 +4091,7 @@ Guid("1D3A7B0A-6F44-45c1-B8D9-7CB43503ABEF"),
                }
                else
                {
-                  EndOperation(ProtocolOperation.downloadExtra, OpResult.Error, (int)ErrorCodes.generic, null, asynch);
+                  EndOperation(ProtocolOperation.downloadExtra, OpResult.Error, (int)ErrorCodes.genericError, null, asynch);
                }
             }
             else
@@ -4165,7 +4134,7 @@ Guid("1D3A7B0A-6F44-45c1-B8D9-7CB43503ABEF"),
          // errors management
          if (hasError)
          {
-            EndOperation(ProtocolOperation.uploadExtra, OpResult.Error, (int)ErrorCodes.wrongParams, null);
+            EndOperation(ProtocolOperation.uploadExtra, OpResult.Error, (int)ErrorCodes.invalidArguments, null);
             return true;
          }
 
@@ -4251,7 +4220,7 @@ Guid("1D3A7B0A-6F44-45c1-B8D9-7CB43503ABEF"),
          }
          catch (System.Exception)
          {
-            EndOperation(ProtocolOperation.uploadExtra, OpResult.Error, (int)ErrorCodes.generic, null);
+            EndOperation(ProtocolOperation.uploadExtra, OpResult.Error, (int)ErrorCodes.genericError, null);
          }
          return true;
       }
@@ -4286,7 +4255,7 @@ Guid("1D3A7B0A-6F44-45c1-B8D9-7CB43503ABEF"),
                {
                   case Protocol.Serial:
                   case Protocol.USB:
-                     CallReportProgressSynch(OpType.ReportStatusAndPercentage, 40, (int)StatusCodes.queringDevice, "");
+                     CallReportProgressSynch(OpType.ReportStatusAndPercentage, 40, (int)StatusCodes.checkDevice, "");
                      deviceInfo = CheckDeviceInfo(communicationManager, CommonProtocolUtility.TransferType.uploadExtra, new string[] { extraDescriptor.Dir }, new string[] { GenAttributes.DeviceCodeSerialUSB, extraDescriptor.Ver, _macAddress });
                      break;
                   case Protocol.Ethernet:
@@ -4347,7 +4316,7 @@ Guid("1D3A7B0A-6F44-45c1-B8D9-7CB43503ABEF"),
                }
                else
                {
-                  EndOperation(ProtocolOperation.uploadExtra, OpResult.Error, (int)ErrorCodes.generic, null, asynch);
+                  EndOperation(ProtocolOperation.uploadExtra, OpResult.Error, (int)ErrorCodes.genericError, null, asynch);
                }
             }
             else
@@ -4394,7 +4363,7 @@ Guid("1D3A7B0A-6F44-45c1-B8D9-7CB43503ABEF"),
          // errors management
          if (hasError)
          {
-            EndOperation(ProtocolOperation.firmwareUpdateRecovery, OpResult.Error, (int)ErrorCodes.wrongParams, null);
+            EndOperation(ProtocolOperation.firmwareUpdateRecovery, OpResult.Error, (int)ErrorCodes.invalidArguments, null);
             return true;
          }
 
@@ -4476,7 +4445,7 @@ Guid("1D3A7B0A-6F44-45c1-B8D9-7CB43503ABEF"),
          }
          catch (System.Exception)
          {
-            EndOperation(ProtocolOperation.firmwareUpdateRecovery, OpResult.Error, (int)ErrorCodes.generic, null);
+            EndOperation(ProtocolOperation.firmwareUpdateRecovery, OpResult.Error, (int)ErrorCodes.genericError, null);
          }
          return true;
       }
@@ -4511,7 +4480,7 @@ Guid("1D3A7B0A-6F44-45c1-B8D9-7CB43503ABEF"),
             }
 
             // START Updating
-            CallReportProgressSynch(OpType.ReportStatusAndPercentage, 5, (int)StatusCodes.startingBootAndKernelUpdate, "");
+            CallReportProgressSynch(OpType.ReportStatusAndPercentage, 5, (int)StatusCodes.startFullKernelUpdate, "");
             object deviceInfo;
             CommunicationManager communicationManager = null;
             // A failed USB init during recovery reports canUpdateWithSerialUboot.
@@ -4521,7 +4490,7 @@ Guid("1D3A7B0A-6F44-45c1-B8D9-7CB43503ABEF"),
                case Protocol.Serial:
                case Protocol.USB:
                   _transferType = CommonProtocolUtility.TransferType.firmwareUpdate_recovery;
-                  CallReportProgressSynch(OpType.ReportStatusAndPercentage, 30, (int)StatusCodes.queringDevice, "");
+                  CallReportProgressSynch(OpType.ReportStatusAndPercentage, 30, (int)StatusCodes.checkDevice, "");
                   deviceInfo = CheckDeviceInfo(communicationManager, CommonProtocolUtility.TransferType.firmwareUpdate_recovery, new string[] { GenAttributes.DeviceCodeSerialUSB, CommonProtocolUtility.FrwVersionSP, _macAddress });
                   if (!CommonProtocolUtility.NoCheckMode && !CommonProtocolUtility.NoCheckPlusMode)
                   {
@@ -4530,7 +4499,7 @@ Guid("1D3A7B0A-6F44-45c1-B8D9-7CB43503ABEF"),
                      {
                         if (!CommonProtocolUtility.DowngradeAllowed)
                         {
-                           throw new BTException((int)ErrorCodes.fwVersionCannotBeLessThanDevice, "");
+                           throw new BTException((int)ErrorCodes.downgradeNotAllowed, "");
                         }
                         // Status 95 is reported once a permitted downgrade is confirmed.
                         CallReportProgressSynch(OpType.ReportStatus, -1, 95, "");
@@ -4574,7 +4543,7 @@ Guid("1D3A7B0A-6F44-45c1-B8D9-7CB43503ABEF"),
                }
                else
                {
-                  EndOperation(ProtocolOperation.firmwareUpdateRecovery, OpResult.Error, (int)ErrorCodes.generic, null);
+                  EndOperation(ProtocolOperation.firmwareUpdateRecovery, OpResult.Error, (int)ErrorCodes.genericError, null);
                }
             }
             else
@@ -4606,7 +4575,7 @@ Guid("1D3A7B0A-6F44-45c1-B8D9-7CB43503ABEF"),
             DeviceLoggingLauncher();
 
             // START Updating
-            CallReportProgressSynch(OpType.ReportStatusAndPercentage, 5, (int)StatusCodes.startingBootAndKernelUpdate, "");
+            CallReportProgressSynch(OpType.ReportStatusAndPercentage, 5, (int)StatusCodes.startFullKernelUpdate, "");
             object deviceInfo;
             CommunicationManager communicationManager = _ethdrv;
             Ethernet.EthernetProtocolUtility.PwdOPEN = _pwdOpen;
@@ -4761,7 +4730,7 @@ Guid("1D3A7B0A-6F44-45c1-B8D9-7CB43503ABEF"),
       }
 
 
-      internal static void Log(string data, object[] args)
+      internal static void Log(string data, params object[] args)
       {
          MyLogger.Log(data, args);
       }

@@ -4,7 +4,6 @@ using System.IO.Ports;
 
 using calravia.common.utils;
 using calravia.common.Exceptions;
-using calravia.common.AttributesManager;
 
 namespace calravia.DrariVel
 {

@@ -9,7 +9,6 @@ using System.IO;
 using calravia.common.Exceptions;
 using calravia.DrariVel;
 using calravia.common.utils;
-using calravia.common.AttributesManager;
 
 namespace calravia.DrariVel
 {

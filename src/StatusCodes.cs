@@ -96,5 +96,11 @@ namespace calravia.DrariVel
         initYModemSession = 97,
         endYModemFileTransfer = 98,
         endYModemSession = 99,
+        deviceAskForStop = 100,
+        sendStop = 101,
+        stop = 102,
+        stop_ack = 103,
+        wait = 104,
+        zipping = 105,
     }
 }

@@ -7,7 +7,6 @@ using calravia.common.utils;
 using calravia.common.Exceptions;
 using calravia.common.ProtocolLogging;
 
-using calravia.DrariVel.ProtocolUtils;
 
 namespace calravia.DrariVel
 {

@@ -4,16 +4,12 @@ using System.Linq;
 using System.Diagnostics;
 using System.Threading;
 
-using Stilo.CommStudio2.Port.EthernetPort;
 using BTUtils;
 using System.IO;
 using System.Net;
 using System.Collections;
-using CRC32;
-using TextCodec;
 using System.Runtime.InteropServices;
 
-using Stilo.CommStudio2;
 using calravia.common.ProtocolLogging;
 using calravia.common.Exceptions;
 using calravia.common.utils;
@@ -152,7 +148,7 @@ namespace calravia.DrariVel.Ethernet
 
                     if (!ethdrv.Connect(_hostIpAddress, _hostPort))
                     {
-                        throw new BTException((int)ErrorCodes.CONNECTION_TO_DEVICE_FAILED, "");
+                        throw new BTException((int)ErrorCodes.unableToConnectToDevice, "");
                     }
 
                 if (sendCallbacks)
@@ -215,7 +211,7 @@ namespace calravia.DrariVel.Ethernet
                 }
                 else
                 {
-                    throw new BTException((int)ErrorCodes.UNKNOWN_ERROR, e.StackTrace);
+                    throw new BTException((int)ErrorCodes.unknownError, e.StackTrace);
                 }
             }
         }
@@ -566,45 +562,45 @@ namespace calravia.DrariVel.Ethernet
                             #region commands with OK/NACK responses
 
                             case DeviceCheckType.authClient:
-                                throw new BTException((int)ErrorCodes.AUTH_CLIENT_ERROR, "");
+                                throw new BTException((int)ErrorCodes.unableToAuthenticateWithDevice, "");
 
                             case DeviceCheckType.deviceID:
-                                throw new BTException((int)ErrorCodes.DEVICE_ID_ERROR, "");
+                                throw new BTException((int)ErrorCodes.errorDuringDeviceCheck, "");
 
                             case DeviceCheckType.firmwareVersion:
-                                throw new BTException((int)ErrorCodes.FIRMWARE_VERSION_ERROR, "");
+                                throw new BTException((int)ErrorCodes.errorDuringFwVersionCheck, "");
 
                             case DeviceCheckType.kernel:
-                                throw new BTException((int)ErrorCodes.KERNEL_VERSION_ERROR, "");
+                                throw new BTException((int)ErrorCodes.errorDuringKernelCheck, "");
 
                             case DeviceCheckType.distr:
-                                throw new BTException((int)ErrorCodes.DISTR_VERSION_ERROR, "");
+                                throw new BTException((int)ErrorCodes.errorDuringDistrCheck, "");
 
                             case DeviceCheckType.checksumGet:
-                                throw new BTException((int)ErrorCodes.CHECKSUM_GET_ERROR, "");
+                                throw new BTException((int)ErrorCodes.cantSendRequestChecksum, "");
                             // checksumSet read failures are reported with the same code as
                             // checksumGet.
                             case DeviceCheckType.checksumSet:
-                                throw new BTException((int)ErrorCodes.CHECKSUM_GET_ERROR, "");
+                                throw new BTException((int)ErrorCodes.cantSendRequestChecksum, "");
                             
                             case DeviceCheckType.closeFTP:
-                                throw new BTException((int)ErrorCodes.CONNECTION_FTP_CLOSE_ERROR, "");
+                                throw new BTException((int)ErrorCodes.closeFTPError, "");
 
                             case DeviceCheckType.request_ftp:
-                                throw new BTException((int)ErrorCodes.CONNECTION_FTP_ERROR, "");
+                                throw new BTException((int)ErrorCodes.cantInitFileTransfer, "");
 
                             case DeviceCheckType.extraVersion:
-                                throw new BTException((int)ErrorCodes.EXTRA_VERSION_ERROR, "");
+                                throw new BTException((int)ErrorCodes.errorDuringExtVersionCheck, "");
 
                             // For checkFlashWriteStatus a NACK means the device is still writing.
                             // CheckIfDeviceIsReady polls again on FLASH_WRITING_IN_PROGRESS. A
                             // timeout gives NO_RESPONSE_DURING_FLASH_WRITE, which ends the
                             // polling.
                             case DeviceCheckType.checkFlashWriteStatus:
-                                if (exc.ErrorCode == (int)ErrorCodes.NACK_ERROR)
+                                if (exc.ErrorCode == (int)ErrorCodes.readSocketNackReceived)
                                 {
                                     ProtocolHelper.MyLogger.Log("[ProtocolUtility][QueryDevice] NACK received");
-                                    throw new BTException((int)ErrorCodes.FLASH_WRITING_IN_PROGRESS, "");
+                                    throw new BTException((int)ErrorCodes.flashWritingInProgress, "");
                                 }
 
                                 ProtocolHelper.MyLogger.Log("[ProtocolUtility][QueryDevice] no response for '{0}'", 
@@ -615,7 +611,7 @@ namespace calravia.DrariVel.Ethernet
                             // returnVal is left null. DoAuthentication relies on its own catch to
                             // turn that into DeviceStatus.undefined.
                             case DeviceCheckType.getDeviceStatus:
-                                if (exc.ErrorCode == (int)ErrorCodes.NACK_ERROR)
+                                if (exc.ErrorCode == (int)ErrorCodes.readSocketNackReceived)
                                 {
                                     ProtocolHelper.MyLogger.Log("[ProtocolUtility][QueryDevice] NACK received -> return");
                                     return;
@@ -623,7 +619,7 @@ namespace calravia.DrariVel.Ethernet
                                 
                                 ProtocolHelper.MyLogger.Log("[ProtocolUtility][QueryDevice] no response for '{0}'", 
                                                                 deviceCheckType.ToString());
-                                throw new BTException((int)ErrorCodes.GET_DEVICE_STATUS_ERROR, "");
+                                throw new BTException((int)ErrorCodes.errorDuringModeCheck, "");
                             
                             #endregion commands with OK/NACK responses
 
@@ -634,7 +630,7 @@ namespace calravia.DrariVel.Ethernet
                             case DeviceCheckType.sendCreateLogFileCmd:
                             case DeviceCheckType.sendTailCmd:
                             case DeviceCheckType.sendKernelCmd:
-                                throw new BTException((int)ErrorCodes.WRONG_COMMAND_RESPONSE_FORMAT, "");
+                                throw new BTException((int)ErrorCodes.unexpectedData, "");
                             #endregion commands with text responses
 
                             // A failed read for setDateTime is ignored. The parsing step then
@@ -643,7 +639,7 @@ namespace calravia.DrariVel.Ethernet
                                 break;
 
                                 default:
-                                    throw new BTException((int)ErrorCodes.ANSWER_TIMEOUT, "");
+                                    throw new BTException((int)ErrorCodes.readSocketTimeout, "");
                             }
                         }
                     }
@@ -698,7 +694,7 @@ namespace calravia.DrariVel.Ethernet
                                     Int32.Parse(returnVal.ToString()) != Int32.Parse(expectedData[0])
                                     )
                                 {
-                                    throw new BTException((int)ErrorCodes.INVALID_DEVICE_ID, "");
+                                    throw new BTException((int)ErrorCodes.deviceNotCompatible, "");
                                 }
                                 return;
                             }
@@ -759,10 +755,10 @@ namespace calravia.DrariVel.Ethernet
                                                     break;
 
                                                 case CommonProtocolUtility.CheckResult.gt:
-                                                    throw new BTException((int)ErrorCodes.INVALID_CONF_PROT_VERSION, "");
+                                                    throw new BTException((int)ErrorCodes.fwDeviceVerNewer, "");
 
                                                 case CommonProtocolUtility.CheckResult.lt:
-                                                    throw new BTException((int)ErrorCodes.INVALID_DEVICE_ID, "");
+                                                    throw new BTException((int)ErrorCodes.deviceNotCompatible, "");
                                             }
                                             break;
 
@@ -783,7 +779,7 @@ namespace calravia.DrariVel.Ethernet
                                                     break;
 
                                                 case CommonProtocolUtility.CheckResult.gt:
-                                                    throw new BTException((int)ErrorCodes.INVALID_CONF_PROT_VERSION, "");
+                                                    throw new BTException((int)ErrorCodes.fwDeviceVerNewer, "");
                                             }
                                             break;
 
@@ -798,7 +794,7 @@ namespace calravia.DrariVel.Ethernet
                                                     break;
 
                                                 case CommonProtocolUtility.CheckResult.gt:
-                                                    throw new BTException((int)ErrorCodes.INVALID_CONF_PROT_VERSION, "");
+                                                    throw new BTException((int)ErrorCodes.fwDeviceVerNewer, "");
 
                                                 case CommonProtocolUtility.CheckResult.lt:
                                                     throw new BTException((int)ErrorCodes.INVALID_INCREMENTAL_FIRMWARE_VERSION, "");
@@ -819,7 +815,7 @@ namespace calravia.DrariVel.Ethernet
                                                 case CommonProtocolUtility.CheckResult.eq: // uguali
                                                     break;
                                                 case CommonProtocolUtility.CheckResult.gt: //fwVersion>expectedData
-                                                    throw new BTException((int)ErrorCodes.INVALID_CONF_PROT_VERSION, "");
+                                                    throw new BTException((int)ErrorCodes.fwDeviceVerNewer, "");
                                             }
                                             break;
 
@@ -984,7 +980,7 @@ namespace calravia.DrariVel.Ethernet
                                 // "4.1.3" gives INVALID_KERNEL_VERSION.
                                 if (check != CommonProtocolUtility.CheckResult.eq)
                                 {
-                                    throw new BTException((int)ErrorCodes.INVALID_KERNEL_VERSION, "");
+                                    throw new BTException((int)ErrorCodes.kernelKO, "");
                                 }
                             }
                             ProtocolHelper.MyLogger.Log("[EthernetProtocolUtility][QueryDevice] ... ok");
@@ -1016,7 +1012,7 @@ namespace calravia.DrariVel.Ethernet
                                                                                                                         CommonProtocolUtility.PrecisionRequired.vrb);
                                 if (check != CommonProtocolUtility.CheckResult.eq)
                                 {
-                                    throw new BTException((int)ErrorCodes.INVALID_DISTR_VERSION, "");
+                                    throw new BTException((int)ErrorCodes.distrKO, "");
                                 }
                             }
                             ProtocolHelper.MyLogger.Log("[EthernetProtocolUtility][QueryDevice] ... ok");
@@ -1041,7 +1037,7 @@ namespace calravia.DrariVel.Ethernet
                                 if (expectedData[0] != eth4ChecksumGetResp.FileLen ||
                                     expectedData[1] != eth4ChecksumGetResp.FileChk)
                                 {
-                                    throw new BTException((int)ErrorCodes.CHECKSUM_VERIFICATION_ERROR, "");
+                                    throw new BTException((int)ErrorCodes.checkSumError, "");
                                 }
                                 return;
                             }
@@ -1073,7 +1069,7 @@ namespace calravia.DrariVel.Ethernet
 
                     // FLASH_WRITE_ERROR is never retried, whatever maxRetry is. The last pass
                     // rethrows. With maxRetry 3, passes 1 and 2 may retry and pass 3 rethrows.
-                    if (currRetry >= maxRetry || ex.ErrorCode == (int)ErrorCodes.FLASH_WRITE_ERROR || !doRetry)
+                    if (currRetry >= maxRetry || ex.ErrorCode == (int)ErrorCodes.errorDuringFlashWrite || !doRetry)
                     {
                         throw;
                     }
@@ -1145,7 +1141,7 @@ namespace calravia.DrariVel.Ethernet
             catch (Exception ex)
             {
                 ProtocolHelper.MyLogger.LogException("[EthernetProtocolUtility][EncryptOPENPwd]", ex);
-                throw new BTException((int)ErrorCodes.CONNECTION_TO_DEVICE_FAILED, "");
+                throw new BTException((int)ErrorCodes.unableToConnectToDevice, "");
             }
 
             return Convert.ToString(encryptedPwd);
@@ -1218,7 +1214,7 @@ namespace calravia.DrariVel.Ethernet
             catch (Exception ex)
             {
                 ProtocolHelper.LogException("[EthernetProtocolUtility][FTPTransfer]", ex);
-                throw new BTException((int)ErrorCodes.SERVER_FTP_CONNECTION_FAILURE, "");
+                throw new BTException((int)ErrorCodes.ftpCantConnect, "");
             }
 
             try
@@ -1359,7 +1355,7 @@ namespace calravia.DrariVel.Ethernet
                     throw;
                 }
                 ProtocolHelper.MyLogger.LogException("[EthernetProtocolUtility][FTPTransfer] Unknown Exception", ex);
-                throw new BTException((int)ErrorCodes.FTP_TRANSFER_ERROR, "");
+                throw new BTException((int)ErrorCodes.ftpError, "");
             }
             finally
             {
@@ -1443,7 +1439,7 @@ namespace calravia.DrariVel.Ethernet
                     if (ex is BTException)
                     {
                         int errCode = ((BTException)ex).ErrorCode;
-                        if (errCode == (int)ErrorCodes.FLASH_WRITING_IN_PROGRESS)
+                        if (errCode == (int)ErrorCodes.flashWritingInProgress)
                         {
                             ProtocolHelper.MyLogger.Log("[EthernetProtocolUtility][QueryDevice] flash writing in progress - retry nr {0}/{1}", retries, maxRetries);
                             Thread.Sleep(5000);
