@@ -293,10 +293,7 @@ namespace calravia.DrariVel
                                 pr = new string[] { _macAddress, _folder, _filename, _pwd, _dateTime, _noCheckStr, _asynchStr };
                                 break;
                             case Protocol.Serial:
-                                // The serial downloadConfig layout carries no date-time element,
-                                // so it has one element fewer than the Ethernet layout minus its
-                                // two connection fields.
-                                pr = new string[] { _startPortStr, _endPortStr, _folder, _filename, _pwd, _noCheckStr, _asynchStr };
+                                pr = new string[] { _startPortStr, _endPortStr, _folder, _filename, _pwd, _dateTime, _noCheckStr, _asynchStr };
                                 break;
                         }
                     }

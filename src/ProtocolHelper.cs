@@ -4125,9 +4125,9 @@ Guid("1D3A7B0A-6F44-45c1-B8D9-7CB43503ABEF"),
          {
             switch (communicationProtocol)
             {
-               case Protocol.Ethernet: if (protocolArgs.Length < 4) hasError = true; break;
-               case Protocol.Serial: if (protocolArgs.Length < 4) hasError = true; break;
-               case Protocol.USB: if (protocolArgs.Length < 3) hasError = true; break;
+               case Protocol.Ethernet: if (protocolArgs.Length < 5) hasError = true; break;
+               case Protocol.Serial: if (protocolArgs.Length < 5) hasError = true; break;
+               case Protocol.USB: if (protocolArgs.Length < 4) hasError = true; break;
             }
          }
 

@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Threading;
 using calravia.DrariVel;
 using Xunit;
 
@@ -27,6 +28,26 @@ namespace DrariVel.Tests
                 "upl", "upl-pwd", "dwl", "dwl-pwd", "updfw", "updfw-pwd", "confrec", "confrec-pwd", "updrec", "updrec-pwd",
                 LogFolder, 1, 12, 5000, 0, 1, 0, null);
             Assert.Equal(0, result);
+        }
+
+        private readonly ManualResetEvent _ended = new ManualResetEvent(false);
+        private Tuple<OpResult, int> _result;
+
+        /// <summary>An End event handler that records the result.</summary>
+        public void Ended(OpResult result, int code)
+        {
+            _result = Tuple.Create(result, code);
+            _ended.Set();
+        }
+
+        /// <summary>Subscribes Ended, runs the Begin call and waits for the End event.</summary>
+        public Tuple<OpResult, int> Wait(Action<ProtocolHelper> subscribe, Func<bool> begin, int seconds = 120)
+        {
+            _ended.Reset();
+            subscribe(Helper);
+            Assert.True(begin());
+            Assert.True(_ended.WaitOne(seconds * 1000), "no End event");
+            return _result;
         }
 
         public void Dispose()
