@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Reflection;
 using System.Threading;
 using calravia.DrariVel;
 using Xunit;
@@ -40,13 +41,30 @@ namespace DrariVel.Tests
             _ended.Set();
         }
 
-        /// <summary>Subscribes Ended, runs the Begin call and waits for the End event.</summary>
-        public Tuple<OpResult, int> Wait(Action<ProtocolHelper> subscribe, Func<bool> begin, int seconds = 120)
+        public void EndedWithArgs(OpResult result, int code, object[] args)
         {
+            Ended(result, code);
+        }
+
+        /// <summary>
+        /// Runs the Begin call with Ended subscribed to the End event named, and waits for it.
+        /// The handler is taken off again: the library raises an event with one subscriber only.
+        /// </summary>
+        public Tuple<OpResult, int> Wait(string endEvent, Func<bool> begin, int seconds = 120)
+        {
+            EventInfo info = typeof(ProtocolHelper).GetEvent(endEvent);
+            Delegate handler = Delegate.CreateDelegate(info.EventHandlerType, this, info.EventHandlerType.GetMethod("Invoke").GetParameters().Length == 3 ? "EndedWithArgs" : "Ended");
             _ended.Reset();
-            subscribe(Helper);
-            Assert.True(begin());
-            Assert.True(_ended.WaitOne(seconds * 1000), "no End event");
+            info.AddEventHandler(Helper, handler);
+            try
+            {
+                Assert.True(begin());
+                Assert.True(_ended.WaitOne(seconds * 1000), "no " + endEvent);
+            }
+            finally
+            {
+                info.RemoveEventHandler(Helper, handler);
+            }
             return _result;
         }
 

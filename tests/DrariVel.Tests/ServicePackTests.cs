@@ -1,5 +1,6 @@
 using System.Collections;
 using System.IO;
+using System.Linq;
 using calravia.common.utils;
 using calravia.DrariVel;
 using Xunit;
@@ -49,8 +50,9 @@ namespace DrariVel.Tests
                     Assert.StartsWith("begin 644 " + name + "\n", File.ReadAllText(raw + "_UUEncoded"));
                     Assert.Equal((uint)BTUtil.GetPOSIX_CRC_FromFile(raw), (uint)ProtocolHelper.HtSpFilesCrc[raw]);
                 }
-                byte[] image = File.ReadAllBytes(Path.Combine(host.TmpFrwFolder, "btweb_app.img"));
-                Assert.Equal(12 + 1100, image.Length);
+                byte[] header = File.ReadAllBytes(Path.Combine(host.TmpFrwFolder, "HEADER_btweb_app.TXT"));
+                byte[] app = File.ReadAllBytes(Path.Combine(host.TmpFrwFolder, "btweb_app.zip"));
+                Assert.Equal(header.Concat(app), File.ReadAllBytes(Path.Combine(host.TmpFrwFolder, "btweb_app.img")));
             }
         }
     }

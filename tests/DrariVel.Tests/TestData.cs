@@ -35,7 +35,7 @@ namespace DrariVel.Tests
             {
                 { "uzImage", Bytes("kernel image " + fwVer, 700) },
                 { "ubtweb_only.gz", Bytes("root fs " + fwVer, 900) },
-                { "btweb_app.zip", Bytes("application " + fwVer, 1100) },
+                { "btweb_app.zip", ZipBytes(Host.DefaultPwd, new Dictionary<string, byte[]> { { "version", Encoding.ASCII.GetBytes(Version(fwVer)) }, { "app.bin", Bytes("application", 1100) } }) },
                 { "HEADER_btweb_app.TXT", Encoding.ASCII.GetBytes("DISTR=5.1.2\n") },
                 { "ubtweb_only_recovery.gz", Bytes("recovery fs " + fwVer, 500) },
                 { "extra.img", Bytes("extra image " + fwVer, 300) },
@@ -51,6 +51,36 @@ namespace DrariVel.Tests
             });
             File.Delete(inner);
             return pack;
+        }
+
+        /// <summary>"VVRRBB" as the device reports it, "V.R.B".</summary>
+        public static string Version(string fwVer)
+        {
+            return int.Parse(fwVer.Substring(0, 2)) + "." + int.Parse(fwVer.Substring(2, 2)) + "." + int.Parse(fwVer.Substring(4, 2));
+        }
+
+        public static byte[] ZipBytes(string pwd, IDictionary<string, byte[]> entries)
+        {
+            string file = Path.GetTempFileName();
+            Zip(file, pwd, entries);
+            byte[] data = File.ReadAllBytes(file);
+            File.Delete(file);
+            return data;
+        }
+
+        /// <summary>
+        /// An extra package in folder: a zip locked with pwd holding extra.xml for dir, id and
+        /// version, and the extra's data.
+        /// </summary>
+        public static string Extra(string folder, string dir, string id, string ver, string pwd)
+        {
+            string file = Path.Combine(folder, dir + ".xtz");
+            Zip(file, pwd, new Dictionary<string, byte[]>
+            {
+                { "extra.xml", Encoding.ASCII.GetBytes("<extra dir=\"" + dir + "\" id=\"" + id + "\" ver=\"" + ver + "\"/>") },
+                { "data.bin", Bytes("extra " + dir, 2000) },
+            });
+            return file;
         }
 
         /// <summary>length bytes that repeat text, every byte value from 0 to 255 among them.</summary>
