@@ -322,9 +322,7 @@ namespace calravia.DrariVel
                                 pr = new string[] { _hostIPAddress, _pwdOpen, _noCheckStr, _asynchStr };
                                 break;
                             case Protocol.USB:
-                                // USB uploadConfig passes only the MAC address and the asynch
-                                // flag.
-                                pr = new string[] { _macAddress, _asynchStr };
+                                pr = new string[] { _macAddress, _noCheckStr, _asynchStr };
                                 break;
                             case Protocol.Serial:
                                 pr = new string[] { _startPortStr, _endPortStr, _noCheckStr, _asynchStr };

@@ -179,17 +179,21 @@ namespace DeviceStandIn
             if (_usb)
             {
                 var data = new StringBuilder(ReadUntil('\n') + "\n");
-                Write(Ack);
+                string verdict = Ack;
+                Write(verdict);
                 for (int block = 1; data.Length < length; block++)
                 {
-                    string slice = Take(Math.Min(blockSize, length - data.Length));
-                    while (slice.Contains("\r"))
+                    int end = Math.Min(data.Length + blockSize, length);
+                    while (data.Length < end)
                     {
-                        Write((block - 1) + Ack);
-                        slice = slice.Replace("\r", "") + Take(slice.Length - slice.Replace("\r", "").Length);
+                        string chunk = Take(Math.Min(Math.Max(_in.Length, 1), end - data.Length));
+                        foreach (char c in chunk)
+                        {
+                            if (c == '\r') Write(verdict); else data.Append(c);
+                        }
                     }
-                    data.Append(slice);
-                    Write(block + Ack);
+                    verdict = block + Ack;
+                    Write(verdict);
                 }
                 text = data.ToString();
             }

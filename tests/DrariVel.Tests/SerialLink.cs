@@ -43,7 +43,7 @@ namespace DrariVel.Tests
     }
 
     [CollectionDefinition("ProtocolHelper")]
-    public class ProtocolHelperCollection : ICollectionFixture<SerialLink>
+    public class ProtocolHelperCollection : ICollectionFixture<SerialLink>, ICollectionFixture<UsbLink>
     {
     }
 }
