@@ -118,7 +118,7 @@ namespace calravia.DrariVel.Ethernet
         /// <summary>
         /// Connects to HostIpAddress and HostPort, which must be set first, then waits for the
         /// greeting. Non-telnet connections also authenticate. Errors that are not BTExceptions
-        /// become UNKNOWN_ERROR, carrying the stack trace as text.
+        /// become unknownError, carrying the stack trace as text.
         /// </summary>
         public static bool Connect(bool forTelnet, EthernetManager ethdrv, bool sendCallbacks)
         {
@@ -288,7 +288,7 @@ namespace calravia.DrariVel.Ethernet
 
                             // The password reply is sent by the common write step below. Its
                             // ACK/NACK is read like any other command. A failed read becomes
-                            // AUTH_CLIENT_ERROR.
+                            // unableToAuthenticateWithDevice.
                             requestCommand = EthernetCommandParser.BuildCommand(EthernetCommandParser.EthernetCommand.sendEncryptedPwd, new string[] { EncryptOPENPwd(dataIRQ, _pwdOPEN) });
                             break;
 
@@ -593,7 +593,7 @@ namespace calravia.DrariVel.Ethernet
                                 throw new BTException((int)ErrorCodes.errorDuringExtVersionCheck, "");
 
                             // For checkFlashWriteStatus a NACK means the device is still writing.
-                            // CheckIfDeviceIsReady polls again on FLASH_WRITING_IN_PROGRESS. A
+                            // CheckIfDeviceIsReady polls again on flashWritingInProgress. A
                             // timeout gives NO_RESPONSE_DURING_FLASH_WRITE, which ends the
                             // polling.
                             case DeviceCheckType.checkFlashWriteStatus:
@@ -744,8 +744,8 @@ namespace calravia.DrariVel.Ethernet
                                         case CommonProtocolUtility.TransferType.downloadConfiguration:
                                             // Configuration download compares the major version
                                             // only. The device must match the file exactly. A
-                                            // newer device gives INVALID_CONF_PROT_VERSION, and an
-                                            // older one gives INVALID_DEVICE_ID.
+                                            // newer device gives fwDeviceVerNewer, and an
+                                            // older one gives deviceNotCompatible.
                                             CommonProtocolUtility.CheckResult check = CommonProtocolUtility.CompareVersions(ProtocolHelper.FirmwareVersionFromDevice,
                                                                                                           expectedData[0],
                                                                                                           CommonProtocolUtility.PrecisionRequired.v);
@@ -977,7 +977,7 @@ namespace calravia.DrariVel.Ethernet
                                                                                                                         expectedData[0],
                                                                                                                         CommonProtocolUtility.PrecisionRequired.vrb);
                                 // Kernel and distribution must match to the build. "4.1.2" against
-                                // "4.1.3" gives INVALID_KERNEL_VERSION.
+                                // "4.1.3" gives kernelKO.
                                 if (check != CommonProtocolUtility.CheckResult.eq)
                                 {
                                     throw new BTException((int)ErrorCodes.kernelKO, "");
@@ -1067,7 +1067,7 @@ namespace calravia.DrariVel.Ethernet
                     ProtocolHelper.MyLogger.Log("[QueryDevice] Eccezione di tipo BTException:\nErrorCode={0};desc={1};\nretry?{2};",
                         ex.ErrorCode, ProtocolHelper.ErrorCodeToStrInternal(ex.ErrorCode), currRetry < maxRetry);
 
-                    // FLASH_WRITE_ERROR is never retried, whatever maxRetry is. The last pass
+                    // errorDuringFlashWrite is never retried, whatever maxRetry is. The last pass
                     // rethrows. With maxRetry 3, passes 1 and 2 may retry and pass 3 rethrows.
                     if (currRetry >= maxRetry || ex.ErrorCode == (int)ErrorCodes.errorDuringFlashWrite || !doRetry)
                     {
@@ -1121,7 +1121,7 @@ namespace calravia.DrariVel.Ethernet
         /// every remaining character must be a single decimal digit. Each digit is folded into a
         /// value that starts from the stored password, which must parse as Int32. A negative
         /// password wraps when cast to UInt32. Any failure is reported as
-        /// CONNECTION_TO_DEVICE_FAILED.
+        /// unableToConnectToDevice.
         /// </summary>
         private static string EncryptOPENPwd(string dataIn, string currentPwdOpen)
         {
@@ -1349,7 +1349,7 @@ namespace calravia.DrariVel.Ethernet
             {
                 ProtocolHelper.MyLogger.LogException("[EthernetProtocolUtility][FTPTransfer] ", ex);
                 // A BTException passes through unchanged. Any other failure is reported as
-                // FTP_TRANSFER_ERROR.
+                // ftpError.
                 if (ex is BTException)
                 {
                     throw;

@@ -44,6 +44,37 @@ namespace DeviceStandIn
         public string DateTime = string.Empty;
         public int Restarts;
 
+        // The network side (NetSession.cs, FtpServer.cs, TelnetSession.cs).
+        public int EthCode = 300;
+        /// <summary>The OPEN password; null asks for none.</summary>
+        public string OpenPassword = "1234";
+        public string KernelVersion = "2.6.30";
+        public string DistrVersion = "5.1.2";
+        /// <summary>The FTP accounts, user and password.</summary>
+        public readonly Dictionary<string, string> FtpAccounts = new Dictionary<string, string>();
+        /// <summary>
+        /// The passwords the device opens what comes without one over the network: the extras'
+        /// (the one the host reads uploaded extras with) and the firmware images'.
+        /// </summary>
+        public string ExtraPwd = "EXTRA_FILE_PASSWORD";
+        public string FirmwarePwd = string.Empty;
+        /// <summary>How long writing a received file to flash takes; polls meanwhile get NACK.</summary>
+        public int FlashWriteMillis;
+        /// <summary>What the device logs of its work; the telnet console shows it.</summary>
+        public readonly List<string> Log = new List<string>();
+        public int TelnetSessions;
+
+        internal string FtpOperation = string.Empty;
+        internal string SelectedExtraDir = string.Empty;
+        internal StoredFile LastReceived;
+        internal byte[] LastServed;
+        internal System.DateTime FlashBusyUntil;
+
+        internal void Note(string text)
+        {
+            lock (Log) Log.Add(System.DateTime.Now.ToString("HH:mm:ss.fff") + " " + text);
+        }
+
         public StoredFile Conf;
         public readonly Dictionary<string, StoredFile> Firmware = new Dictionary<string, StoredFile>();
         public readonly Dictionary<string, StoredFile> Recovery = new Dictionary<string, StoredFile>();
@@ -62,8 +93,27 @@ namespace DeviceStandIn
             Conf = new StoredFile { Name = "conf.zip", Pwd = confPwd, Data = Zip(confPwd, "conf.xml", "<conf device=\"" + Mac + "\"/>") };
         }
 
+        /// <summary>
+        /// Serves the network side on 127.0.0.1 (0 picks a port): the command port, the FTP server
+        /// and the telnet console; returns the three ports.
+        /// </summary>
+        public int[] ListenNetwork(int commandPort, int ftpPort, int telnetPort)
+        {
+            return new[]
+            {
+                Serve(commandPort, stream => new NetSession(this, stream).Run()),
+                Serve(ftpPort, stream => new FtpServer(this, stream).Run()),
+                Serve(telnetPort, stream => new TelnetSession(this, stream).Run()),
+            };
+        }
+
         /// <summary>Serves the command protocol on 127.0.0.1:port (0 picks one); returns the port.</summary>
         public int Listen(int port, bool usb)
+        {
+            return Serve(port, stream => new Session(this, stream, usb).Run());
+        }
+
+        private int Serve(int port, Action<Stream> session)
         {
             var listener = new TcpListener(IPAddress.Loopback, port);
             listener.Start();
@@ -77,7 +127,23 @@ namespace DeviceStandIn
                         TcpClient client = listener.AcceptTcpClient();
                         client.NoDelay = true;
                         lock (_clients) _clients.Add(client);
-                        new Thread(() => new Session(this, client.GetStream(), usb).Run()) { IsBackground = true }.Start();
+                        new Thread(() =>
+                        {
+                            try
+                            {
+                                session(client.GetStream());
+                            }
+                            catch (IOException)
+                            {
+                            }
+                            catch (ObjectDisposedException)
+                            {
+                            }
+                            finally
+                            {
+                                client.Close();
+                            }
+                        }) { IsBackground = true }.Start();
                     }
                 }
                 catch (SocketException)
@@ -113,6 +179,7 @@ namespace DeviceStandIn
         internal string Store(string type, string name, string pwd, byte[] data)
         {
             var file = new StoredFile { Name = name, Pwd = pwd, Data = data };
+            Note("stored " + name + " (type " + type + ", " + data.Length + " bytes)");
             lock (this)
             {
                 Received.Add(type + ":" + name);

@@ -8,88 +8,29 @@ using System.Threading;
 
 namespace DeviceStandIn
 {
-    internal class Session
+    internal class Session : TextConnection
     {
         private const string Ack = ":)\r";
         private const string Nack = ":(\r";
         private static readonly Regex EndOfData = new Regex(@"\nend[\r\n]*:");
 
-        private readonly Device _device;
-        private readonly Stream _stream;
         private readonly bool _usb;
-        private readonly StringBuilder _in = new StringBuilder();
-        private readonly byte[] _readBuffer = new byte[65536];
 
         private string _startCommand;
         private bool _uploadArmed;
         private string _uploadDir;
         private byte[] _received;
 
-        public Session(Device device, Stream stream, bool usb)
+        public Session(Device device, Stream stream, bool usb) : base(device, stream)
         {
-            _device = device;
-            _stream = stream;
             _usb = usb;
         }
 
         public void Run()
         {
-            try
+            while (true)
             {
-                while (true)
-                {
-                    Handle(ReadUntil('\r'));
-                }
-            }
-            catch (IOException)
-            {
-            }
-            catch (ObjectDisposedException)
-            {
-            }
-        }
-
-        private void ReadMore()
-        {
-            int read = _stream.Read(_readBuffer, 0, _readBuffer.Length);
-            if (read <= 0)
-            {
-                throw new IOException("closed");
-            }
-            _in.Append(Encoding.ASCII.GetString(_readBuffer, 0, read));
-        }
-
-        /// <summary>The text up to the terminator, which is taken off the input.</summary>
-        private string ReadUntil(char terminator)
-        {
-            int at;
-            while ((at = _in.ToString().IndexOf(terminator)) < 0)
-            {
-                ReadMore();
-            }
-            string text = _in.ToString(0, at);
-            _in.Remove(0, at + 1);
-            return text;
-        }
-
-        private string Take(int count)
-        {
-            while (_in.Length < count)
-            {
-                ReadMore();
-            }
-            string text = _in.ToString(0, count);
-            _in.Remove(0, count);
-            return text;
-        }
-
-        private void Write(string text)
-        {
-            byte[] data = Encoding.ASCII.GetBytes(text);
-            lock (_stream)
-            {
-                _stream.Write(data, 0, data.Length);
-                _stream.Flush();
+                Handle(ReadUntil("\r"));
             }
         }
 
@@ -115,6 +56,7 @@ namespace DeviceStandIn
             {
                 return;
             }
+            _device.Note("command " + command);
             int checksumAt = command.IndexOf('^');
             string[] fields = (checksumAt < 0 ? command : command.Substring(0, checksumAt)).Split('*');
             switch (fields[0])
@@ -178,7 +120,7 @@ namespace DeviceStandIn
             string text;
             if (_usb)
             {
-                var data = new StringBuilder(ReadUntil('\n') + "\n");
+                var data = new StringBuilder(ReadUntil("\n") + "\n");
                 string verdict = Ack;
                 Write(verdict);
                 for (int block = 1; data.Length < length; block++)

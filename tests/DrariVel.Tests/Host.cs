@@ -15,6 +15,12 @@ namespace DrariVel.Tests
     {
         public const string DefaultPwd = "inner-pwd";
 
+        /// <summary>The FTP accounts Init gives, user and password.</summary>
+        public static readonly System.Collections.Generic.Dictionary<string, string> FtpAccounts = new System.Collections.Generic.Dictionary<string, string>
+        {
+            { "upl", "upl-pwd" }, { "dwl", "dwl-pwd" }, { "updfw", "updfw-pwd" }, { "confrec", "confrec-pwd" }, { "updrec", "updrec-pwd" },
+        };
+
         public readonly string Root = Path.Combine(Path.GetTempPath(), "drarivel-" + Guid.NewGuid().ToString("N"));
         public readonly ProtocolHelper Helper = new ProtocolHelper();
 
@@ -26,7 +32,8 @@ namespace DrariVel.Tests
         {
             Directory.CreateDirectory(Root);
             int result = Helper.Init(TmpFolder, TmpFrwFolder, "2", DefaultPwd, "300", "100",
-                "upl", "upl-pwd", "dwl", "dwl-pwd", "updfw", "updfw-pwd", "confrec", "confrec-pwd", "updrec", "updrec-pwd",
+                "upl", FtpAccounts["upl"], "dwl", FtpAccounts["dwl"], "updfw", FtpAccounts["updfw"],
+                "confrec", FtpAccounts["confrec"], "updrec", FtpAccounts["updrec"],
                 LogFolder, 1, 12, 5000, 0, 1, 0, null);
             Assert.Equal(0, result);
         }
@@ -66,6 +73,16 @@ namespace DrariVel.Tests
                 info.RemoveEventHandler(Helper, handler);
             }
             return _result;
+        }
+
+        /// <summary>True once the condition holds, within 30 s.</summary>
+        public static bool WaitFor(Func<bool> condition)
+        {
+            for (int i = 0; i < 150 && !condition(); i++)
+            {
+                Thread.Sleep(200);
+            }
+            return condition();
         }
 
         public void Dispose()

@@ -18,6 +18,7 @@ namespace DrariVel.Tests
         /// <summary>What the link itself keeps of the device that answered.</summary>
         protected virtual void AssertTheDeviceAnswered(Host host)
         {
+            Assert.Equal(Device.Mac, host.Helper.GetRawDeviceInfo()[6]);
         }
 
         protected LinkTests()
@@ -39,7 +40,6 @@ namespace DrariVel.Tests
                 Assert.Equal(version[1], host.Helper.GetDeviceInfo(ProtocolHelper.DeviceInfos.fwR));
                 Assert.Equal(version[2], host.Helper.GetDeviceInfo(ProtocolHelper.DeviceInfos.fwB));
                 Assert.Equal("0", host.Helper.GetDeviceInfo(ProtocolHelper.DeviceInfos.deviceStatus));
-                Assert.Equal(Device.Mac, host.Helper.GetRawDeviceInfo()[6]);
                 AssertTheDeviceAnswered(host);
             }
         }
@@ -58,8 +58,8 @@ namespace DrariVel.Tests
                 OpResult result; int code; object arg;
                 host.Helper.GetOperationResult(out result, out code, out arg);
                 Assert.Equal(OpResult.Success, result);
-                Assert.Equal("7", host.Helper.GetDeviceInfo(ProtocolHelper.DeviceInfos.extraID));
-                Assert.Equal("4", host.Helper.GetDeviceInfo(ProtocolHelper.DeviceInfos.extraR));
+                Assert.Equal("7", host.Helper.GetDeviceInfo(ProtocolHelper.DeviceInfos.extraID, "maps"));
+                Assert.Equal("4", host.Helper.GetDeviceInfo(ProtocolHelper.DeviceInfos.extraR, "maps"));
             }
         }
 
@@ -148,7 +148,7 @@ namespace DrariVel.Tests
 
                 Assert.Equal(Tuple.Create(OpResult.Success, 0), end);
                 Assert.Equal(File.ReadAllBytes(Path.Combine(host.TmpFrwFolder, "ubtweb_only_recovery.gz")), Device.Recovery["ubtweb_only_recovery.gz"].Data);
-                Assert.True(Device.Recovery.ContainsKey("uzImage"));
+                Assert.Equal(2, Device.Recovery.Count);
             }
         }
     }

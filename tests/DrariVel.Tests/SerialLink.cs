@@ -9,7 +9,8 @@ namespace DrariVel.Tests
 {
     /// <summary>
     /// The device stand-in reached over a serial port: socat links the pseudo-terminal COM61 in
-    /// the working folder (where RS232Manager opens "COM" + n) to the stand-in's TCP port.
+    /// the working folder (where RS232Manager opens "COM" + n) to the stand-in's TCP port. Its
+    /// telnet console, for device logging, is on a free port that TELNET_PORT is pointed at.
     /// </summary>
     public sealed class SerialLink : IDisposable
     {
@@ -24,6 +25,7 @@ namespace DrariVel.Tests
         {
             Device = new Device(Path.Combine(Path.GetTempPath(), "standin-" + Guid.NewGuid().ToString("N")), ConfPwd);
             int tcpPort = Device.Listen(0, false);
+            EthernetLink.SetPort("TELNET_PORT", Device.ListenNetwork(0, 0, 0)[2]);
             File.Delete(_link);
             _socat = Process.Start(new ProcessStartInfo("socat", "pty,link=" + _link + ",raw,echo=0,ignoreeof tcp:127.0.0.1:" + tcpPort) { UseShellExecute = false });
             for (int i = 0; i < 100 && !File.Exists(_link); i++)
@@ -43,7 +45,7 @@ namespace DrariVel.Tests
     }
 
     [CollectionDefinition("ProtocolHelper")]
-    public class ProtocolHelperCollection : ICollectionFixture<SerialLink>, ICollectionFixture<UsbLink>
+    public class ProtocolHelperCollection : ICollectionFixture<SerialLink>, ICollectionFixture<UsbLink>, ICollectionFixture<EthernetLink>
     {
     }
 }
