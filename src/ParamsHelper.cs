@@ -332,16 +332,15 @@ namespace calravia.DrariVel
                     break;
                 case ProtocolHelper.ProtocolOperation.firmwareUpdateUboot:
                     {
-                        // Without a flash size, forceUboot comes before asynch (6 elements). With
-                        // one, asynch comes before forceUboot and the size is appended, so
-                        // flashSize 64 gives 7 elements ending in "64".
+                        // forceUboot comes before asynch (6 elements). With a flash size, the size is
+                        // appended, so flashSize 64 gives 7 elements ending in "64".
                         if (!_flashSize.HasValue)
                         {
                             pr = new string[] { _comPort, _fwPath, _fwPwd, _noCheckStr, _forceUboot ? "1" : "0", _asynchStr};
                         }
                         else
                         {
-                            pr = new string[] { _comPort, _fwPath, _fwPwd, _noCheckStr, _asynchStr, _forceUboot ? "1" : "0", _flashSize.Value.ToString()};
+                            pr = new string[] { _comPort, _fwPath, _fwPwd, _noCheckStr, _forceUboot ? "1" : "0", _asynchStr, _flashSize.Value.ToString()};
                         }
                     }
                     break;

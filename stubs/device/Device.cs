@@ -64,6 +64,31 @@ namespace DeviceStandIn
         public readonly List<string> Log = new List<string>();
         public int TelnetSessions;
 
+        // The U-Boot console (UBootConsole.cs).
+        public readonly Dictionary<string, string> Environment = new Dictionary<string, string> { { "MACHINE", "bt-test" }, { "bootdelay", "1" } };
+        public int FlashMegabytes = 32;
+        /// <summary>What cp.b wrote, by flash offset.</summary>
+        public readonly Dictionary<string, byte[]> Flash = new Dictionary<string, byte[]>();
+        internal byte[] Ram = new byte[0];
+        internal bool AtPrompt;
+        internal System.DateTime AutobootAt = System.DateTime.MaxValue;
+        private UBootConsole _console;
+
+        /// <summary>
+        /// Power on, as the test bench does it: the boot text goes to the console, and unless a key
+        /// stops it within the countdown the device boots on and the console stays quiet.
+        /// </summary>
+        public void PowerOn()
+        {
+            AtPrompt = false;
+            if (_console != null) _console.Boot();
+        }
+
+        internal void Attach(UBootConsole console)
+        {
+            _console = console;
+        }
+
         internal string FtpOperation = string.Empty;
         internal string SelectedExtraDir = string.Empty;
         internal StoredFile LastReceived;
@@ -105,6 +130,12 @@ namespace DeviceStandIn
                 Serve(ftpPort, stream => new FtpServer(this, stream).Run()),
                 Serve(telnetPort, stream => new TelnetSession(this, stream).Run()),
             };
+        }
+
+        /// <summary>Serves the U-Boot console on 127.0.0.1:port (0 picks one); returns the port.</summary>
+        public int ListenConsole(int port)
+        {
+            return Serve(port, stream => new UBootConsole(this, stream).Run());
         }
 
         /// <summary>Serves the command protocol on 127.0.0.1:port (0 picks one); returns the port.</summary>

@@ -4,8 +4,10 @@ using System.Text;
 
 namespace DeviceStandIn
 {
+    /// <summary>Bytes pass as chars 0 to 255, one for one.</summary>
     internal abstract class TextConnection
     {
+        protected static readonly Encoding Bytes = Encoding.GetEncoding(28591);
         protected readonly Device _device;
         protected readonly Stream _stream;
         protected readonly StringBuilder _in = new StringBuilder();
@@ -24,7 +26,7 @@ namespace DeviceStandIn
             {
                 throw new IOException("closed");
             }
-            _in.Append(Encoding.ASCII.GetString(_readBuffer, 0, read));
+            _in.Append(Bytes.GetString(_readBuffer, 0, read));
         }
 
         /// <summary>The text up to the terminator, which is taken off the input.</summary>
@@ -53,7 +55,7 @@ namespace DeviceStandIn
 
         protected void Write(string text)
         {
-            byte[] data = Encoding.ASCII.GetBytes(text);
+            byte[] data = Bytes.GetBytes(text);
             lock (_stream)
             {
                 _stream.Write(data, 0, data.Length);

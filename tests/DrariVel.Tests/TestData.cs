@@ -41,7 +41,9 @@ namespace DrariVel.Tests
                 { "extra.img", Bytes("extra image " + fwVer, 300) },
                 { "Info_Rel.txt", Encoding.ASCII.GetBytes(
                     "[GENERAL]\nTYPE_UPGRADE=FULL\nMACHINE=bt-test\nSTART_FLASH_FW=A0040000\nEND_FLASH_UNPROTECT=A1FFFFFF\n" +
-                    "[KERNEL_BTPXA]\nKERNEL1=2\nKERNEL2=6\nKERNEL3=30\n[ETLINUX]\nETLINUX1=5\nETLINUX2=1\nETLINUX3=2\n") },
+                    "[KERNEL_BTPXA]\nKERNEL1=2\nKERNEL2=6\nKERNEL3=30\n[ETLINUX]\nETLINUX1=5\nETLINUX2=1\nETLINUX3=2\n" +
+                    "[kernel_UMAP32]\noffset=A0100000\n[btweb_only_UMAP32]\noffset=A0400000\n[btweb_appl_UMAP32]\noffset=A0800000\n" +
+                    "[btweb_appl_copy_UMAP32]\noffset=A1000000\n[btweb_ext_UMAP32]\noffset=A1800000\n") },
             });
             string pack = Path.Combine(folder, "sp_" + fwVer + ".zip");
             Zip(pack, PackPwd, new Dictionary<string, byte[]>
