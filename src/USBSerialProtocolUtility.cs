@@ -401,14 +401,14 @@ namespace calravia.DrariVel
                                 
                                     switch (btEx.ErrorCode)
                                     {
-                                        // BTException.READ_USB_ERROR_TIMEOUT
+                                        // BTError.ERR_RESPONSE_NOT_RECEIVED
                                         case 1082:
-                                            // A plain USB read timeout passes through with its own
-                                            // code and may be retried. The packet is written again
-                                            // on the retry.
+                                            // The device's NACK passes through with its own code
+                                            // and may be retried. The packet is written again on
+                                            // the retry.
                                             throw;
 
-                                        // BTException.READ_USB_ERROR_TIMEOUT_EXTENDED
+                                        // BTError.ERR_READ_BUFFER_TIMEOUT
                                         case 1087:
                                             // On the extended timeout a carriage return is sent to
                                             // ask for the device's verdict. The flag then makes
