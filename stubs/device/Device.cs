@@ -104,7 +104,6 @@ namespace DeviceStandIn
         public readonly Dictionary<string, StoredFile> Firmware = new Dictionary<string, StoredFile>();
         public readonly Dictionary<string, StoredFile> Recovery = new Dictionary<string, StoredFile>();
         public readonly Dictionary<string, StoredExtra> Extras = new Dictionary<string, StoredExtra>();
-        public readonly List<string> Received = new List<string>();
 
         /// <summary>Where the device keeps what it receives, as its flash would.</summary>
         public readonly string Root;
@@ -213,7 +212,6 @@ namespace DeviceStandIn
             Note("stored " + name + " (type " + type + ", " + data.Length + " bytes)");
             lock (this)
             {
-                Received.Add(type + ":" + name);
                 switch (type)
                 {
                     case "1":
