@@ -5,6 +5,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
@@ -198,7 +199,7 @@ namespace DeviceStandIn
             string[] v = Version.Split('.');
             StoredExtra extra = null;
             if (dir != null) lock (this) Extras.TryGetValue(dir, out extra);
-            string[] x = extra == null ? new[] { "0", "0", "0", "0" } : new[] { extra.Id }.Concat(extra.Version.Split('.'));
+            string[] x = extra == null ? new[] { "0", "0", "0", "0" } : new[] { extra.Id }.Concat(extra.Version.Split('.')).ToArray();
             return ":00*" + v[0] + "*" + v[1] + "*" + Code + "*" + v[2] + "*5*3*2*1048576*" + x[0] + "*" + x[1] + "*" + x[2] + "*" + x[3] + "*1048576*" + Mac + "*" + Status;
         }
 
@@ -298,17 +299,6 @@ namespace DeviceStandIn
             foreach (byte b in data) step(b);
             for (long n = data.Length; n > 0; n >>= 8) step((byte)n);
             return ~crc;
-        }
-    }
-
-    internal static class ArrayExtensions
-    {
-        public static string[] Concat(this string[] a, string[] b)
-        {
-            var result = new string[a.Length + b.Length];
-            a.CopyTo(result, 0);
-            b.CopyTo(result, a.Length);
-            return result;
         }
     }
 }

@@ -69,7 +69,6 @@ namespace DeviceStandIn
                 return;
             }
             Device d = _device;
-            string[] version = d.Version.Split('.');
             switch (f[0])
             {
                 case "DEVID": Reply("DEVID*" + d.EthCode); break;
