@@ -52,9 +52,10 @@ namespace DeviceStandIn
                 {
                     ReadMore();
                 }
-                catch (IOException ex) when (ex.InnerException is System.Net.Sockets.SocketException
-                    && ((System.Net.Sockets.SocketException)ex.InnerException).SocketErrorCode == System.Net.Sockets.SocketError.TimedOut)
+                catch (IOException ex) when ((ex.InnerException as System.Net.Sockets.SocketException)?.SocketErrorCode
+                    is System.Net.Sockets.SocketError.TimedOut or System.Net.Sockets.SocketError.WouldBlock)
                 {
+                    // Nothing from the host within the read timeout (Mono reports it as WouldBlock).
                 }
             }
         }

@@ -26,6 +26,30 @@ namespace DrariVel.Tests
             ParamsHelper.SetProtocolGeneralParams("0", true, true);
         }
 
+        /// <summary>
+        /// Device logging over the link: the log file gets the lines the device held and those it
+        /// logs later, with the device's telnet session open until DisableLogging ends it.
+        /// </summary>
+        protected void AssertLoggingStreamsUntilDisabled(string[] args, int telnetPort, string logName, string prefix)
+        {
+            EthernetLink.SetPort("TELNET_PORT", telnetPort);
+            using (var host = new Host())
+            {
+                var end = host.Wait("EndEnableLogging", () => host.Helper.BeginEnableLogging(Protocol, ref args));
+                Assert.Equal(Tuple.Create(OpResult.Aborted, 0), end);
+
+                string log = Path.Combine(host.LogFolder, logName);
+                Assert.True(Host.WaitFor(() => File.Exists(log) && File.ReadAllText(log).Contains(" command :69")), "no device log");
+                string later = "logged after logging began " + Guid.NewGuid().ToString("N");
+                lock (Device.Log) Device.Log.Add(later);
+                Assert.True(Host.WaitFor(() => File.ReadAllText(log).Contains(prefix + later)), "the device log stops at the lines there were");
+                Assert.Equal(1, Device.TelnetSessions);
+
+                host.Helper.DisableLogging();
+                Assert.True(Host.WaitFor(() => Device.TelnetSessions == 0), "logging goes on");
+            }
+        }
+
         [Fact]
         public void RequestDeviceInfoGivesTheDeviceVersionStatusAndMac()
         {

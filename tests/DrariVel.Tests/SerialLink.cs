@@ -10,7 +10,7 @@ namespace DrariVel.Tests
     /// <summary>
     /// The device stand-in reached over a serial port: socat links the pseudo-terminal COM61 in
     /// the working folder (where RS232Manager opens "COM" + n) to the stand-in's TCP port. Its
-    /// telnet console, for device logging, is on a free port that TELNET_PORT is pointed at; its
+    /// telnet console, for device logging, is on a free port that a logging test points TELNET_PORT at; its
     /// U-Boot console is on COM62.
     /// </summary>
     public sealed class SerialLink : IDisposable
@@ -20,13 +20,15 @@ namespace DrariVel.Tests
         public const string ConfPwd = "dev-conf-pwd";
 
         public readonly Device Device;
+        /// <summary>The port of the device's telnet console, for device logging.</summary>
+        public readonly int TelnetPort;
         private readonly Process[] _socat = new Process[2];
 
         public SerialLink()
         {
             Device = new Device(Path.Combine(Path.GetTempPath(), "standin-" + Guid.NewGuid().ToString("N")), ConfPwd);
             int tcpPort = Device.Listen(0, false);
-            EthernetLink.SetPort("TELNET_PORT", Device.ListenNetwork(0, 0, 0)[2]);
+            TelnetPort = Device.ListenNetwork(0, 0, 0)[2];
             _socat[0] = Link(Port, tcpPort);
             _socat[1] = Link(ConsolePort, Device.ListenConsole(0));
         }

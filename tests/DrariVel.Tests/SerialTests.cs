@@ -1,5 +1,4 @@
 using System;
-using System.IO;
 using calravia.DrariVel;
 using Xunit;
 
@@ -39,17 +38,7 @@ namespace DrariVel.Tests
         [Fact]
         public void EnableLoggingBringsTheDeviceLogUntilDisabled()
         {
-            using (var host = new Host())
-            {
-                string[] args = { SerialLink.Port.ToString(), SerialLink.Port.ToString(), "0" };
-                var end = host.Wait("EndEnableLogging", () => host.Helper.BeginEnableLogging(Protocol.Serial, ref args));
-                Assert.Equal(Tuple.Create(OpResult.Aborted, 0), end);
-
-                string log = Path.Combine(host.LogFolder, "bt_cfg_ser.log");
-                Assert.True(Host.WaitFor(() => File.Exists(log) && File.ReadAllText(log).Contains("command :69")), "no device log");
-                host.Helper.DisableLogging();
-                Assert.True(Host.WaitFor(() => _link.Device.TelnetSessions == 0), "logging goes on");
-            }
+            AssertLoggingStreamsUntilDisabled(new[] { SerialLink.Port.ToString(), SerialLink.Port.ToString(), "0" }, _link.TelnetPort, "bt_cfg_ser.log", string.Empty);
         }
 
         [Fact]

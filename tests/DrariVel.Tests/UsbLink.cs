@@ -12,6 +12,8 @@ namespace DrariVel.Tests
     public sealed class UsbLink : IDisposable
     {
         public readonly Device[] Devices = new Device[2];
+        /// <summary>The port of the second device's telnet console, for device logging.</summary>
+        public readonly int TelnetPort;
 
         public UsbLink()
         {
@@ -23,6 +25,7 @@ namespace DrariVel.Tests
                 endpoints += (i > 0 ? "," : "") + "127.0.0.1:" + Devices[i].Listen(0, true);
             }
             Environment.SetEnvironmentVariable(BTUSB_DeviceManager.DevicesSetting, endpoints);
+            TelnetPort = Devices[1].ListenNetwork(0, 0, 0)[2];
         }
 
         public void Dispose()

@@ -39,6 +39,12 @@ namespace DrariVel.Tests
         }
 
         [Fact]
+        public void KernelLoggingBringsTheDeviceKernelLogUntilDisabled()
+        {
+            AssertLoggingStreamsUntilDisabled(new[] { Device.Mac, "1" }, _link.TelnetPort, "kmsg.log", "kernel: ");
+        }
+
+        [Fact]
         public void UploadConfigChecksTheDeviceCodeWhileEnumerating()
         {
             using (var host = new Host())
