@@ -141,12 +141,12 @@ namespace DeviceStandIn
             }
             else
             {
-                Match end;
-                while (_in.Length < length && !(end = EndOfData.Match(_in.ToString())).Success)
+                Match end = EndOfData.Match(_in.ToString());
+                while (_in.Length < length && !end.Success)
                 {
                     ReadMore();
+                    end = EndOfData.Match(_in.ToString());
                 }
-                end = EndOfData.Match(_in.ToString());
                 int count = _in.Length >= length ? length : end.Index + 4;
                 text = _in.ToString(0, count);
                 _in.Remove(0, _in.Length >= length ? length : end.Index + end.Length - 1);

@@ -7,8 +7,8 @@ using DeviceStandIn;
 namespace DrariVel.Tests
 {
     /// <summary>
-    /// The device stand-in's network side on 127.0.0.1: command port, FTP server and telnet
-    /// console, each on a free port that the library's port settings are pointed at. Writing to
+    /// The device stand-in's network side on 127.0.0.1: its command port and FTP server, each on a
+    /// free port that the library's port settings are pointed at. Writing to
     /// flash takes it a second, so the host's first poll finds it still writing.
     /// </summary>
     public sealed class EthernetLink : IDisposable

@@ -12,16 +12,7 @@ namespace DrariVel.Tests
 
         public static void Zip(string zipFile, string pwd, IDictionary<string, byte[]> entries)
         {
-            using (var zip = new ZipOutputStream(File.Create(zipFile)))
-            {
-                zip.Password = pwd;
-                foreach (var entry in entries)
-                {
-                    zip.PutNextEntry(new ZipEntry(entry.Key));
-                    zip.Write(entry.Value, 0, entry.Value.Length);
-                    zip.CloseEntry();
-                }
-            }
+            File.WriteAllBytes(zipFile, ZipBytes(pwd, entries));
         }
 
         /// <summary>
@@ -63,11 +54,18 @@ namespace DrariVel.Tests
 
         public static byte[] ZipBytes(string pwd, IDictionary<string, byte[]> entries)
         {
-            string file = Path.GetTempFileName();
-            Zip(file, pwd, entries);
-            byte[] data = File.ReadAllBytes(file);
-            File.Delete(file);
-            return data;
+            var memory = new MemoryStream();
+            using (var zip = new ZipOutputStream(memory))
+            {
+                zip.Password = pwd;
+                foreach (var entry in entries)
+                {
+                    zip.PutNextEntry(new ZipEntry(entry.Key));
+                    zip.Write(entry.Value, 0, entry.Value.Length);
+                    zip.CloseEntry();
+                }
+            }
+            return memory.ToArray();
         }
 
         /// <summary>
