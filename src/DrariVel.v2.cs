@@ -277,6 +277,11 @@ namespace calravia.DrariVel
                                 }
                             }
 
+                            // Replies that end after the PIC version keep the earlier upload size,
+                            // MAC and status.
+                            if (data.Split('*').Length < 9)
+                                break;
+
                             // A -1 or a non-numeric value leaves the previous max upload size
                             // unchanged.
                             if (int.TryParse(data.Split('*')[8], out value))

@@ -1056,8 +1056,6 @@ Guid("1D3A7B0A-6F44-45c1-B8D9-7CB43503ABEF"),
             {
                if (doUpdateUBoot == null)
                {
-                  // The worker is always called with asynch = true, so end events fire even when
-                  // this call ran synchronously.
                   doUpdateUBoot = delegate() { UpdateFirmware(_frwFile, _frwPwd, true, forceBootloaderMode ? UpdateFirmwareInitMode.ForceEnterInBootloaderMode : UpdateFirmwareInitMode.DeviceAlreadyInBootloaderMode, true, true); };
                }
                Thread updateFirmwareBootloaderThread = new Thread(doUpdateUBoot);
@@ -1065,7 +1063,7 @@ Guid("1D3A7B0A-6F44-45c1-B8D9-7CB43503ABEF"),
             }
             else
             {
-               UpdateFirmware(_frwFile, _frwPwd, true, forceBootloaderMode ? UpdateFirmwareInitMode.ForceEnterInBootloaderMode : UpdateFirmwareInitMode.DeviceAlreadyInBootloaderMode, true, true);
+               UpdateFirmware(_frwFile, _frwPwd, true, forceBootloaderMode ? UpdateFirmwareInitMode.ForceEnterInBootloaderMode : UpdateFirmwareInitMode.DeviceAlreadyInBootloaderMode, asynch, true);
             }
          }
          catch (System.Exception)
@@ -1202,7 +1200,7 @@ Guid("1D3A7B0A-6F44-45c1-B8D9-7CB43503ABEF"),
                {
                   if (forceBootloaderMode)
                   {
-                     EndOperation(ProtocolOperation.firmwareUpdateUboot, OpResult.Error, (int)((BTException)e).ErrorCode, null);
+                     EndOperation(ProtocolOperation.firmwareUpdateUboot, OpResult.Error, (int)((BTException)e).ErrorCode, null, asynch);
                   }
                   else
                   {
@@ -1213,7 +1211,7 @@ Guid("1D3A7B0A-6F44-45c1-B8D9-7CB43503ABEF"),
                {
                   if (forceBootloaderMode)
                   {
-                     EndOperation(ProtocolOperation.firmwareUpdateUboot, OpResult.Error, (int)ErrorCodes.genericError, e.StackTrace);
+                     EndOperation(ProtocolOperation.firmwareUpdateUboot, OpResult.Error, (int)ErrorCodes.genericError, e.StackTrace, asynch);
                   }
                   else
                   {
@@ -1229,7 +1227,7 @@ Guid("1D3A7B0A-6F44-45c1-B8D9-7CB43503ABEF"),
                }
                else
                {
-                  EndOperation(ProtocolOperation.firmwareUpdateUboot, OpResult.Aborted, 0, new object[] { CommonProtocolUtility.FwUpdateHasStarted }, asynch);
+                  EndOperation(ProtocolOperation.firmwareUpdateFull, OpResult.Aborted, 0, CommonProtocolUtility.FwUpdateHasStarted, asynch);
                }
             }
          }
@@ -1340,6 +1338,8 @@ Guid("1D3A7B0A-6F44-45c1-B8D9-7CB43503ABEF"),
          try
          {
             string innerfrwfile = string.Empty;
+            // A pack with no version line must not pass with the version of the pack before.
+            CommonProtocolUtility.FrwVersionSP = string.Empty;
             using (System.IO.StreamReader reader = new System.IO.StreamReader(Path.Combine(TmpFrwFolder, CommonProtocolUtility.InfoFirmwareFilename)))
             {
                string buffer;
@@ -2098,7 +2098,10 @@ Guid("1D3A7B0A-6F44-45c1-B8D9-7CB43503ABEF"),
          {
             CallReportProgressSynch(OpType.StartWait, -1, -1, "");
             Log("[ProtocolHelper][ExecuteUbootCommands] init communication . . .");
-            RS232ProtocolUtility.InitFirstCommForFwUpdateFull_Bootloader(_serialConnection, _startPort, _endPort);
+            if (!RS232ProtocolUtility.InitFirstCommForFwUpdateFull_Bootloader(_serialConnection, _startPort, _endPort))
+            {
+               throw new BTException((int)ErrorCodes.criticalErrorInUboot, "");
+            }
             Log("[ProtocolHelper][ExecuteUbootCommands] ok");
             object res;
             // The code waits once for U-Boot start-up before sending the commands, so they arrive
@@ -2576,9 +2579,7 @@ Guid("1D3A7B0A-6F44-45c1-B8D9-7CB43503ABEF"),
             }
             else
             {
-               // A cancelled download calls the event directly. It throws if no handler is
-               // attached, and it does not clear the running flag.
-               this.EndDownloadConfig((OpResult)OpResult.Aborted, 0);
+               EndOperation(ProtocolOperation.downloadConfig, OpResult.Aborted, 0, null, asynch);
             }
          }
          finally
@@ -3591,9 +3592,10 @@ Guid("1D3A7B0A-6F44-45c1-B8D9-7CB43503ABEF"),
                   default:
                      return;
                }
-               // BeginEnableLogging runs synchronously and keeps reading device logs until the
-               // link drops. The calling operation blocks on it until then.
+               // BeginEnableLogging returns once the device log is streaming on a thread of its
+               // own. Its end clears the running flag, which the calling operation takes back.
                BeginEnableLogging(_currentProtocol, ref loggingArgs);
+               SetRunning();
             }
          }
          finally

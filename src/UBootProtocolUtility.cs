@@ -190,8 +190,8 @@ namespace calravia.DrariVel
                         catch (BTException)
                         {
                             // Each read failure is rethrown with its own error code. The
-                            // per-attempt catch then retries it. saveEnvUBoot has no case here or
-                            // below, so a failed read for it moves straight to the next attempt.
+                            // per-attempt catch then retries it. saveEnvUBoot has no case here, so
+                            // a failed read for it moves straight to the next attempt.
                             switch (deviceCheckType)
                             {
                                 case DeviceCheckType.sendRebootCmd:
@@ -246,6 +246,7 @@ namespace calravia.DrariVel
                             case DeviceCheckType.sendHelpCmd:
                             case DeviceCheckType.sendGenericCommand:
                             case DeviceCheckType.sendProtectAllOff:
+                            case DeviceCheckType.saveEnvUBoot:
                                 return true; //nn faccio controlli sul dato letto OK se nn ho avuto exceptioninp precedenti
 
                             case DeviceCheckType.sendEraseRangeCmd:
@@ -271,10 +272,10 @@ namespace calravia.DrariVel
                                 {
                                     // Takes the two characters after "Flash:" and the following
                                     // separator. For example, "Flash: 32 MB" gives "32".
-                                    int ind = val.IndexOf("Flash:") + ("Flash:").Length + 1;
+                                    int ind = val.IndexOf("Flash:");
                                     if (ind != -1)
                                     {
-                                        string flashes = val.Substring(ind, 2).Trim();
+                                        string flashes = val.Substring(ind + ("Flash:").Length + 1, 2).Trim();
                                         // Sizes 16 and 64 are both handled as 32. Any text that
                                         // int.Parse rejects ends up as ERR_1062.
                                         if (flashes.Equals("16") || flashes.Equals("64"))

@@ -1070,8 +1070,8 @@ namespace calravia.DrariVel
                                                 else
                                                 {
                                                     // Each device error code maps to its own
-                                                    // BTException. A code outside 0 to 4 throws nothing
-                                                    // and falls through to the next attempt.
+                                                    // BTException. A code outside 0 to 4 is a
+                                                    // genericError.
                                                     switch (ei_errorCode)
                                                     {
                                                         // EI_ERROR_MD5
@@ -1089,6 +1089,8 @@ namespace calravia.DrariVel
                                                         // EI_ERROR_CRC
                                                         case 4:
                                                             throw new BTException(1019, "");
+                                                        default:
+                                                            throw new BTException((int)ErrorCodes.genericError, "");
                                                     }
                                                 }
                                                 break;

@@ -26,7 +26,7 @@ namespace calravia.DrariVel
             reqFtpUpload, reqFtpUpdFw, reqFtpUpdFullEth, reqFtpUpdRecovery, reqFtpDownloadExtraPlus,
             reqFtpUploadExtra, returnChar, bashCmd, dirCmd, createLogFileCmd, tailCmd, kernelCmd, extraVersion,
             getDeviceStatus, checkFlashWriteStatus, askReboot, askRestartApp, setDateTime, invalidateKernel,
-            checkConfZipMaximumSize,
+            checkConfZipMaximumSize, checkExtraSize,
         }
 
         private static readonly Dictionary<EthernetCommand, string> Wire = new Dictionary<EthernetCommand, string>
@@ -63,6 +63,7 @@ namespace calravia.DrariVel
             { EthernetCommand.setDateTime, "DATE" },
             { EthernetCommand.invalidateKernel, "INVKERNEL" },
             { EthernetCommand.checkConfZipMaximumSize, "CONFMAX" },
+            { EthernetCommand.checkExtraSize, "EXTRAMAX" },
         };
 
         private static readonly Dictionary<EthernetCommand, string> Shell = new Dictionary<EthernetCommand, string>

@@ -529,6 +529,10 @@ namespace calravia.DrariVel.Ethernet
                             requestCommand = EthernetCommandParser.BuildCommand(EthernetCommandParser.EthernetCommand.checkConfZipMaximumSize);
                             break;
 
+                        case DeviceCheckType.checkExtraSize:
+                            requestCommand = EthernetCommandParser.BuildCommand(EthernetCommandParser.EthernetCommand.checkExtraSize);
+                            break;
+
                             #endregion request
 
                     }
@@ -1050,8 +1054,6 @@ namespace calravia.DrariVel.Ethernet
                             ProtocolHelper.MaximumConfZipSize = eth4CheckConfZipMaxSize.GetMaxConfZipSize;
                             break;
 
-                        // checkExtraSize has no request case above. Nothing is written, and the
-                        // reply is read from whatever the device sends next.
                         case DeviceCheckType.checkExtraSize:
                             EthernetCommandParser eth4CheckExtraMaxSize = new EthernetCommandParser(requestCommand, dataRxFromDevice);
                             ProtocolHelper.ExtraSizeFromDevice = eth4CheckExtraMaxSize.GetExtraSize;

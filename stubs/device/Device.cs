@@ -61,6 +61,8 @@ namespace DeviceStandIn
         public string FirmwarePwd = string.Empty;
         /// <summary>How long writing a received file to flash takes; polls meanwhile get NACK.</summary>
         public int FlashWriteMillis;
+        /// <summary>Room left for received files; a file larger is refused with error 5 (no space).</summary>
+        public long FreeSpace = long.MaxValue;
         /// <summary>What the device logs of its work; the telnet console shows it.</summary>
         public readonly List<string> Log = new List<string>();
         public int TelnetSessions;

@@ -190,6 +190,10 @@ namespace DeviceStandIn
             {
                 return "4";
             }
+            if (data.Length > _device.FreeSpace)
+            {
+                return "5";
+            }
             return _device.Store(fields[1], fields[2], fields[3], data);
         }
 

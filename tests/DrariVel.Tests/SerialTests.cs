@@ -55,5 +55,29 @@ namespace DrariVel.Tests
                 Assert.Equal(Tuple.Create(OpResult.Error, (int)ErrorCodes.fileNotFound), end);
             }
         }
+
+        [Fact]
+        public void AFileTheDeviceHasNoRoomForEndsInError()
+        {
+            using (var host = new Host())
+            {
+                byte[] conf = TestData.ZipBytes(Host.DefaultPwd, new System.Collections.Generic.Dictionary<string, byte[]> { { "conf.xml", TestData.Bytes("<big/>", 3000) } });
+                System.IO.File.WriteAllBytes(System.IO.Path.Combine(host.Root, "big.zip"), conf);
+                byte[] before = Device.Conf.Data;
+                string[] args = ParamsHelper.GetParams_DownloadCfg(host.Root, "big.zip", Host.DefaultPwd, "20261213101500");
+
+                Device.FreeSpace = conf.Length - 1;
+                try
+                {
+                    var end = host.Wait("EndDownloadConfig", () => host.Helper.BeginDownloadConfig(Protocol.Serial, ref args));
+                    Assert.Equal(Tuple.Create(OpResult.Error, (int)ErrorCodes.genericError), end);
+                }
+                finally
+                {
+                    Device.FreeSpace = long.MaxValue;
+                }
+                Assert.Same(before, Device.Conf.Data);
+            }
+        }
     }
 }

@@ -22,7 +22,7 @@ namespace DrariVel.Tests
             using (var host = new Host())
             {
                 string pack = TestData.ServicePack(host.Root, "020304");
-                ParamsHelper.SetProtocolGeneralParams("0", false, true);
+                ParamsHelper.SetProtocolGeneralParams("0", true, true);
                 string[] args = ParamsHelper.GetParams_UpdfwUboot(SerialLink.ConsolePort.ToString(), pack, TestData.PackPwd, 32, true);
 
                 _device.PowerOn();
