@@ -32,6 +32,9 @@ namespace calravia.DrariVel
         private System.IO.StreamReader streamReader;
         private System.IO.StreamWriter streamWriter;
         private string socketBufferIn;
+        // Kept across reads, so a character whose bytes come in two reads is decoded whole.
+        private readonly Decoder _readDecoder = Encoding.UTF8.GetDecoder();
+        private readonly Decoder _asyncDecoder = Encoding.UTF8.GetDecoder();
         #endregion
         #region Asyncronous Interface
 
@@ -84,6 +87,10 @@ namespace calravia.DrariVel
             try
             {
                 // connect
+                if (_tcpClient != null)
+                {
+                    _tcpClient.Close();
+                }
                 _tcpClient = new TcpClient(hostIP, hostPort);
                 // The reader and writer share one stream, which Read and Write use.
                 networkStream = _tcpClient.GetStream();
@@ -206,6 +213,10 @@ namespace calravia.DrariVel
             }
             catch
             {
+                if (_clientSocket != null)
+                {
+                    _clientSocket.Close();
+                }
                 return false;
             }
         }
@@ -272,16 +283,21 @@ namespace calravia.DrariVel
             {
                 SocketPacket theSockId = (SocketPacket)asyn.AsyncState;
                 int iRx = theSockId.thisSocket.EndReceive(asyn);
-                // UTF-8 decodes to at most one char per byte, so iRx + 1 chars is always enough
-                // room.
-                char[] chars = new char[iRx + 1];
-                System.Text.Decoder d = System.Text.Encoding.UTF8.GetDecoder();
-                int charLen = d.GetChars(theSockId.dataBuffer, 0, iRx, chars, 0);
+                // Zero bytes: the peer closed the connection, and no receive is started again.
+                if (iRx == 0)
+                {
+                    return;
+                }
+                char[] chars = new char[_asyncDecoder.GetCharCount(theSockId.dataBuffer, 0, iRx)];
+                int charLen = _asyncDecoder.GetChars(theSockId.dataBuffer, 0, iRx, chars, 0);
                 System.String szData = new System.String(chars, 0, charLen);
 
                 // WaitForData is only called again after the handlers return without throwing. An
                 // exception here goes to the generic catch and ends the receive chain.
-                t(szData);
+                if (t != null)
+                {
+                    t(szData);
+                }
 
                 WaitForData();
 
@@ -441,7 +457,9 @@ namespace calravia.DrariVel
             //workaround for multi messages:
             //find the latest ack and only output that
 
-            outputString = inputString.Substring(0, inputString.LastIndexOf("##") + 2);
+            // Data with no "##" is returned whole.
+            int lastFrameEnd = inputString.LastIndexOf("##");
+            outputString = lastFrameEnd < 0 ? inputString : inputString.Substring(0, lastFrameEnd + 2);
             return outputString;
         }
 
@@ -540,12 +558,17 @@ namespace calravia.DrariVel
             {
                 Disconnect();
             }
-            // This closes the TcpClient even when IsConnected was false, for example after the
-            // peer dropped the connection, so the client is not left open.
+            // This closes the TcpClient and the socket even when IsConnected was false, for
+            // example after the peer dropped the connection, so neither is left open.
             if (_tcpClient != null)
             {
                 _tcpClient.Close();
                 _tcpClient = null;
+            }
+            if (_clientSocket != null)
+            {
+                _clientSocket.Close();
+                _clientSocket = null;
             }
         }
 
@@ -576,12 +599,13 @@ namespace calravia.DrariVel
                 }
                 while (thisElapsed < defaultSocketReadTimeout && available == 0);
 
-                // Loop only while data is available in the socket Buffer
-                for (int i = 0; i < available; i++)
+                // Reads the bytes available in the socket buffer, as UTF-8 text
+                if (available > 0)
                 {
-                    // Available counts bytes, but each Read call returns one decoded char, so
-                    // multi-byte UTF-8 text can take fewer reads than this loop runs.
-                    socketBufferIn = socketBufferIn + (char)streamReader.Read();
+                    byte[] bytes = new byte[available];
+                    int read = networkStream.Read(bytes, 0, available);
+                    char[] chars = new char[_readDecoder.GetCharCount(bytes, 0, read)];
+                    socketBufferIn = new string(chars, 0, _readDecoder.GetChars(bytes, 0, read, chars, 0));
                 }
             }
             catch (Exception)

@@ -165,9 +165,7 @@ namespace calravia.DrariVel
                         toSend = data.Substring(i * maxChunkSize);
                     else
                         toSend = data.Substring(i * maxChunkSize, maxChunkSize);
-                    // A chunk made only of whitespace is skipped entirely, so those characters are
-                    // never transmitted even inside a longer message.
-                    if (toSend.Trim() != String.Empty)
+                    if (toSend != String.Empty)
                     {
                         _myComm.Write(toSend);
                         ProtocolHelper.MyLogger.Log("[RS232Manager][Write] Tx: >{0}<", toSend);
@@ -295,11 +293,10 @@ namespace calravia.DrariVel
 
                         lastBufferRead = curBufAsychRead;
 
-                        // When no nack is found the next search starts at the current end of the
-                        // buffer, so only newly received text is scanned; a nack split across two
-                        // reads can be missed.
+                        // As for the ack, when no nack is found the search restarts from the
+                        // beginning, so a nack split across two reads is still detected.
                         if (posOfNack == -1)
-                            searchFromNack = curBufAsychRead.Length;
+                            searchFromNack = 0;
                         else
                             searchFromNack = posOfNack;
 

@@ -322,7 +322,7 @@ namespace calravia.DrariVel
                         toSend = data.Substring(i * maxChunkSize);
                     else
                         toSend = data.Substring(i * maxChunkSize, maxChunkSize);
-                    if (toSend.Trim() != String.Empty)
+                    if (toSend != String.Empty)
                     {
                         _serialConnection.Write(toSend);
                         chunkSize = toSend.Length;
@@ -401,7 +401,7 @@ namespace calravia.DrariVel
                             lastBufferRead = curBufAsychRead;
 
                             if (posOfNack == -1)
-                                searchFromNack = curBufAsychRead.Length;
+                                searchFromNack = 0;
                             else
                                 searchFromNack = posOfNack;
 

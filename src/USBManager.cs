@@ -234,7 +234,10 @@ namespace calravia.DrariVel
         {
             try
             {
-                _connectedDevices.Add(pDev);
+                lock (_connectedDevices)
+                {
+                    _connectedDevices.Add(pDev);
+                }
             }
             catch (Exception)
             {
@@ -258,7 +261,10 @@ namespace calravia.DrariVel
             try
             {
                // ArrayList.Remove does nothing if the device is not in the list.
-               _connectedDevices.Remove(pDev);
+               lock (_connectedDevices)
+               {
+                  _connectedDevices.Remove(pDev);
+               }
             }
             catch (Exception)
             {
@@ -374,11 +380,16 @@ namespace calravia.DrariVel
         public string[] EnumConnectedDevices()
         {
             Init();
-            string[] str = new String[NrOfAttachedDevices];
+            string[] str;
 
-            for (int i = 0; i < str.Length; i++)
+            // The attach and detach callbacks change the list on the driver's thread.
+            lock (_connectedDevices)
             {
-                str[i] = (_connectedDevices[i] as BTUSB_Device).DeviceDescription();
+                str = new String[NrOfAttachedDevices];
+                for (int i = 0; i < str.Length; i++)
+                {
+                    str[i] = (_connectedDevices[i] as BTUSB_Device).DeviceDescription();
+                }
             }
 
             return str;

@@ -46,7 +46,8 @@ namespace DeviceStandIn
             {
                 string[] lines;
                 lock (_device.Log) lines = _device.Log.GetRange(sent, _device.Log.Count - sent).ToArray();
-                foreach (string line in lines) Write(prefix + line + "\n");
+                // The console's text goes out in UTF-8, as a Linux console sends it.
+                foreach (string line in lines) Write(Bytes.GetString(System.Text.Encoding.UTF8.GetBytes(prefix + line + "\n")));
                 sent += lines.Length;
                 try
                 {

@@ -40,7 +40,7 @@ namespace DrariVel.Tests
 
                 string log = Path.Combine(host.LogFolder, logName);
                 Assert.True(Host.WaitFor(() => File.Exists(log) && File.ReadAllText(log).Contains(" command :69")), "no device log");
-                string later = "logged after logging began " + Guid.NewGuid().ToString("N");
+                string later = "logged after logging began at 21 \u00B0C " + Guid.NewGuid().ToString("N");
                 lock (Device.Log) Device.Log.Add(later);
                 Assert.True(Host.WaitFor(() => File.ReadAllText(log).Contains(prefix + later)), "the device log stops at the lines there were");
                 Assert.Equal(1, Device.TelnetSessions);
