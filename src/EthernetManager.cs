@@ -29,7 +29,6 @@ namespace calravia.DrariVel
         private AsyncDataRecievedEventHandler t;
         private System.Net.Sockets.TcpClient _tcpClient;
         private System.Net.Sockets.NetworkStream networkStream;
-        private System.IO.StreamReader streamReader;
         private System.IO.StreamWriter streamWriter;
         private string socketBufferIn;
         // Kept across reads, so a character whose bytes come in two reads is decoded whole.
@@ -92,10 +91,9 @@ namespace calravia.DrariVel
                     _tcpClient.Close();
                 }
                 _tcpClient = new TcpClient(hostIP, hostPort);
-                // The reader and writer share one stream, which Read and Write use.
+                // Read takes its bytes from this stream, which the writer also wraps.
                 networkStream = _tcpClient.GetStream();
 
-                streamReader = new System.IO.StreamReader(networkStream);
                 streamWriter = new System.IO.StreamWriter(networkStream);
 
                 return true;
