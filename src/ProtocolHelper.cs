@@ -539,7 +539,7 @@ Guid("1D3A7B0A-6F44-45c1-B8D9-7CB43503ABEF"),
       {
          if (this.ResourceClosingStart != null)
          {
-            this.ResourceClosingStart((object)arg);
+            this.ResourceClosingStart(arg);
          }
       }
 
@@ -548,7 +548,7 @@ Guid("1D3A7B0A-6F44-45c1-B8D9-7CB43503ABEF"),
       {
          if (this.ResourceClosingEnd != null)
          {
-            this.ResourceClosingEnd((object)arg);
+            this.ResourceClosingEnd(arg);
          }
       }
 
@@ -675,7 +675,7 @@ Guid("1D3A7B0A-6F44-45c1-B8D9-7CB43503ABEF"),
          // be null.
          if (_protocolHelper.ReportProgress != null)
          {
-            _protocolHelper.ReportProgress((OpType)operationType, percentage, operationCode, arg);
+            _protocolHelper.ReportProgress(operationType, percentage, operationCode, arg);
          }
       }
 
@@ -1196,15 +1196,15 @@ Guid("1D3A7B0A-6F44-45c1-B8D9-7CB43503ABEF"),
             // it.
             if (!CancellationPending)
             {
-               if ((object)e is BTException)
+               if (e is BTException)
                {
                   if (forceBootloaderMode)
                   {
-                     EndOperation(ProtocolOperation.firmwareUpdateUboot, OpResult.Error, (int)((BTException)e).ErrorCode, null, asynch);
+                     EndOperation(ProtocolOperation.firmwareUpdateUboot, OpResult.Error, ((BTException)e).ErrorCode, null, asynch);
                   }
                   else
                   {
-                     EndOperation(ProtocolOperation.firmwareUpdateFull, OpResult.Error, (int)((BTException)e).ErrorCode, null, asynch);
+                     EndOperation(ProtocolOperation.firmwareUpdateFull, OpResult.Error, ((BTException)e).ErrorCode, null, asynch);
                   }
                }
                else
@@ -1618,7 +1618,7 @@ Guid("1D3A7B0A-6F44-45c1-B8D9-7CB43503ABEF"),
          catch (System.Exception e)
          {
             LogException("[ProtocolHelper][OpenFirmware]", e);
-            if ((object)e is BTException)
+            if (e is BTException)
             {
                throw;
             }
@@ -1642,7 +1642,7 @@ Guid("1D3A7B0A-6F44-45c1-B8D9-7CB43503ABEF"),
          }
          catch (System.Exception e)
          {
-            if ((object)e is BTException)
+            if (e is BTException)
             {
                info.ErrorCode = (ErrorCodes)((BTException)e).ErrorCode;
             }
@@ -1693,7 +1693,7 @@ Guid("1D3A7B0A-6F44-45c1-B8D9-7CB43503ABEF"),
          }
          catch (System.Exception e)
          {
-            if ((object)e is BTException)
+            if (e is BTException)
             {
                throw;
             }
@@ -2118,9 +2118,9 @@ Guid("1D3A7B0A-6F44-45c1-B8D9-7CB43503ABEF"),
             OpResult opResult = OpResult.Error;
             if (!CancellationPending)
             {
-               if ((object)e is BTException)
+               if (e is BTException)
                {
-                  errorCode = (int)((BTException)e).ErrorCode;
+                  errorCode = ((BTException)e).ErrorCode;
                }
                else
                {
@@ -2333,9 +2333,9 @@ Guid("1D3A7B0A-6F44-45c1-B8D9-7CB43503ABEF"),
          {
             if (!CancellationPending)
             {
-               if ((object)e is BTException)
+               if (e is BTException)
                {
-                  EndOperation(ProtocolOperation.uploadConfig, OpResult.Error, (int)((BTException)e).ErrorCode, null, asynch);
+                  EndOperation(ProtocolOperation.uploadConfig, OpResult.Error, ((BTException)e).ErrorCode, null, asynch);
                }
                else
                {
@@ -2568,9 +2568,9 @@ Guid("1D3A7B0A-6F44-45c1-B8D9-7CB43503ABEF"),
          {
             if (!CancellationPending)
             {
-               if ((object)e is BTException)
+               if (e is BTException)
                {
-                  EndOperation(ProtocolOperation.downloadConfig, OpResult.Error, (int)((BTException)e).ErrorCode, null, asynch);
+                  EndOperation(ProtocolOperation.downloadConfig, OpResult.Error, ((BTException)e).ErrorCode, null, asynch);
                }
                else
                {
@@ -2725,7 +2725,7 @@ Guid("1D3A7B0A-6F44-45c1-B8D9-7CB43503ABEF"),
                // Exact type matching: a subclass of BTException is reported as generic.
                if (e.GetType() == typeof(BTException))
                {
-                  EndOperation(ProtocolOperation.findAvailableSerialPorts, OpResult.Error, (int)((BTException)e).ErrorCode, null);
+                  EndOperation(ProtocolOperation.findAvailableSerialPorts, OpResult.Error, ((BTException)e).ErrorCode, null);
                }
                else
                {
@@ -2859,9 +2859,9 @@ Guid("1D3A7B0A-6F44-45c1-B8D9-7CB43503ABEF"),
                   ProtocolHelper.Log("[ProtocolHelper][FindAvailableUSBDevices] impossibile rilevare i dispositivi USB collegati");
                   throw new BTException((int)ErrorCodes.criticalErrorInUboot, "");
                }
-               if ((object)e is BTException)
+               if (e is BTException)
                {
-                  EndOperation(ProtocolOperation.findUSBDevices, OpResult.Error, (int)((BTException)e).ErrorCode, null);
+                  EndOperation(ProtocolOperation.findUSBDevices, OpResult.Error, ((BTException)e).ErrorCode, null);
                }
                else
                {
@@ -3138,9 +3138,9 @@ Guid("1D3A7B0A-6F44-45c1-B8D9-7CB43503ABEF"),
             ProtocolHelper.MyLogger.LogException("[ProtocolHelper][RequestInfo]", e);
             if (!CancellationPending)
             {
-               if ((object)e is BTException)
+               if (e is BTException)
                {
-                  EndOperation(ProtocolOperation.requestDeviceInfo, OpResult.Error, (int)((BTException)e).ErrorCode, null, asynch);
+                  EndOperation(ProtocolOperation.requestDeviceInfo, OpResult.Error, ((BTException)e).ErrorCode, null, asynch);
                }
                else
                {
@@ -3538,9 +3538,9 @@ Guid("1D3A7B0A-6F44-45c1-B8D9-7CB43503ABEF"),
             ProtocolHelper.MyLogger.LogException("[ProtocolHelper][RequestExtraInfo]", e);
             if (!CancellationPending)
             {
-               if ((object)e is BTException)
+               if (e is BTException)
                {
-                  EndOperation(op, OpResult.Error, (int)((BTException)e).ErrorCode, null, asynch);
+                  EndOperation(op, OpResult.Error, ((BTException)e).ErrorCode, null, asynch);
                }
                else
                {
@@ -3744,9 +3744,9 @@ Guid("1D3A7B0A-6F44-45c1-B8D9-7CB43503ABEF"),
             Log("[ProtocolHelper][BeginEnableLogging] ERROR: " + e.Message);
             if (!CancellationPending)
             {
-               if ((object)e is BTException)
+               if (e is BTException)
                {
-                  EndOperation(ProtocolOperation.enableLogging, OpResult.Error, (int)((BTException)e).ErrorCode, null, asynch);
+                  EndOperation(ProtocolOperation.enableLogging, OpResult.Error, ((BTException)e).ErrorCode, null, asynch);
                }
                else
                {
@@ -4087,9 +4087,9 @@ Guid("1D3A7B0A-6F44-45c1-B8D9-7CB43503ABEF"),
          {
             if (!CancellationPending)
             {
-               if ((object)e is BTException)
+               if (e is BTException)
                {
-                  EndOperation(ProtocolOperation.downloadExtra, OpResult.Error, (int)((BTException)e).ErrorCode, null, asynch);
+                  EndOperation(ProtocolOperation.downloadExtra, OpResult.Error, ((BTException)e).ErrorCode, null, asynch);
                }
                else
                {
@@ -4312,9 +4312,9 @@ Guid("1D3A7B0A-6F44-45c1-B8D9-7CB43503ABEF"),
          {
             if (!CancellationPending)
             {
-               if ((object)e is BTException)
+               if (e is BTException)
                {
-                  EndOperation(ProtocolOperation.uploadExtra, OpResult.Error, (int)((BTException)e).ErrorCode, null, asynch);
+                  EndOperation(ProtocolOperation.uploadExtra, OpResult.Error, ((BTException)e).ErrorCode, null, asynch);
                }
                else
                {
@@ -4539,9 +4539,9 @@ Guid("1D3A7B0A-6F44-45c1-B8D9-7CB43503ABEF"),
             }
             if (!CancellationPending)
             {
-               if ((object)e is BTException)
+               if (e is BTException)
                {
-                  EndOperation(ProtocolOperation.firmwareUpdateRecovery, OpResult.Error, (int)((BTException)e).ErrorCode, null);
+                  EndOperation(ProtocolOperation.firmwareUpdateRecovery, OpResult.Error, ((BTException)e).ErrorCode, null);
                }
                else
                {

@@ -269,7 +269,7 @@ namespace calravia.DrariVel
                                                 if (value != -1)
                                                 {
                                                     _picVersion = value + "." + _picVersion;
-                                                    ((Logger)ProtocolHelper.MyLogger).Log("[BTSerialCommandParser][Parse] _picVersion={0}", _picVersion);
+                                                    ProtocolHelper.MyLogger.Log("[BTSerialCommandParser][Parse] _picVersion={0}", _picVersion);
                                                 }
                                             }
                                         }
@@ -289,21 +289,21 @@ namespace calravia.DrariVel
                                 if (value != -1)
                                 {
                                     _maxUploadSize = value;
-                                    ((Logger)ProtocolHelper.MyLogger).Log("[BTSerialCommandParser][Parse] _maxUploadSize={0}", _maxUploadSize);
+                                    ProtocolHelper.MyLogger.Log("[BTSerialCommandParser][Parse] _maxUploadSize={0}", _maxUploadSize);
                                 }
                             }
 
                             if (extraSupported)
                             {
-                                ((Logger)ProtocolHelper.MyLogger).Log("[BTSerialCommandParser][Parse] gestione extra...");
+                                ProtocolHelper.MyLogger.Log("[BTSerialCommandParser][Parse] gestione extra...");
                                 _extraID = data.Split('*')[9];
-                                ((Logger)ProtocolHelper.MyLogger).Log("[BTSerialCommandParser][Parse] ID extra={0}", _extraID);
+                                ProtocolHelper.MyLogger.Log("[BTSerialCommandParser][Parse] ID extra={0}", _extraID);
                                 _extraVersion = data.Split('*')[10];
-                                ((Logger)ProtocolHelper.MyLogger).Log("[BTSerialCommandParser][Parse] extra release={0}", _extraVersion);
+                                ProtocolHelper.MyLogger.Log("[BTSerialCommandParser][Parse] extra release={0}", _extraVersion);
                                 _extraRelease = data.Split('*')[11];
-                                ((Logger)ProtocolHelper.MyLogger).Log("[BTSerialCommandParser][Parse] extra build={0}", _extraRelease);
+                                ProtocolHelper.MyLogger.Log("[BTSerialCommandParser][Parse] extra build={0}", _extraRelease);
                                 _extraBuild = data.Split('*')[12];
-                                ((Logger)ProtocolHelper.MyLogger).Log("[BTSerialCommandParser][Parse] extra size={0}", _extraBuild);
+                                ProtocolHelper.MyLogger.Log("[BTSerialCommandParser][Parse] extra size={0}", _extraBuild);
 
                                 // A -1 or a non-numeric value leaves the previous extra max size
                                 // unchanged.
@@ -312,7 +312,7 @@ namespace calravia.DrariVel
                                     if (value != -1)
                                     {
                                         _extraMaxSize = value;
-                                        ((Logger)ProtocolHelper.MyLogger).Log("[BTSerialCommandParser][Parse] extra max size={0}", _extraMaxSize);
+                                        ProtocolHelper.MyLogger.Log("[BTSerialCommandParser][Parse] extra max size={0}", _extraMaxSize);
                                     }
                                 }
                             }
@@ -320,7 +320,7 @@ namespace calravia.DrariVel
                             var split = data.Split('*');
                             // The MAC is at index 14 with extras and at index 9 without them.
                             _hmac = split[extraSupported ? 14 : 9];
-                            ((Logger)ProtocolHelper.MyLogger).Log("[BTSerialCommandParser][Parse] mac address={0}", _hmac);
+                            ProtocolHelper.MyLogger.Log("[BTSerialCommandParser][Parse] mac address={0}", _hmac);
 
                             // The status field is optional. Any failure here is swallowed, so
                             // DeviceStatus and CorruptedExtraDirs keep their earlier values.
@@ -337,7 +337,7 @@ namespace calravia.DrariVel
                                 if (split3.Length > 1)
                                     _corruptedExtraDirs = deviceStatus.Substring(2);
 
-                                ((Logger)ProtocolHelper.MyLogger).Log("[BTSerialCommandParser][Parse] device status={0}", (int)_deviceStatus);
+                                ProtocolHelper.MyLogger.Log("[BTSerialCommandParser][Parse] device status={0}", (int)_deviceStatus);
                             }
                             catch { }
                         }
@@ -348,13 +348,13 @@ namespace calravia.DrariVel
                             // If the field is not an integer, TryParse sets the device code to 0
                             // and does not throw.
                             int.TryParse(data.Split('*')[1], out _deviceCode);
-                            ((Logger)ProtocolHelper.MyLogger).Log("[BTSerialCommandParser][Parse] device code: {0}", _deviceCode);
+                            ProtocolHelper.MyLogger.Log("[BTSerialCommandParser][Parse] device code: {0}", _deviceCode);
 
                             _esthetic = data.Split('*')[2];
-                            ((Logger)ProtocolHelper.MyLogger).Log("[BTSerialCommandParser][Parse] esthetic: {0}", _esthetic);
+                            ProtocolHelper.MyLogger.Log("[BTSerialCommandParser][Parse] esthetic: {0}", _esthetic);
 
                             _brand = data.Split('*')[3];
-                            ((Logger)ProtocolHelper.MyLogger).Log("[BTSerialCommandParser][Parse] brand: {0}", _brand);
+                            ProtocolHelper.MyLogger.Log("[BTSerialCommandParser][Parse] brand: {0}", _brand);
                         }
                         break;
 

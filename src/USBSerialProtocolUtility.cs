@@ -81,7 +81,7 @@ namespace calravia.DrariVel
         /// </summary>
         internal static void QueryDevice(CommunicationManager commManager, CommonProtocolUtility.TransferType transferType, DeviceCheckType deviceCheckType, int maxRetry, out object returnVal)
         {
-            QueryDevice(commManager, transferType, deviceCheckType, (string[])null, (string[])null, maxRetry, out returnVal);
+            QueryDevice(commManager, transferType, deviceCheckType, null, null, maxRetry, out returnVal);
         }
 
         /// <summary>
@@ -90,7 +90,7 @@ namespace calravia.DrariVel
         /// </summary>
         internal static void QueryDevice(CommunicationManager commManager, CommonProtocolUtility.TransferType transferType, DeviceCheckType deviceCheckType, string[] args, int maxRetry, out object returnVal)
         {
-            QueryDevice(commManager, transferType, deviceCheckType, (string[])null, args, maxRetry, out returnVal);
+            QueryDevice(commManager, transferType, deviceCheckType, null, args, maxRetry, out returnVal);
         }
 
 
@@ -269,8 +269,8 @@ namespace calravia.DrariVel
                                 {
                                     // Sends the ACK and returns at once without reading, because
                                     // stopTokens is null.
-                                    sendStr = ":)\r";
-                                    stopTokens = (string[])null;
+                                    sendStr = USBSerialCommandParser.ACK;
+                                    stopTokens = null;
                                     break;
                                 }
                             case DeviceCheckType.waitAck:
@@ -308,7 +308,7 @@ namespace calravia.DrariVel
                             case DeviceCheckType.askRestartApp:
                                 {
                                     // The device restarts, so no reply is read.
-                                    stopTokens = (string[])null;
+                                    stopTokens = null;
                                     sendStr = USBSerialCommandParser.BuildCommand(USBSerialCommandParser.USBSerialCommand.askRestartApp);
                                     break;
                                 }

@@ -936,13 +936,13 @@ namespace calravia.DrariVel.Ethernet
                                     {
                                         case CommonProtocolUtility.CheckResult.eq:
                                             ProtocolHelper.Log("[EthernetProtocolUtility][QueryDevice] dwn extra - eq -> NOT TO SEND");
-                                            returnVal = (object)CommonProtocolUtility.CheckResult.noDownloadRequired;
+                                            returnVal = CommonProtocolUtility.CheckResult.noDownloadRequired;
                                             Thread.Sleep(2000);
                                             return;
 
                                         case CommonProtocolUtility.CheckResult.gt:
                                             ProtocolHelper.Log("[EthernetProtocolUtility][QueryDevice] dwn extra - gt -> NOT TO SEND");
-                                            returnVal = (object)CommonProtocolUtility.CheckResult.noDownloadRequired;
+                                            returnVal = CommonProtocolUtility.CheckResult.noDownloadRequired;
                                             Thread.Sleep(2000);
                                             return;
 
