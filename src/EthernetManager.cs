@@ -456,8 +456,8 @@ namespace calravia.DrariVel
             //find the latest ack and only output that
 
             // Data with no "##" is returned whole.
-            int lastFrameEnd = inputString.LastIndexOf("##");
-            outputString = lastFrameEnd < 0 ? inputString : inputString.Substring(0, lastFrameEnd + 2);
+            int lastFrameEnd = inputString.LastIndexOf(EthernetCommandParser.FrameEnd);
+            outputString = lastFrameEnd < 0 ? inputString : inputString.Substring(0, lastFrameEnd + EthernetCommandParser.FrameEnd.Length);
             return outputString;
         }
 

@@ -3115,7 +3115,7 @@ Guid("1D3A7B0A-6F44-45c1-B8D9-7CB43503ABEF"),
             object deviceInfo;
             CommonProtocolUtility.TransferType ops = CommonProtocolUtility.TransferType.requestSystemInfo;
             // Status 94 is reported here as the info-request status.
-            CallReportProgressSynch(OpType.ReportStatusAndPercentage, 0, 94, "");
+            CallReportProgressSynch(OpType.ReportStatusAndPercentage, 0, (int)StatusCodes.initRequestDeviceInfo, "");
             CallReportProgressSynch(OpType.StartWait, 0, 0, "");
             CommunicationManager communicationManager = null;
             InitConnection(ProtocolOperation.requestDeviceInfo, out communicationManager );
@@ -3502,7 +3502,7 @@ Guid("1D3A7B0A-6F44-45c1-B8D9-7CB43503ABEF"),
          {
             object deviceInfo;
             CommonProtocolUtility.TransferType ops = CommonProtocolUtility.TransferType.requestExtraInfo;
-            CallReportProgressSynch(OpType.ReportStatusAndPercentage, 0, 94, "");
+            CallReportProgressSynch(OpType.ReportStatusAndPercentage, 0, (int)StatusCodes.initRequestDeviceInfo, "");
             CallReportProgressSynch(OpType.StartWait, 0, 0, "");
             CommunicationManager communicationManager = null;
             InitConnection(op, out communicationManager);
@@ -3687,7 +3687,7 @@ Guid("1D3A7B0A-6F44-45c1-B8D9-7CB43503ABEF"),
             object deviceInfo;
             CommunicationManager communicationManager;
             InitConnection(ProtocolOperation.enableLogging, out communicationManager);
-            CallReportProgressSynch(OpType.ReportStatus, -1, 79, "");
+            CallReportProgressSynch(OpType.ReportStatus, -1, (int)StatusCodes.enableLogging, "");
             CallReportProgressSynch(OpType.StartWait, 0, 0, "");
 
             Log("[ProtocolHelper][EnableLogging] enableLogging 1 - start");
@@ -3939,7 +3939,7 @@ Guid("1D3A7B0A-6F44-45c1-B8D9-7CB43503ABEF"),
                      throw new BTException((int)ErrorCodes.fileNotFound, fileName);
                   }
 
-                  CallReportProgressSynch(OpType.ReportStatusAndPercentage, 0, 91, fileInfo.Name);
+                  CallReportProgressSynch(OpType.ReportStatusAndPercentage, 0, (int)StatusCodes.checkingExtraFile, fileInfo.Name);
                   CallReportProgressSynch(OpType.StartWait, 0, 0, "");
                   Log("[ProtocolHelper][DownloadExtra] GetExtraXmlInfo...");
                   ExtraXmlInfo extraInfo = ExtraFileManager.GetExtraXmlInfo(TmpFolder, fileInfo.Pwd, fileName);
@@ -3947,7 +3947,7 @@ Guid("1D3A7B0A-6F44-45c1-B8D9-7CB43503ABEF"),
 
                   // encoding
                   Log("[ProtocolHelper][DownloadExtra] encoding file...");
-                  CallReportProgressSynch(OpType.ReportStatusAndPercentage, 0, 92, "");
+                  CallReportProgressSynch(OpType.ReportStatusAndPercentage, 0, (int)StatusCodes.encodingFile, "");
                   CallReportProgressSynch(OpType.StartWait, 0, 0, "");
                   switch (_currentProtocol)
                   {
@@ -3966,7 +3966,7 @@ Guid("1D3A7B0A-6F44-45c1-B8D9-7CB43503ABEF"),
                   }
 
                   // START Downloading
-                  CallReportProgressSynch(OpType.ReportStatusAndPercentage, 5, 72, "");
+                  CallReportProgressSynch(OpType.ReportStatusAndPercentage, 5, (int)StatusCodes.initDownloadExtra, "");
                   InitConnection(ProtocolOperation.downloadExtra, out communicationManager);
                   bool skipDownload = false;
                   switch (_currentProtocol)
@@ -4504,7 +4504,7 @@ Guid("1D3A7B0A-6F44-45c1-B8D9-7CB43503ABEF"),
                            throw new BTException((int)ErrorCodes.downgradeNotAllowed, "");
                         }
                         // Status 95 is reported once a permitted downgrade is confirmed.
-                        CallReportProgressSynch(OpType.ReportStatus, -1, 95, "");
+                        CallReportProgressSynch(OpType.ReportStatus, -1, (int)StatusCodes.executingDowngrade, "");
                      }
                   }
                   break;
@@ -4596,7 +4596,7 @@ Guid("1D3A7B0A-6F44-45c1-B8D9-7CB43503ABEF"),
 
             // A fixed 5 s pause sits between the file transfer and the reboot request.
             Thread.Sleep(5000);
-            CallReportProgressSynch(OpType.ReportStatus, 0, 90, "");
+            CallReportProgressSynch(OpType.ReportStatus, 0, (int)StatusCodes.askReboot, "");
             MyLogger.Log("[UpdateFirmwareFullEth] asking reboot...");
             Ethernet.EthernetProtocolUtility.QueryDevice(communicationManager, CommonProtocolUtility.TransferType.firmwareUpdate_full_Ethernet, Ethernet.EthernetProtocolUtility.DeviceCheckType.askReboot, null, 5, out deviceInfo);
 

@@ -199,17 +199,17 @@ namespace calravia.DrariVel
         public virtual string Read()
         {
             // Default reply terminators: a buffer containing ":)\r" is success, ":(\r" is refusal.
-            return Read(defaultReadPortTimeout, new string[] { ":)\r" }, new string[] { ":(\r" }, null, 0);
+            return Read(defaultReadPortTimeout, new string[] { USBSerialCommandParser.ACK }, new string[] { USBSerialCommandParser.NACK }, null, 0);
         }
 
         public virtual string Read(string[] ackStrings)
         {
-            return Read(defaultReadPortTimeout, ackStrings, new string[] { ":(\r" }, null, 0);
+            return Read(defaultReadPortTimeout, ackStrings, new string[] { USBSerialCommandParser.NACK }, null, 0);
         }
 
         public virtual string Read(int timeout)
         {
-            return Read(timeout, new string[] { ":)\r" }, new string[] { ":(\r" }, null, 0);
+            return Read(timeout, new string[] { USBSerialCommandParser.ACK }, new string[] { USBSerialCommandParser.NACK }, null, 0);
         }
 
 
@@ -394,8 +394,8 @@ namespace calravia.DrariVel
         }
 
 
-        public string GetACK() { return ":)\r"; }
-        public string GetNACK() { return ":(\r"; }
+        public string GetACK() { return USBSerialCommandParser.ACK; }
+        public string GetNACK() { return USBSerialCommandParser.NACK; }
 
         #endregion
 

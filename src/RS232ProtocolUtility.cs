@@ -101,7 +101,7 @@ namespace calravia.DrariVel
                 try
                 {
                     manager.Write(startCommand);
-                    manager.Read(new string[] { ":)\r" });
+                    manager.Read(new string[] { USBSerialCommandParser.ACK });
                     return true;
                 }
                 catch (BTException e)

@@ -131,7 +131,7 @@ namespace calravia.DrariVel
         {
             ProtocolHelper.MyLogger.Log("[SAXCommManager] _transfer_EndSession");
             if (_gProgressReportCallBack != null)
-                _gProgressReportCallBack(OpType.ReportStatus, -1, 99, "");
+                _gProgressReportCallBack(OpType.ReportStatus, -1, (int)StatusCodes.endYModemSession, "");
             
         }
 
@@ -139,21 +139,21 @@ namespace calravia.DrariVel
         {
             ProtocolHelper.MyLogger.Log("[SAXCommManager] _transfer_BeginSession");
             if (_gProgressReportCallBack != null)
-                _gProgressReportCallBack(OpType.ReportStatus, -1, 97, "");
+                _gProgressReportCallBack(OpType.ReportStatus, -1, (int)StatusCodes.initYModemSession, "");
         }
 
         void _transfer_EndFile(object sender, Transfer.EndFileEventArgs e)
         {
             ProtocolHelper.MyLogger.Log("[SAXCommManager] _transfer_EndFile");
             if (_gProgressReportCallBack != null)
-                _gProgressReportCallBack(OpType.ReportStatus, -1, 98, "");
+                _gProgressReportCallBack(OpType.ReportStatus, -1, (int)StatusCodes.endYModemFileTransfer, "");
         }
 
         void _transfer_BeginFile(object sender, EventArgs e)
         {
             ProtocolHelper.MyLogger.Log("[SAXCommManager] _transfer_BeginFile");
             if (_gProgressReportCallBack != null)
-                _gProgressReportCallBack(OpType.ReportStatus, -1, 96, "");
+                _gProgressReportCallBack(OpType.ReportStatus, -1, (int)StatusCodes.initYModemFileTransfer, "");
         }
 
 
@@ -343,17 +343,17 @@ namespace calravia.DrariVel
         // reads data from the communication port
         public override string Read()
         {
-            return Read(defaultReadPortTimeout, new string[] { ":)\r" }, new string[] { ":(\r" }, null, 0);
+            return Read(defaultReadPortTimeout, new string[] { USBSerialCommandParser.ACK }, new string[] { USBSerialCommandParser.NACK }, null, 0);
         }
 
         public override string Read(string[] ackStrings)
         {
-            return Read(defaultReadPortTimeout, ackStrings, new string[] { ":(\r" }, null, 0);
+            return Read(defaultReadPortTimeout, ackStrings, new string[] { USBSerialCommandParser.NACK }, null, 0);
         }
 
         public override string Read(int timeout)
         {
-            return Read(timeout, new string[] { ":)\r" }, new string[] { ":(\r" }, null, 0);
+            return Read(timeout, new string[] { USBSerialCommandParser.ACK }, new string[] { USBSerialCommandParser.NACK }, null, 0);
         }
 
 

@@ -105,7 +105,7 @@ namespace calravia.DrariVel
                                 // This command is sent without a trailing carriage return, unlike
                                 // the others.
                                 sdata = "stop";
-                                bufferExpected = new [] { "=>" };
+                                bufferExpected = new [] { CommonProtocolUtility.PromptUBoot };
                                 timeout = 500;
                                 break;
                             case DeviceCheckType.sendMachineAliasCmd:
@@ -139,7 +139,7 @@ namespace calravia.DrariVel
                                 // the local file path. The path is used later to compute the CRC
                                 // on the host.
                                 sdata = "crc32 " + args[2] + " " + args[0] + "\r";
-                                bufferExpected = new [] { "==>", "\n", "=>" };
+                                bufferExpected = new [] { CommonProtocolUtility.CRCResultSymbol, "\n", CommonProtocolUtility.PromptUBoot };
                                 timeout = 20000;
                                 break;
                             case DeviceCheckType.sendRamFlashCopyCmd:
@@ -152,7 +152,7 @@ namespace calravia.DrariVel
                                 break;
                             case DeviceCheckType.sendHelpCmd:
                                 sdata = "help \r";
-                                bufferExpected = new [] { "=>" };
+                                bufferExpected = new [] { CommonProtocolUtility.PromptUBoot };
                                 timeout = 5000;
                                 break;
                             case DeviceCheckType.sendResetCmd:
@@ -163,7 +163,7 @@ namespace calravia.DrariVel
                                 break;
                             case DeviceCheckType.saveEnvUBoot:
                                 sdata = "save\r";
-                                bufferExpected = new [] { "=>" };
+                                bufferExpected = new [] { CommonProtocolUtility.PromptUBoot };
                                 timeout = 15000;
                                 break;
                             case DeviceCheckType.sendGenericCommand:
@@ -321,7 +321,7 @@ namespace calravia.DrariVel
                                 // The host CRC is formatted in upper-case hex and left-padded to 8
                                 // characters, so 0x1A2B becomes "00001A2B". Both sides need the
                                 // same width and case for the string comparison to match.
-                                int iind = val.IndexOf("==>") + ("==>").Length + 1;
+                                int iind = val.IndexOf(CommonProtocolUtility.CRCResultSymbol) + CommonProtocolUtility.CRCResultSymbol.Length + 1;
                                 int length = 8;
                                 string deviceCrc = val.Substring(iind, length).ToUpper().Trim();
                                 ProtocolHelper.MyLogger.Log("[UBootProtocolUtility] device crc = {0}", deviceCrc);
@@ -428,14 +428,14 @@ namespace calravia.DrariVel
             CommonProtocolUtility.GetInfoRelData();
 
             //Verifiche se Bootloader da aggiornare è corretto utlizzando i comandi UBoot ****************
-            ProtocolHelper.CallReportProgressSynch(OpType.ReportStatusAndPercentage, 25, 38, "");
+            ProtocolHelper.CallReportProgressSynch(OpType.ReportStatusAndPercentage, 25, (int)StatusCodes.checkDeviceType, "");
 
             // Runs with a firmware-update transfer type, so a machine mismatch raises ERR_1063.
             QueryDevice(commManager, CommonProtocolUtility.TransferType.firmwareUpdate_full_Bootloader, DeviceCheckType.sendMachineAliasCmd, new [] { CommonProtocolUtility.Sp_machine }, null, maxRetry, out returnVal);
-            ProtocolHelper.CallReportProgressSynch(OpType.ReportStatusAndPercentage, 30, 39, "");
+            ProtocolHelper.CallReportProgressSynch(OpType.ReportStatusAndPercentage, 30, (int)StatusCodes.deviceTypeOK, "");
             ProtocolHelper.MyLogger.Log("[ProtocolHelper][UpdateFrwBootloader] Device type OK");
 
-            ProtocolHelper.CallReportProgressSynch(OpType.ReportStatusAndPercentage, 30, 40, "");
+            ProtocolHelper.CallReportProgressSynch(OpType.ReportStatusAndPercentage, 30, (int)StatusCodes.cancelMem, "");
 
             ProtocolHelper.CallReportProgressSynch(OpType.StartWait, -1, -1, "");
             // Counts 0x20000-sized blocks in the range, inclusive. For example, start 0x0 and end
@@ -444,10 +444,10 @@ namespace calravia.DrariVel
             Thread.Sleep(1500);
             // The erase gets only 2 attempts.
             QueryDevice(commManager, CommonProtocolUtility.TransferType.firmwareUpdate_full_Bootloader, DeviceCheckType.sendEraseRangeCmd, new [] { CommonProtocolUtility.Start_flash_unprotect, CommonProtocolUtility.End_flash_unprotect, blocksNumber.ToString() }, 2, out returnVal);
-            ProtocolHelper.CallReportProgressSynch(OpType.ReportStatusAndPercentage, 35, 41, "");
+            ProtocolHelper.CallReportProgressSynch(OpType.ReportStatusAndPercentage, 35, (int)StatusCodes.cancelMemOK, "");
             ProtocolHelper.MyLogger.Log("[ProtocolHelper][UpdateFrwBootloader] Memoria cancellata");
 
-            ProtocolHelper.CallReportProgressSynch(OpType.ReportStatusAndPercentage, 35, 42, "");
+            ProtocolHelper.CallReportProgressSynch(OpType.ReportStatusAndPercentage, 35, (int)StatusCodes.sendNewFrw, "");
 
             // The order is fixed. The index selects the partition offset in the switch below, and
             // index 2 gets a second copy.
@@ -477,7 +477,7 @@ namespace calravia.DrariVel
 
                 // Progress advances 10 per file. For the fourth file (i = 3) the steps report 70,
                 // 75, 80 and 85.
-                ProtocolHelper.CallReportProgressSynch(OpType.ReportStatusAndPercentage, 40 + (i * 10), 23, Path.GetFileName(fileNames[i]));
+                ProtocolHelper.CallReportProgressSynch(OpType.ReportStatusAndPercentage, 40 + (i * 10), (int)StatusCodes.sendFile, Path.GetFileName(fileNames[i]));
                 ProtocolHelper.MyLogger.Log("[ProtocolHelper][UpdateFrwBootloader]  STEP " + (i + 1) + " - invio File: " + Path.GetFileName(fileNames[i]));
 
                 // This cast assumes the manager is a SAXCommManager. Any other type throws
@@ -523,11 +523,11 @@ namespace calravia.DrariVel
 
                 #endregion
 
-                ProtocolHelper.CallReportProgressSynch(OpType.ReportStatusAndPercentage, 45 + (i * 10), 43, "");
+                ProtocolHelper.CallReportProgressSynch(OpType.ReportStatusAndPercentage, 45 + (i * 10), (int)StatusCodes.askChecksum, "");
                 Thread.Sleep(1500);
-                QueryDevice(commManager, CommonProtocolUtility.TransferType.firmwareUpdate_full_Bootloader, DeviceCheckType.sendChecksumCmd, new [] { hexLenght, fileNames[i], "A2000000" }, maxRetry, out returnVal);
+                QueryDevice(commManager, CommonProtocolUtility.TransferType.firmwareUpdate_full_Bootloader, DeviceCheckType.sendChecksumCmd, new [] { hexLenght, fileNames[i], CommonProtocolUtility.RamOffset }, maxRetry, out returnVal);
 
-                ProtocolHelper.CallReportProgressSynch(OpType.ReportStatusAndPercentage, 50 + (i * 10), 44, "");
+                ProtocolHelper.CallReportProgressSynch(OpType.ReportStatusAndPercentage, 50 + (i * 10), (int)StatusCodes.checksumOK, "");
 
                 //flash partition offset
                 string partitionOffset = string.Empty;
@@ -553,44 +553,44 @@ namespace calravia.DrariVel
                 // files rely on the range erase done earlier.
                 if (Path.GetFileName(fileNames[i]).Equals(CommonProtocolUtility.Firmware_Filename_5))
                 {
-                    ProtocolHelper.CallReportProgressSynch(OpType.ReportStatus, -1, 40, "");
+                    ProtocolHelper.CallReportProgressSynch(OpType.ReportStatus, -1, (int)StatusCodes.cancelMem, "");
                     ProtocolHelper.CallReportProgressSynch(OpType.StartWait, -1, -1, "");
                     QueryDevice(commManager, CommonProtocolUtility.TransferType.firmwareUpdate_full_Bootloader, DeviceCheckType.sendEraseWithLengthCmd, new [] {partitionOffset, hexLenght}, maxRetry, out returnVal);
 
-                    ProtocolHelper.CallReportProgressSynch(OpType.ReportStatus, -1, 41, "");
+                    ProtocolHelper.CallReportProgressSynch(OpType.ReportStatus, -1, (int)StatusCodes.cancelMemOK, "");
                     ProtocolHelper.MyLogger.Log("[ProtocolHelper][UpdateFrwBootloader] Memoria cancellata per file {0}", CommonProtocolUtility.Firmware_Filename_5);
                 }
                 
-                ProtocolHelper.CallReportProgressSynch(OpType.ReportStatusAndPercentage, 50 + (i * 10), 45, "");
+                ProtocolHelper.CallReportProgressSynch(OpType.ReportStatusAndPercentage, 50 + (i * 10), (int)StatusCodes.memFile, "");
                 ProtocolHelper.CallReportProgressSynch(OpType.StartWait, -1, -1, "");
 
                 Thread.Sleep(1500);
                 // Copies the image from RAM to its partition. This must come after the CRC check
                 // on the same RAM contents.
-                QueryDevice(commManager, CommonProtocolUtility.TransferType.firmwareUpdate_full_Bootloader, DeviceCheckType.sendRamFlashCopyCmd, new [] { partitionOffset, hexLenght, "A2000000" }, maxRetry, out returnVal);
+                QueryDevice(commManager, CommonProtocolUtility.TransferType.firmwareUpdate_full_Bootloader, DeviceCheckType.sendRamFlashCopyCmd, new [] { partitionOffset, hexLenght, CommonProtocolUtility.RamOffset }, maxRetry, out returnVal);
 
-                ProtocolHelper.CallReportProgressSynch(OpType.ReportStatusAndPercentage, 55 + (i * 10), 26, Path.GetFileName(fileNames[i]));
+                ProtocolHelper.CallReportProgressSynch(OpType.ReportStatusAndPercentage, 55 + (i * 10), (int)StatusCodes.fileSent, Path.GetFileName(fileNames[i]));
                 ProtocolHelper.MyLogger.Log("[ProtocolHelper][UpdateFrwBootloader] file " + (i + 1) + " copiato");
 
                 // The third file is copied a second time, to Btwebapplcopy_offset, from the same
                 // RAM image.
                 if (i == 2) //Btwebappl /rootfs.yaffs2
                 {
-                    ProtocolHelper.CallReportProgressSynch(OpType.ReportStatusAndPercentage, 55 + (i * 10), 47, Path.GetFileName(fileNames[i]));
+                    ProtocolHelper.CallReportProgressSynch(OpType.ReportStatusAndPercentage, 55 + (i * 10), (int)StatusCodes.memCopyFile, Path.GetFileName(fileNames[i]));
                     ProtocolHelper.CallReportProgressSynch(OpType.StartWait, -1, -1, "");
                     Thread.Sleep(1500);
-                    QueryDevice(commManager, CommonProtocolUtility.TransferType.firmwareUpdate_full_Bootloader, DeviceCheckType.sendRamFlashCopyCmd, new [] { CommonProtocolUtility.Btwebapplcopy_offset, hexLenght, "A2000000" }, maxRetry, out returnVal);
+                    QueryDevice(commManager, CommonProtocolUtility.TransferType.firmwareUpdate_full_Bootloader, DeviceCheckType.sendRamFlashCopyCmd, new [] { CommonProtocolUtility.Btwebapplcopy_offset, hexLenght, CommonProtocolUtility.RamOffset }, maxRetry, out returnVal);
 
                     ProtocolHelper.MyLogger.Log("[ProtocolHelper][UpdateFrwBootloader] copyfile copiato da RAM a Flash");
 
-                    ProtocolHelper.CallReportProgressSynch(OpType.ReportStatusAndPercentage, 60 + (i * 10), 26, Path.GetFileName(fileNames[i]));
+                    ProtocolHelper.CallReportProgressSynch(OpType.ReportStatusAndPercentage, 60 + (i * 10), (int)StatusCodes.fileSent, Path.GetFileName(fileNames[i]));
                 }
             }
 
             //invio reset x skippare il passo UnProtect Flash e confermare oper
             Thread.Sleep(1500);
             ProtocolHelper.MyLogger.Log("[ProtocolHelper][UpdateFrwBootloader] Invio reset...");
-            ProtocolHelper.CallReportProgressSynch(OpType.ReportStatus, -1, 48, "");
+            ProtocolHelper.CallReportProgressSynch(OpType.ReportStatus, -1, (int)StatusCodes.waitingReboot, "");
             ProtocolHelper.CallReportProgressSynch(OpType.StartWait, -1, -1, "");
             Thread.Sleep(1500);
             // The reset gets one attempt and no reply is awaited.
@@ -620,16 +620,16 @@ namespace calravia.DrariVel
         {
             ProtocolHelper.MyLogger.Log("[ExecuteUbootCommands]");
 
-            ProtocolHelper.CallReportProgressSynch(OpType.ReportStatusAndPercentage, 15, 35, "");
+            ProtocolHelper.CallReportProgressSynch(OpType.ReportStatusAndPercentage, 15, (int)StatusCodes.rebootOk, "");
 
             //invio i comandi x bloccare i uboot
-            ProtocolHelper.CallReportProgressSynch(OpType.ReportStatusAndPercentage, 20, 36, "");
+            ProtocolHelper.CallReportProgressSynch(OpType.ReportStatusAndPercentage, 20, (int)StatusCodes.knownDevice, "");
             ProtocolHelper.CallReportProgressSynch(OpType.StartWait, -1, -1, "");
 
             object returnVal;
             // Up to 10 attempts to get the U-Boot prompt.
             QueryDevice(commManager, CommonProtocolUtility.TransferType.undefined, DeviceCheckType.sendStop, null, 10, out returnVal);
-            ProtocolHelper.CallReportProgressSynch(OpType.ReportStatusAndPercentage, 5, 37, "");
+            ProtocolHelper.CallReportProgressSynch(OpType.ReportStatusAndPercentage, 5, (int)StatusCodes.uBootEntered, "");
             ProtocolHelper.MyLogger.Log("[ExecuteUbootCommands] Device in modalità U-Boot");
 
             //invio comando per controllo macchina
@@ -647,14 +647,14 @@ namespace calravia.DrariVel
                 i++;
                 // Integer percentage. With 3 commands it reports 33, 66 and 100. An empty array
                 // skips both loops.
-                ProtocolHelper.CallReportProgressSynch(OpType.ReportStatusAndPercentage, (i * 100) / ubootCommands.Length, 83, string.Format("{0}/{1}", i, ubootCommands.Length));
+                ProtocolHelper.CallReportProgressSynch(OpType.ReportStatusAndPercentage, (i * 100) / ubootCommands.Length, (int)StatusCodes.sendingUbootCommand, string.Format("{0}/{1}", i, ubootCommands.Length));
                 ProtocolHelper.MyLogger.Log("[ExecuteUbootCommands] invio comando {0}/{1}", i, ubootCommands.Length);
-                QueryDevice(commManager, CommonProtocolUtility.TransferType.undefined, DeviceCheckType.sendGenericCommand, new[] { "=>" }, new [] { ubootCmd }, 3, out returnVal);
+                QueryDevice(commManager, CommonProtocolUtility.TransferType.undefined, DeviceCheckType.sendGenericCommand, new[] { CommonProtocolUtility.PromptUBoot }, new [] { ubootCmd }, 3, out returnVal);
                 Thread.Sleep(100);
             }
 
             //invio comando save x memorizzare le variabili dell'env UBoot
-            ProtocolHelper.CallReportProgressSynch(OpType.ReportStatus, -1, 85, "");
+            ProtocolHelper.CallReportProgressSynch(OpType.ReportStatus, -1, (int)StatusCodes.savingEnvVariables, "");
             ProtocolHelper.CallReportProgressSynch(OpType.StartWait, -1, -1, "");
             // Saves the environment once, after all variables are set and before they are read
             // back.
@@ -665,7 +665,7 @@ namespace calravia.DrariVel
             foreach (string ubootCmd in ubootCommands)
             {
                 i++;
-                ProtocolHelper.CallReportProgressSynch(OpType.ReportStatusAndPercentage, (i * 100) / ubootCommands.Length, 84, string.Format("{0}/{1}", i, ubootCommands.Length));
+                ProtocolHelper.CallReportProgressSynch(OpType.ReportStatusAndPercentage, (i * 100) / ubootCommands.Length, (int)StatusCodes.verifyingUbootCommand, string.Format("{0}/{1}", i, ubootCommands.Length));
 
                 // For example, "setenv bootdelay '3'" becomes the query "pri bootdelay" with
                 // expected replies "bootdelay=3" and "=>". A command with no space after the name
@@ -673,7 +673,7 @@ namespace calravia.DrariVel
                 string temp = ubootCmd.Replace("setenv ", "");
                 temp = temp.Replace("'", "");
                 string param = temp.Split(' ')[0];
-                string cmdValue = String.Format("{0}={1} {2}", new[] { param, temp.Substring(param.Length + 1), "=>" });
+                string cmdValue = String.Format("{0}={1} {2}", new[] { param, temp.Substring(param.Length + 1), CommonProtocolUtility.PromptUBoot });
                 string priCmdValue = String.Format("pri {0}", param);
 
                 var expectedValue = cmdValue.Split(' ');
@@ -683,11 +683,11 @@ namespace calravia.DrariVel
                 Thread.Sleep(250);
             }
 
-            ProtocolHelper.CallReportProgressSynch(OpType.ReportStatus, -1, 33, "");
+            ProtocolHelper.CallReportProgressSynch(OpType.ReportStatus, -1, (int)StatusCodes.rebooting, "");
             ProtocolHelper.CallReportProgressSynch(OpType.StartWait, -1, -1, "");
             // The final reset gets one attempt and no reply is awaited.
             QueryDevice(commManager, CommonProtocolUtility.TransferType.undefined, DeviceCheckType.sendResetCmd, null, 1, out returnVal);
-            ProtocolHelper.CallReportProgressSynch(OpType.ReportStatus, -1, 35, "");
+            ProtocolHelper.CallReportProgressSynch(OpType.ReportStatus, -1, (int)StatusCodes.rebootOk, "");
             ProtocolHelper.MyLogger.Log("[ExecuteUbootCommands] end");
         }
 

@@ -516,7 +516,7 @@ namespace calravia.DrariVel
         public string Read()
         {
             // The default ACK is ":)\r", the same string GetACK returns.
-            return Read(defaultReadBufferTimeout, new string[] { ":)\r" }, null, null, 0);
+            return Read(defaultReadBufferTimeout, new string[] { USBSerialCommandParser.ACK }, null, null, 0);
         }
 
         /// <summary>
@@ -526,7 +526,7 @@ namespace calravia.DrariVel
         /// <returns>Data read from the device</returns>
         public string Read(int timeOut)
         {
-            return Read(timeOut, new string[] { ":)\r" }, null, null, 0);
+            return Read(timeOut, new string[] { USBSerialCommandParser.ACK }, null, null, 0);
         }
 
         public string Read(string[] ackStrings)
@@ -692,11 +692,11 @@ namespace calravia.DrariVel
 
         public string GetACK()
         {
-            return (":)\r");
+            return USBSerialCommandParser.ACK;
         }
         public string GetNACK()
         {
-            return (":(\r");
+            return USBSerialCommandParser.NACK;
         }
 
         public void Dispose()

@@ -10,12 +10,12 @@ namespace calravia.DrariVel
     {
         public static bool InitUSBForDownload(USBManager commDrv)
         {
-            return InitUSB(commDrv, USBSerialCommandParser.BuildCommand(USBSerialCommandParser.USBSerialCommand.reqStartDownload), ":)\r", true);
+            return InitUSB(commDrv, USBSerialCommandParser.BuildCommand(USBSerialCommandParser.USBSerialCommand.reqStartDownload), USBSerialCommandParser.ACK, true);
         }
 
         public static bool InitUSBForDownloadExtra(USBManager commDrv)
         {
-            return InitUSB(commDrv, USBSerialCommandParser.BuildCommand(USBSerialCommandParser.USBSerialCommand.reqStartDownloadExtra), ":)\r", true);
+            return InitUSB(commDrv, USBSerialCommandParser.BuildCommand(USBSerialCommandParser.USBSerialCommand.reqStartDownloadExtra), USBSerialCommandParser.ACK, true);
         }
 
         public static bool InitUSBForRequestInfo(USBManager commDrv)
@@ -26,28 +26,28 @@ namespace calravia.DrariVel
 
         public static bool InitUSBForUpload(USBManager commDrv)
         {
-            return InitUSB(commDrv, USBSerialCommandParser.BuildCommand(USBSerialCommandParser.USBSerialCommand.reqStartUpload), ":)\r", true);
+            return InitUSB(commDrv, USBSerialCommandParser.BuildCommand(USBSerialCommandParser.USBSerialCommand.reqStartUpload), USBSerialCommandParser.ACK, true);
         }
 
         public static bool InitUSBForUploadExtra(USBManager commDrv)
         {
-            return InitUSB(commDrv, USBSerialCommandParser.BuildCommand(USBSerialCommandParser.USBSerialCommand.reqStartUploadExtra), ":)\r", true);
+            return InitUSB(commDrv, USBSerialCommandParser.BuildCommand(USBSerialCommandParser.USBSerialCommand.reqStartUploadExtra), USBSerialCommandParser.ACK, true);
         }
 
         public static bool InitUSBForFwUpdateIncremental(USBManager commDrv)
         {
-            return InitUSB(commDrv, USBSerialCommandParser.BuildCommand(USBSerialCommandParser.USBSerialCommand.reqStartUpdateFwIncr), ":)\r", true);
+            return InitUSB(commDrv, USBSerialCommandParser.BuildCommand(USBSerialCommandParser.USBSerialCommand.reqStartUpdateFwIncr), USBSerialCommandParser.ACK, true);
         }
 
 
         public static bool InitUSBForUpdateRecovery(USBManager commDrv)
         {
-            return InitUSB(commDrv, USBSerialCommandParser.BuildCommand(USBSerialCommandParser.USBSerialCommand.reqStartUpdateRecovery), ":)\r", true);
+            return InitUSB(commDrv, USBSerialCommandParser.BuildCommand(USBSerialCommandParser.USBSerialCommand.reqStartUpdateRecovery), USBSerialCommandParser.ACK, true);
         }
 
         public static bool InitUSBForFwUpdateFull_Kernel(USBManager commDrv)
         {
-            return InitUSB(commDrv, USBSerialCommandParser.BuildCommand(USBSerialCommandParser.USBSerialCommand.reqStartUpdateFwFull), ":)\r", true);
+            return InitUSB(commDrv, USBSerialCommandParser.BuildCommand(USBSerialCommandParser.USBSerialCommand.reqStartUpdateFwFull), USBSerialCommandParser.ACK, true);
         }
 
         public static bool InitUSBForLoggingOperations(USBManager commDrv)
@@ -78,7 +78,7 @@ namespace calravia.DrariVel
                // logging setups pass false.
                if (displayMess)
                 {
-                    ProtocolHelper.CallReportProgressSynch(OpType.ReportStatus, -1, 5);
+                    ProtocolHelper.CallReportProgressSynch(OpType.ReportStatus, -1, (int)StatusCodes.tryingToConnect_usb);
                     ProtocolHelper.CallReportProgressSynch(OpType.StartWait, -1, -1);
                 }
 
@@ -130,9 +130,9 @@ namespace calravia.DrariVel
 
                     if (force)
                     {
-                        ProtocolHelper.CallReportProgressSynch(OpType.ReportStatus, -1, 11);
+                        ProtocolHelper.CallReportProgressSynch(OpType.ReportStatus, -1, (int)StatusCodes.waitingEndOperation);
                         // The refusal string is sent by the host here.
-                        usbDrv.Write(":(\r");
+                        usbDrv.Write(USBSerialCommandParser.NACK);
                     }
                     start = DateTime.Now;
                     do

@@ -193,8 +193,8 @@ namespace calravia.DrariVel
                                 {
                                     sendStr = USBSerialCommandParser.BuildCommand(USBSerialCommandParser.USBSerialCommand.reqKernelInfo);
                                     // The kernel info reply has its own terminators. The ACK
-                                    // literal ":)\r" is used here, not GetACK.
-                                    stopTokens = new string[3] { ":)\r", ":30*", "\r" };
+                                    // constant is used here, not GetACK.
+                                    stopTokens = new string[3] { USBSerialCommandParser.ACK, ":30*", "\r" };
                                     break;
                                 }
                             case DeviceCheckType.setDateTime:
@@ -332,7 +332,7 @@ namespace calravia.DrariVel
                             default:
                                 {
                                     // Errore
-                                    throw new BTException(1002, "");
+                                    throw new BTException((int)ErrorCodes.unsupportedCommand, "");
                                 }
                         }
 
@@ -365,7 +365,7 @@ namespace calravia.DrariVel
                             switch (deviceCheckType)
                             {
                                 case DeviceCheckType.getInfoKernel:
-                                    throw new BTException(1003, "");
+                                    throw new BTException((int)ErrorCodes.unableToGetKernelInfo, "");
 
                                 // Every info query except the standalone extra one maps to 1004.
                                 // That one has its own code, 1121.
@@ -374,42 +374,40 @@ namespace calravia.DrariVel
                                 case DeviceCheckType.requestSystemInfoStandalone:
                                 case DeviceCheckType.requestSystemInfoExtended:
                                 case DeviceCheckType.requestExtraInfoExtended:
-                                    throw new BTException(1004, "");
+                                    throw new BTException((int)ErrorCodes.unableToGetDeviceInfo, "");
 
                                 case DeviceCheckType.setDateTime:
-                                    throw new BTException(1005, "");
+                                    throw new BTException((int)ErrorCodes.unableToSetHourDate, "");
 
                                 case DeviceCheckType.sendTransferredFileData:
-                                    throw new BTException(1006, "");
+                                    throw new BTException((int)ErrorCodes.unableToSetConfReq, "");
 
                                 case DeviceCheckType.waitTransferResult:
-                                    throw new BTException(1006, "");
+                                    throw new BTException((int)ErrorCodes.unableToSetConfReq, "");
 
                                 case DeviceCheckType.receiveFileAndTransferResult:
                                 case DeviceCheckType.receiveExtraFileSize:
-                                    throw new BTException(1007, "");
+                                    throw new BTException((int)ErrorCodes.dataReceiveError, "");
 
                                 case DeviceCheckType.waitAck:
-                                    throw new BTException(1007, "");
+                                    throw new BTException((int)ErrorCodes.dataReceiveError, "");
 
                                 case DeviceCheckType.sendFile:
                                     // The flag is cleared first, so only the extended timeout
                                     // below leaves it set for the next attempt.
                                     pendingUsbException = false;
                                     if (btEx == null)
-                                        throw new BTException(1009, "");
+                                        throw new BTException((int)ErrorCodes.fileSendError, "");
                                 
                                     switch (btEx.ErrorCode)
                                     {
-                                        // BTError.ERR_RESPONSE_NOT_RECEIVED
-                                        case 1082:
+                                        case BTError.ERR_RESPONSE_NOT_RECEIVED:
                                             // The device's NACK passes through with its own code
                                             // and may be retried. The packet is written again on
                                             // the retry.
                                             throw;
 
-                                        // BTError.ERR_READ_BUFFER_TIMEOUT
-                                        case 1087:
+                                        case BTError.ERR_READ_BUFFER_TIMEOUT:
                                             // On the extended timeout a carriage return is sent to
                                             // ask for the device's verdict. The flag then makes
                                             // the retry read without rewriting the packet.
@@ -419,23 +417,23 @@ namespace calravia.DrariVel
                                             throw;
 
                                         default:
-                                            throw new BTException(1009, "");
+                                            throw new BTException((int)ErrorCodes.fileSendError, "");
                                     }
 
                                 case DeviceCheckType.sendUUEncodedDataInfo:
-                                    throw new BTException(1010, "");
+                                    throw new BTException((int)ErrorCodes.sendUUEncodedDataInfoError, "");
 
                                 case DeviceCheckType.enableTelnet:
-                                    throw new BTException(1099, "");
+                                    throw new BTException((int)ErrorCodes.enableTelnetFailed, "");
 
                                 case DeviceCheckType.disableTelnet:
-                                    throw new BTException(1101, "");
+                                    throw new BTException((int)ErrorCodes.disableTelnetFailed, "");
 
                                 case DeviceCheckType.requestExtraInfoStandalone:
-                                    throw new BTException(1121, "");
+                                    throw new BTException((int)ErrorCodes.reqExtraInfoNotSupported, "");
 
                                 default:
-                                    throw new BTException(1011, "");
+                                    throw new BTException((int)ErrorCodes.unexpectedData, "");
                             }
                         }
                         catch (Exception ex)
@@ -446,7 +444,7 @@ namespace calravia.DrariVel
                                 throw;
                             else
                                 // eccezione generica
-                                throw new BTException(1024, ex.StackTrace);
+                                throw new BTException((int)ErrorCodes.internalError, ex.StackTrace);
                         }
 
                         switch (deviceCheckType)
@@ -557,7 +555,7 @@ namespace calravia.DrariVel
                                                 catch (Exception ex)
                                                 {
                                                     ProtocolHelper.Log("[USBSerialProtocolUtility][QueryDevice] invio NACK per termine operazione corrente");
-                                                    commManager.Write(":(\r");
+                                                    commManager.Write(USBSerialCommandParser.NACK);
                                                     throw ex;
                                                 }
 
@@ -648,8 +646,8 @@ namespace calravia.DrariVel
                                                 // se KO manda NACK e lancia eccezione
                                                 if (!cmdParser.CheckSumOk)
                                                 {
-                                                    commManager.Write(":(\r");
-                                                    throw new BTException(1012, "");
+                                                    commManager.Write(USBSerialCommandParser.NACK);
+                                                    throw new BTException((int)ErrorCodes.commandCheckSumKO, "");
                                                 }
                                                 ProtocolHelper.Log("[USBSerialProtocolUtility][QueryDevice][debug] checksum OK");
 
@@ -666,7 +664,7 @@ namespace calravia.DrariVel
                                                             // That nested call sets
                                                             // CommonProtocolUtility.DeviceCode, which replaces
                                                             // the code read here.
-                                                            if (valIdFromDevice == 200)
+                                                            if (valIdFromDevice == CommonProtocolUtility.DeviceCodeForExtendedInfo)
                                                             {
                                                                 ProtocolHelper.Log("[USBSerialProtocolUtility][QueryDevice] extended system info required");
                                                                 object extendedInfo;
@@ -683,7 +681,7 @@ namespace calravia.DrariVel
                                                                 !CommonProtocolUtility.NoCheckPlusMode &&
                                                                 expectedVal != valIdFromDevice)
                                                             {
-                                                                throw new BTException(1013, "");
+                                                                throw new BTException((int)ErrorCodes.deviceNotCompatible, "");
                                                             }
                                                             ProtocolHelper.Log("[USBSerialProtocolUtility][QueryDevice][debug] end codice articolo");
 
@@ -738,8 +736,8 @@ namespace calravia.DrariVel
                                                     if (!CommonProtocolUtility.NoCheckPlusMode && expectedVal != valIdFromDevice)
                                                     // operazione non permessa da dispositivo diverso
                                                     {
-                                                        commManager.Write(":(\r");
-                                                        throw new BTException(1013, "");
+                                                        commManager.Write(USBSerialCommandParser.NACK);
+                                                        throw new BTException((int)ErrorCodes.deviceNotCompatible, "");
                                                     }
 
                                                     // operazione permessa da dispositivo diverso
@@ -747,9 +745,9 @@ namespace calravia.DrariVel
                                                            !CommonProtocolUtility.NoCheckPlusMode &&
                                                            !string.IsNullOrEmpty(expectedData[2]) && valMacFromDevice != expectedData[2])
                                                     {
-                                                        commManager.Write(":(\r");
+                                                        commManager.Write(USBSerialCommandParser.NACK);
                                                         ProtocolHelper.MyLogger.Log("[QueryDevice] dispositivo non corrispondente: mac address atteso: {0}, mac address rilevato {1}", expectedData[2], valMacFromDevice);
-                                                        throw new BTException(1014, "");
+                                                        throw new BTException((int)ErrorCodes.deviceNotCorrect, "");
                                                     }
 
                                                     // operazione permessa da dispositivo uguale
@@ -799,8 +797,8 @@ namespace calravia.DrariVel
                                                                     case CommonProtocolUtility.CheckResult.eq: // rel fw = rel sw  (ctrl upload+download)
                                                                         break;
                                                                     case CommonProtocolUtility.CheckResult.gt: // rel fw > rel sw (ctrl upload) - ERROR
-                                                                        commManager.Write(":(\r");
-                                                                        throw new BTException(1083, "");
+                                                                        commManager.Write(USBSerialCommandParser.NACK);
+                                                                        throw new BTException((int)ErrorCodes.fwDeviceVerNewer, "");
                                                                 }
 
                                                                 break;
@@ -824,8 +822,8 @@ namespace calravia.DrariVel
                                                                     case CommonProtocolUtility.CheckResult.eq: // vr(fw) = vr(sw)
                                                                         break;
                                                                     case CommonProtocolUtility.CheckResult.gt: // vr(fw) > vr(sw) (not possible downgrade) - ERROR
-                                                                        commManager.Write(":(\r");
-                                                                        throw new BTException(1083, "");
+                                                                        commManager.Write(USBSerialCommandParser.NACK);
+                                                                        throw new BTException((int)ErrorCodes.fwDeviceVerNewer, "");
                                                                 }
                                                             }
                                                             break;
@@ -847,11 +845,11 @@ namespace calravia.DrariVel
                                                                     case CommonProtocolUtility.CheckResult.eq: // vr(fw) = vr(sw)
                                                                         break;
                                                                     case CommonProtocolUtility.CheckResult.lt: // vr(fw) < vr(sw)  (no update incremental)
-                                                                        commManager.Write(":(\r");
+                                                                        commManager.Write(USBSerialCommandParser.NACK);
                                                                         return;
                                                                     case CommonProtocolUtility.CheckResult.gt: // vr(fw) > vr(sw) (no upade incremental) - ERROR
-                                                                        commManager.Write(":(\r");
-                                                                        throw new BTException(1083, "");
+                                                                        commManager.Write(USBSerialCommandParser.NACK);
+                                                                        throw new BTException((int)ErrorCodes.fwDeviceVerNewer, "");
                                                                 }
                                                             }
                                                             break;
@@ -870,7 +868,7 @@ namespace calravia.DrariVel
                                                                 if (!bCheckIf_extraID_orig)
                                                                 {
                                                                     returnVal = CommonProtocolUtility.CheckResult.eq;
-                                                                    commManager.Write(":)\r");
+                                                                    commManager.Write(USBSerialCommandParser.ACK);
                                                                     return;
                                                                 }
 
@@ -895,7 +893,7 @@ namespace calravia.DrariVel
                                                                 if (!bExtraIDRequired)
                                                                 {
                                                                     returnVal = CommonProtocolUtility.CheckResult.eq;
-                                                                    commManager.Write(":)\r");
+                                                                    commManager.Write(USBSerialCommandParser.ACK);
                                                                     return;
                                                                 }
 
@@ -924,7 +922,7 @@ namespace calravia.DrariVel
                                                                             ProtocolHelper.Log("[USBSerialProtocolUtility][QueryDevice] dwn extra - eq");
                                                                             returnVal = CommonProtocolUtility.CheckResult.noDownloadRequired;  // lo sostituisco
 
-                                                                            commManager.Write(":(\r");
+                                                                            commManager.Write(USBSerialCommandParser.NACK);
                                                                             Thread.Sleep(2000);
                                                                             checksOk = false;
                                                                             return;
@@ -934,7 +932,7 @@ namespace calravia.DrariVel
                                                                             ProtocolHelper.Log("[USBSerialProtocolUtility][QueryDevice] dwn extra - gt");
                                                                             returnVal = CommonProtocolUtility.CheckResult.noDownloadRequired; // è + avanzato e non va +
 
-                                                                            commManager.Write(":(\r");
+                                                                            commManager.Write(USBSerialCommandParser.NACK);
                                                                             Thread.Sleep(2000);
                                                                             checksOk = false; // non va scaricato
                                                                             return;
@@ -962,7 +960,7 @@ namespace calravia.DrariVel
                                                 if (checksOk)
                                                 {
                                                     ProtocolHelper.Log("[USBSerialProtocolUtility][QueryDevice][debug] checks OK, send ACK...");
-                                                    commManager.Write(":)\r");
+                                                    commManager.Write(USBSerialCommandParser.ACK);
                                                     ProtocolHelper.Log("[USBSerialProtocolUtility][QueryDevice][debug] ... OK");
                                                     return;
                                                 }
@@ -1001,8 +999,8 @@ namespace calravia.DrariVel
                                                 // se KO manda NACK e lancia eccezione
                                                 if (!cmdParser.CheckSumOk)
                                                 {
-                                                    commManager.Write(":(\r");
-                                                    throw new BTException(1012, "");
+                                                    commManager.Write(USBSerialCommandParser.NACK);
+                                                    throw new BTException((int)ErrorCodes.commandCheckSumKO, "");
                                                 }
 
                                                 if (!CommonProtocolUtility.NoCheckMode)
@@ -1027,13 +1025,13 @@ namespace calravia.DrariVel
                                                                 etlinuxNewVer == CommonProtocolUtility.CheckResult.eq)
                                                             {
                                                                 ProtocolHelper.MyLogger.Log("[QueryDevice] kernel/etlinux OK!");
-                                                                commManager.Write(":)\r");
+                                                                commManager.Write(USBSerialCommandParser.ACK);
                                                                 returnVal = true;
                                                             }
                                                             else
                                                             {
                                                                 ProtocolHelper.MyLogger.Log("[QueryDevice] kernel/etlinux KO!");
-                                                                commManager.Write(":(\r");
+                                                                commManager.Write(USBSerialCommandParser.NACK);
                                                                 returnVal = false;
                                                             }
                                                             break;
@@ -1045,7 +1043,7 @@ namespace calravia.DrariVel
                                                 else
                                                 {
                                                     // check  mode
-                                                    commManager.Write(":)\r");
+                                                    commManager.Write(USBSerialCommandParser.ACK);
                                                     returnVal = true;
                                                 }
 
@@ -1076,19 +1074,19 @@ namespace calravia.DrariVel
                                                     {
                                                         // EI_ERROR_MD5
                                                         case 0:
-                                                            throw new BTException(1015, "");
+                                                            throw new BTException((int)ErrorCodes.genericError, "");
                                                         // EI_ERROR_DATE
                                                         case 1:
-                                                            throw new BTException(1016, "");
+                                                            throw new BTException((int)ErrorCodes.corruptedArchive, "");
                                                         // EI_ERROR_PASSWORD
                                                         case 2:
-                                                            throw new BTException(1017, "");
+                                                            throw new BTException((int)ErrorCodes.passwordError, "");
                                                         // EI_ERROR_FILE_SIZE
                                                         case 3:
-                                                            throw new BTException(1018, "");
+                                                            throw new BTException((int)ErrorCodes.mistakenArchiveSize, "");
                                                         // EI_ERROR_CRC
                                                         case 4:
-                                                            throw new BTException(1019, "");
+                                                            throw new BTException((int)ErrorCodes.unmachingDeviceState, "");
                                                         default:
                                                             throw new BTException((int)ErrorCodes.genericError, "");
                                                     }
@@ -1133,7 +1131,7 @@ namespace calravia.DrariVel
                             btEx.ErrorCode, ProtocolHelper.ErrorCodeToStrInternal(btEx.ErrorCode), i < maxRetry);
                         // No retry on the last attempt, on code 1026, or once an info reply has
                         // been parsed. Otherwise the command is sent again after a 100 ms pause.
-                        if (i >= maxRetry || btEx.ErrorCode == 1026 || !retryAllowed)
+                        if (i >= maxRetry || btEx.ErrorCode == (int)ErrorCodes.abortedOp || !retryAllowed)
                             throw;
 
                         Thread.Sleep(100);
@@ -1146,7 +1144,7 @@ namespace calravia.DrariVel
                 if (ex is BTException)
                     throw;
                 else
-                    throw new BTException(1001, "");
+                    throw new BTException((int)ErrorCodes.errorDuringCommunication, "");
             }
         }
 
@@ -1175,12 +1173,12 @@ namespace calravia.DrariVel
             switch (res)
             {
                 case CommonProtocolUtility.CheckResult.lt: // rel fw < rel sw  (ctrl upload)
-                    commManager.Write(":(\r");
-                    throw new BTException(1013, "");
+                    commManager.Write(USBSerialCommandParser.NACK);
+                    throw new BTException((int)ErrorCodes.deviceNotCompatible, "");
 
                 case CommonProtocolUtility.CheckResult.gt: // rel fw > rel sw (ctrl upload) - ERROR
-                    commManager.Write(":(\r");
-                    throw new BTException(1083, "");
+                    commManager.Write(USBSerialCommandParser.NACK);
+                    throw new BTException((int)ErrorCodes.fwDeviceVerNewer, "");
             }
 
             return res;
@@ -1200,7 +1198,7 @@ namespace calravia.DrariVel
             try
             {
                 // 40%
-                ProtocolHelper.CallReportProgressSynch(OpType.ReportStatus, -1, 74, "");
+                ProtocolHelper.CallReportProgressSynch(OpType.ReportStatus, -1, (int)StatusCodes.startFullKernelUpdate, "");
                 ProtocolHelper.CallReportProgressSynch(OpType.StartWait, -1, -1, "");
 
                 object dummy;
@@ -1216,7 +1214,7 @@ namespace calravia.DrariVel
                 {
                     // Progress is 40, 50, 60 for images 0, 1, 2 at the start of each image. The
                     // later steps add 50 and 80 in the same way.
-                    ProtocolHelper.CallReportProgressSynch(OpType.ReportStatusAndPercentage, 40 + (i * 10), 23, Path.GetFileName(filenames[i]));
+                    ProtocolHelper.CallReportProgressSynch(OpType.ReportStatusAndPercentage, 40 + (i * 10), (int)StatusCodes.sendFile, Path.GetFileName(filenames[i]));
                     ProtocolHelper.CallReportProgressSynch(OpType.StartWait, -1, -1, "");
 
                     ProtocolHelper.MyLogger.Log("[UpdateFrwFull_Kernel]  STEP " + (i + 1).ToString() + " - invio File: " + Path.GetFileName(filenames[i]));
@@ -1274,8 +1272,8 @@ namespace calravia.DrariVel
                         SendUUEncodedDataUSB(commManager, CommonProtocolUtility.TransferType.firmwareUpdate_full_Kernel, b64Enc);
 
                     // 50%
-                    ProtocolHelper.CallReportProgressSynch(OpType.ReportStatusAndPercentage, 50 + (i * 10), 26, Path.GetFileName(filenames[i]));
-                    ProtocolHelper.CallReportProgressSynch(OpType.ReportStatusAndPercentage, 50 + (i * 10), 22, "");
+                    ProtocolHelper.CallReportProgressSynch(OpType.ReportStatusAndPercentage, 50 + (i * 10), (int)StatusCodes.fileSent, Path.GetFileName(filenames[i]));
+                    ProtocolHelper.CallReportProgressSynch(OpType.ReportStatusAndPercentage, 50 + (i * 10), (int)StatusCodes.sendReqExitUpdate, "");
                     ProtocolHelper.CallReportProgressSynch(OpType.StartWait, -1, -1, "");
 
                     uint crc;
@@ -1322,7 +1320,7 @@ namespace calravia.DrariVel
                         timeout = maxTimeoutSeconds;
                     }
 
-                    ProtocolHelper.CallReportProgressSynch(OpType.ReportStatus, -1, 15, "");
+                    ProtocolHelper.CallReportProgressSynch(OpType.ReportStatus, -1, (int)StatusCodes.sendDownloadResultRequest, "");
                     ProtocolHelper.CallReportProgressSynch(OpType.StartWait, -1, -1, "");
 
                     // A single attempt: waiting for the result again would not restart the
@@ -1343,7 +1341,7 @@ namespace calravia.DrariVel
                         returnVal: out dummy);
 
                     // 80%
-                    ProtocolHelper.CallReportProgressSynch(OpType.ReportStatusAndPercentage, 80 + (i * 10), 29, "");
+                    ProtocolHelper.CallReportProgressSynch(OpType.ReportStatusAndPercentage, 80 + (i * 10), (int)StatusCodes.reqExitUpdateOK, "");
 
                     // uboot:   stream spento il dispositivo riceve il file e lo installa
                     // uImage:  stream -> il dispositivo riceve il file e lo copia nella flash
@@ -1357,7 +1355,7 @@ namespace calravia.DrariVel
                 if (ex is BTException)
                     throw;
                 else
-                    throw new BTException(1001, "");
+                    throw new BTException((int)ErrorCodes.errorDuringCommunication, "");
             }
         }
 
@@ -1374,7 +1372,7 @@ namespace calravia.DrariVel
             try
             {
                 // 86%
-                ProtocolHelper.CallReportProgressSynch(OpType.ReportStatus, -1, 86, "");
+                ProtocolHelper.CallReportProgressSynch(OpType.ReportStatus, -1, (int)StatusCodes.startRecoveryUpdate, "");
                 ProtocolHelper.CallReportProgressSynch(OpType.StartWait, -1, -1, "");
 
                 object dummy;
@@ -1383,7 +1381,7 @@ namespace calravia.DrariVel
 
                 for (int i = 0; i < 2; i++)
                 {
-                    ProtocolHelper.CallReportProgressSynch(OpType.ReportStatusAndPercentage, 40 + (i * 10), 23, Path.GetFileName(filenames[i]));
+                    ProtocolHelper.CallReportProgressSynch(OpType.ReportStatusAndPercentage, 40 + (i * 10), (int)StatusCodes.sendFile, Path.GetFileName(filenames[i]));
                     ProtocolHelper.CallReportProgressSynch(OpType.StartWait, -1, -1, "");
 
                     ProtocolHelper.MyLogger.Log("[UpdateFrw_Recovery]  STEP " + (i + 1) + " - invio File: " + Path.GetFileName(filenames[i]));
@@ -1428,8 +1426,8 @@ namespace calravia.DrariVel
                         SendUUEncodedDataUSB(commManager, CommonProtocolUtility.TransferType.firmwareUpdate_recovery, b64Enc);
 
                     // 50%
-                    ProtocolHelper.CallReportProgressSynch(OpType.ReportStatusAndPercentage, 50 + (i * 10), 26, Path.GetFileName(filenames[i]));
-                    ProtocolHelper.CallReportProgressSynch(OpType.ReportStatusAndPercentage, 50 + (i * 10), 22, "");
+                    ProtocolHelper.CallReportProgressSynch(OpType.ReportStatusAndPercentage, 50 + (i * 10), (int)StatusCodes.fileSent, Path.GetFileName(filenames[i]));
+                    ProtocolHelper.CallReportProgressSynch(OpType.ReportStatusAndPercentage, 50 + (i * 10), (int)StatusCodes.sendReqExitUpdate, "");
                     ProtocolHelper.CallReportProgressSynch(OpType.StartWait, -1, -1, "");
 
                     uint crc = 0;
@@ -1477,7 +1475,7 @@ namespace calravia.DrariVel
                         returnVal: out dummy);
 
                     // 80%
-                    ProtocolHelper.CallReportProgressSynch(OpType.ReportStatusAndPercentage, 80 + (i * 10), 29, "");
+                    ProtocolHelper.CallReportProgressSynch(OpType.ReportStatusAndPercentage, 80 + (i * 10), (int)StatusCodes.reqExitUpdateOK, "");
 
                     // uboot:   stream spento il dispositivo riceve il file e lo installa
                     // uImage:  stream -> il dispositivo riceve il file e lo copia nella flash
@@ -1491,7 +1489,7 @@ namespace calravia.DrariVel
                 if (ex is BTException)
                     throw;
                 else
-                    throw new BTException(1001, "");
+                    throw new BTException((int)ErrorCodes.errorDuringCommunication, "");
             }
         }
 
@@ -1583,7 +1581,7 @@ namespace calravia.DrariVel
 
                             // The ACK and NACK markers are removed, so only the packet number is
                             // left.
-                            s_retVal = ((string)tmpReturnValue).Replace(":)\r", string.Empty).Replace(":(\r", string.Empty);
+                            s_retVal = ((string)tmpReturnValue).Replace(USBSerialCommandParser.ACK, string.Empty).Replace(USBSerialCommandParser.NACK, string.Empty);
                             if (int.TryParse(s_retVal, out s_nAck))
                             {
                                 // The device must echo the 1-based number of the packet just sent.
@@ -1592,7 +1590,7 @@ namespace calravia.DrariVel
                                 if (i + 1 != s_nAck)
                                 {
                                     ProtocolHelper.MyLogger.Log("[SendUUEncodedDataUSB] WRONG ACK for packet: {0}", s_nAck);
-                                    throw new BTException(1120, s_retVal);
+                                    throw new BTException((int)ErrorCodes.usbTransmissionError, s_retVal);
                                 }
                                 else
                                     ProtocolHelper.MyLogger.Log("[SendUUEncodedDataUSB] ACK received for packet: {0}", s_nAck);
@@ -1619,7 +1617,7 @@ namespace calravia.DrariVel
                 if (ex is BTException)
                     throw;
                 else
-                    throw new BTException(1020, "");
+                    throw new BTException((int)ErrorCodes.errorDuringUUencodeParsing, "");
             }
         }
 
@@ -1636,7 +1634,7 @@ namespace calravia.DrariVel
             try
             {
                 // 40%
-                ProtocolHelper.CallReportProgressSynch(OpType.ReportStatus, -1, 73, "");
+                ProtocolHelper.CallReportProgressSynch(OpType.ReportStatus, -1, (int)StatusCodes.startIncrementalUpdate, "");
                 ProtocolHelper.CallReportProgressSynch(OpType.StartWait, -1, -1, "");
 
                 // uuencode file
@@ -1673,7 +1671,7 @@ namespace calravia.DrariVel
                 ProtocolHelper.MyLogger.Log("[UpdateFrwIncremental] fine update...");
 
                 // 50%
-                ProtocolHelper.CallReportProgressSynch(OpType.ReportStatusAndPercentage, 40, 22, "");
+                ProtocolHelper.CallReportProgressSynch(OpType.ReportStatusAndPercentage, 40, (int)StatusCodes.sendReqExitUpdate, "");
                 ProtocolHelper.CallReportProgressSynch(OpType.StartWait, -1, -1, "");
 
                 // CRC
@@ -1716,7 +1714,7 @@ namespace calravia.DrariVel
                 if (ex is BTException)
                     throw;
                 else
-                    throw new BTException(1001, "");
+                    throw new BTException((int)ErrorCodes.errorDuringCommunication, "");
             }
             finally
             {
@@ -1741,7 +1739,7 @@ namespace calravia.DrariVel
                 ProtocolHelper.MyLogger.Log("[DownloadFileExtra] inizio download: {0}", file2Download);
 
                 // 50%
-                ProtocolHelper.CallReportProgressSynch(OpType.ReportStatusAndPercentage, 50, 75, "");
+                ProtocolHelper.CallReportProgressSynch(OpType.ReportStatusAndPercentage, 50, (int)StatusCodes.startExtraDownload, "");
                 ProtocolHelper.CallReportProgressSynch(OpType.StartWait, -1, -1, "");
 
                 // read data to send
@@ -1782,7 +1780,7 @@ namespace calravia.DrariVel
                 // 60%
                 ProtocolHelper.MyLogger.Log("[DownloadFileExtra] invio richiesta esito...");
 
-                ProtocolHelper.CallReportProgressSynch(OpType.ReportStatusAndPercentage, 60, 15, "");
+                ProtocolHelper.CallReportProgressSynch(OpType.ReportStatusAndPercentage, 60, (int)StatusCodes.sendDownloadResultRequest, "");
                 ProtocolHelper.CallReportProgressSynch(OpType.StartWait, -1, -1, "");
 
                 ProtocolHelper.MyLogger.Log("[DownloadFileExtra] -> start GetPOSIX_CRC_FromFile...");
@@ -1830,7 +1828,7 @@ namespace calravia.DrariVel
                 if (ex is BTException)
                     throw;
                 else
-                    throw new BTException(1001, "");
+                    throw new BTException((int)ErrorCodes.errorDuringCommunication, "");
             }
             finally
             {
@@ -1859,8 +1857,8 @@ namespace calravia.DrariVel
             try
             {
                 // 10%
-                ProtocolHelper.CallReportProgressSynch(OpType.ReportStatus, -1, 76, "");
-                ProtocolHelper.CallReportProgressSynch(OpType.ReportStatus, -1, 13, "");
+                ProtocolHelper.CallReportProgressSynch(OpType.ReportStatus, -1, (int)StatusCodes.startConfDownload, "");
+                ProtocolHelper.CallReportProgressSynch(OpType.ReportStatus, -1, (int)StatusCodes.setHourDate, "");
                 System.Threading.Thread.Sleep(500);
 
                 QueryDevice(
@@ -1920,7 +1918,7 @@ namespace calravia.DrariVel
 
                 ProtocolHelper.MyLogger.Log("[DownloadFile] invio richiesta esito...");
 
-                ProtocolHelper.CallReportProgressSynch(OpType.ReportStatusAndPercentage, 60, 15, "");
+                ProtocolHelper.CallReportProgressSynch(OpType.ReportStatusAndPercentage, 60, (int)StatusCodes.sendDownloadResultRequest, "");
                 ProtocolHelper.CallReportProgressSynch(OpType.StartWait, -1, -1, "");
 
                 ProtocolHelper.MyLogger.Log("[DownloadFile] -> start GetPOSIX_CRC_FromFile...");
@@ -1967,7 +1965,7 @@ namespace calravia.DrariVel
                 if (ex is BTException)
                     throw;
                 else
-                    throw new BTException(1001, "");
+                    throw new BTException((int)ErrorCodes.errorDuringCommunication, "");
             }
         }
 
@@ -2019,7 +2017,7 @@ namespace calravia.DrariVel
 
             // read data and save to file
 
-            ProtocolHelper.CallReportProgressSynch(OpType.ReportStatus, -1, 93, "");
+            ProtocolHelper.CallReportProgressSynch(OpType.ReportStatus, -1, (int)StatusCodes.uploadingFile, "");
             ProtocolHelper.CallReportProgressSynch(OpType.StartWait, -1, -1, "");
 
             // Resets the progress full scale. For an extra, it is set below from the size the
@@ -2138,7 +2136,7 @@ namespace calravia.DrariVel
             {
                 // Any failure while decoding or moving is reported as 1020, and the original
                 // exception is dropped.
-                throw new BTException(1020, "");
+                throw new BTException((int)ErrorCodes.errorDuringUUencodeParsing, "");
             }
 
             USBSerialCommandParser cmdParser = new USBSerialCommandParser(satCmdXmlPart);
@@ -2154,7 +2152,7 @@ namespace calravia.DrariVel
             // se non OK esco con eccezione
             if (chkCalc != chkDev)
             {
-                throw new BTException(1022, "");
+                throw new BTException((int)ErrorCodes.checkSumKO, "");
             }
 
             string sizeDev = cmdParser.GetReceivedFileLen();
@@ -2184,12 +2182,12 @@ namespace calravia.DrariVel
                     return;
 
                 case UploadStatus.fileSizeKo:
-                    throw new BTException(1018, "");
+                    throw new BTException((int)ErrorCodes.mistakenArchiveSize, "");
                 case UploadStatus.wrongPwd:
-                    throw new BTException(1017, "");
+                    throw new BTException((int)ErrorCodes.passwordError, "");
 
                 case UploadStatus.fileCorrupted:
-                    throw new BTException(1022, "");
+                    throw new BTException((int)ErrorCodes.checkSumKO, "");
             }
 
         }
