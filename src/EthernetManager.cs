@@ -26,7 +26,7 @@ namespace calravia.DrariVel
         private const int defaultSocketReadTimeout = 1000;
         private const int defaultReadBufferTimeout = 30000;
 
-        private AsyncDataRecievedEventHandler t;
+        private AsyncDataRecievedEventHandler _asyncDataReceived;
         private System.Net.Sockets.TcpClient _tcpClient;
         private System.Net.Sockets.NetworkStream networkStream;
         private System.IO.StreamWriter streamWriter;
@@ -47,12 +47,12 @@ namespace calravia.DrariVel
             [MethodImpl(MethodImplOptions.Synchronized)]
             add
             {
-                t += value;
+                _asyncDataReceived += value;
             }
             [MethodImpl(MethodImplOptions.Synchronized)]
             remove
             {
-                t -= value;
+                _asyncDataReceived -= value;
             }
         }
 
@@ -292,9 +292,9 @@ namespace calravia.DrariVel
 
                 // WaitForData is only called again after the handlers return without throwing. An
                 // exception here goes to the generic catch and ends the receive chain.
-                if (t != null)
+                if (_asyncDataReceived != null)
                 {
-                    t(szData);
+                    _asyncDataReceived(szData);
                 }
 
                 WaitForData();
@@ -384,8 +384,7 @@ namespace calravia.DrariVel
                         // at once, trimmed by ClearBuffer.
                         if (ackStrings == null)  //if no ack is needed, i clear cyclically the buffer and return it
                         {
-                            string tmp = ClearBuffer(strBuffLocal);
-                            return tmp;
+                            return ClearBuffer(strBuffLocal);
                         }
                         else
                         {

@@ -13,7 +13,7 @@ namespace calravia.DrariVel
         /// Until one of the SetProtocol methods runs, this stays Undefined and GetParams returns
         /// null for every operation except firmwareUpdateUboot, which never reads the protocol.
         /// </summary>
-        private static Protocol _p = Protocol.Undefined;
+        private static Protocol _protocol = Protocol.Undefined;
 
         /// <summary>
         /// These defaults go straight into the argument arrays, so they must already be in the form
@@ -79,19 +79,19 @@ namespace calravia.DrariVel
         #region Protocol parameter functions
 
         /// <summary>
-        /// Choosing a protocol does not clear the fields of the other protocols. Only _p decides
+        /// Choosing a protocol does not clear the fields of the other protocols. Only _protocol decides
         /// which of them GetParams reads.
         /// </summary>
         public static void SetProtocolEthernet(string hostIPAddress, string pwdOpen)
         {
-            _p = Protocol.Ethernet;
+            _protocol = Protocol.Ethernet;
             _hostIPAddress = hostIPAddress;
             _pwdOpen = pwdOpen;
         }
 
         public static void SetProtocolUSB(string macAddress)
         {
-            _p = Protocol.USB;
+            _protocol = Protocol.USB;
             _macAddress = macAddress;
         }
 
@@ -100,7 +100,7 @@ namespace calravia.DrariVel
         /// </summary>
         public static void SetProtocolSerial(int startPort, int endPort)
         {
-            _p = Protocol.Serial;
+            _protocol = Protocol.Serial;
             _startPortStr = startPort.ToString();
             _endPortStr = endPort.ToString();
         }
@@ -189,7 +189,7 @@ namespace calravia.DrariVel
         }
 
         /// <summary>
-        /// The uboot layout ignores _p and addresses the device through comPort only.
+        /// The uboot layout ignores _protocol and addresses the device through comPort only.
         /// </summary>
         public static string[] GetParams_UpdfwUboot(string comPort, string fwPath, string fwPwd, int? flashSize, bool forceEnterUboot)
         {
@@ -216,10 +216,10 @@ namespace calravia.DrariVel
             {
                 case ProtocolHelper.ProtocolOperation.requestDeviceInfo:
                     {
-                        switch (_p)
+                        switch (_protocol)
                         {
                             case Protocol.Ethernet:
-                                // CLI params: {_p parameters} -asynch
+                                // CLI params: {_protocol parameters} -asynch
                                 pr = new string[] { _hostIPAddress, _pwdOpen, _asynchStr, _noCheckStr };
                                 break;
                             case Protocol.USB:
@@ -233,7 +233,7 @@ namespace calravia.DrariVel
                     break;
                 case ProtocolHelper.ProtocolOperation.requestExtraInfo:
                     {
-                        switch (_p)
+                        switch (_protocol)
                         {
                             case Protocol.Ethernet:
                                 pr = new string[] { _hostIPAddress, _pwdOpen, _dir, _asynchStr, _noCheckStr };
@@ -250,7 +250,7 @@ namespace calravia.DrariVel
                 case ProtocolHelper.ProtocolOperation.firmwareUpdateFull:
                 case ProtocolHelper.ProtocolOperation.firmwareUpdateRecovery:
                     {
-                        switch (_p)
+                        switch (_protocol)
                         {
                             case Protocol.Ethernet:
                                 // Order here is nocheck, downgradeAllowed, asynch after the
@@ -268,7 +268,7 @@ namespace calravia.DrariVel
                     break;
                 case ProtocolHelper.ProtocolOperation.downloadExtra:
                     {
-                        switch (_p)
+                        switch (_protocol)
                         {
                             case Protocol.Ethernet:
                                 pr = new string[] { _hostIPAddress, _pwdOpen, _folder, _filename, _pwd, _restartAppStr, _noCheckStr, _asynchStr };
@@ -284,7 +284,7 @@ namespace calravia.DrariVel
                     break;
                 case ProtocolHelper.ProtocolOperation.downloadConfig:
                     {
-                        switch (_p)
+                        switch (_protocol)
                         {
                             case Protocol.Ethernet:
                                 pr = new string[] { _hostIPAddress, _pwdOpen, _folder, _filename, _pwd, _dateTime, _noCheckStr, _asynchStr };
@@ -300,7 +300,7 @@ namespace calravia.DrariVel
                     break;
                 case ProtocolHelper.ProtocolOperation.uploadExtra:
                     {
-                        switch (_p)
+                        switch (_protocol)
                         {
                             case Protocol.Ethernet:
                                 pr = new string[] { _hostIPAddress, _pwdOpen, _dir, _ver, _noCheckStr, _asynchStr };
@@ -316,7 +316,7 @@ namespace calravia.DrariVel
                     break;
                 case ProtocolHelper.ProtocolOperation.uploadConfig:
                     {
-                        switch (_p)
+                        switch (_protocol)
                         {
                             case Protocol.Ethernet:
                                 pr = new string[] { _hostIPAddress, _pwdOpen, _noCheckStr, _asynchStr };

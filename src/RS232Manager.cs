@@ -60,8 +60,7 @@ namespace calravia.DrariVel
         // returns the number of the port taken from the port name
         public virtual int GetOpenedCOMNumber()
         {
-            int num = int.Parse(_myComm.PortName.Replace("COM", ""));
-            return num;
+            return int.Parse(_myComm.PortName.Replace("COM", ""));
         }
 
         // returns true if communication port is opened or false when it is closed or not available

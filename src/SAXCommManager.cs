@@ -210,8 +210,7 @@ namespace calravia.DrariVel
         // returns the number of the opened port taken from its name
         public override int GetOpenedCOMNumber()
         {
-            int num = int.Parse(_openPortName.Replace("COM", ""));
-            return num;
+            return int.Parse(_openPortName.Replace("COM", ""));
         }
 
         // dispose resources
