@@ -17,9 +17,9 @@ namespace calravia.DrariVel
         static GeneralAttributes()
         {
             string version = string.Empty;
-            string codeBase = Assembly.GetExecutingAssembly().FullName;
+            string assemblyName = Assembly.GetExecutingAssembly().FullName;
 
-            Assembly asm = Assembly.Load(codeBase);
+            Assembly asm = Assembly.Load(assemblyName);
             object[] attr = asm.GetCustomAttributes(true);
 
             foreach (Attribute item in attr)

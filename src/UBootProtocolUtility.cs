@@ -321,9 +321,9 @@ namespace calravia.DrariVel
                                 // The host CRC is formatted in upper-case hex and left-padded to 8
                                 // characters, so 0x1A2B becomes "00001A2B". Both sides need the
                                 // same width and case for the string comparison to match.
-                                int iind = val.IndexOf(CommonProtocolUtility.CRCResultSymbol) + CommonProtocolUtility.CRCResultSymbol.Length + 1;
+                                int crcStart = val.IndexOf(CommonProtocolUtility.CRCResultSymbol) + CommonProtocolUtility.CRCResultSymbol.Length + 1;
                                 int length = 8;
-                                string deviceCrc = val.Substring(iind, length).ToUpper().Trim();
+                                string deviceCrc = val.Substring(crcStart, length).ToUpper().Trim();
                                 ProtocolHelper.MyLogger.Log("[UBootProtocolUtility] device crc = {0}", deviceCrc);
 
                                 var crc32 = new CRC32();
@@ -331,8 +331,8 @@ namespace calravia.DrariVel
 
                                 // The whole local file is hashed. This only matches the device CRC
                                 // if the length sent in args[0] equals the file length.
-                                using (var fileToken = new FileStream(args[1], FileMode.Open))
-                                    computedCrc = crc32.GetCrc32(fileToken).ToString("X").PadLeft(length, '0');
+                                using (var fileStream = new FileStream(args[1], FileMode.Open))
+                                    computedCrc = crc32.GetCrc32(fileStream).ToString("X").PadLeft(length, '0');
 
                                 ProtocolHelper.MyLogger.Log("[UBootProtocolUtility] computed crc = {0}", computedCrc);
                                 if (deviceCrc == computedCrc)

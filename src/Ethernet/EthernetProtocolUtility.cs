@@ -250,11 +250,11 @@ namespace calravia.DrariVel.Ethernet
             )
         {
             string requestCommand = string.Empty;
-            string extraIRQData = null;
+            string currentExtraDir = null;
 
             int deviceReadTimeout = commManager.GetReadDefaultTimeout();
 
-            string[] acqArray = new string[] { commManager.GetACK() };
+            string[] ackArray = new string[] { commManager.GetACK() };
             string[] nackArray = new string[] { commManager.GetNACK() };
 
             string dataRxFromDevice = null;
@@ -420,7 +420,7 @@ namespace calravia.DrariVel.Ethernet
                             switch (transferType)
                              {
                                 case CommonProtocolUtility.TransferType.enableLogging:
-                                    acqArray = new string[] { "%" };
+                                    ackArray = new string[] { "%" };
                                     requestCommand = EthernetCommandParser.BuildCommand(EthernetCommandParser.EthernetCommand.returnChar);
                                     break;
                             }
@@ -430,7 +430,7 @@ namespace calravia.DrariVel.Ethernet
                             switch (transferType)
                              {
                                 case CommonProtocolUtility.TransferType.enableLogging:
-                                    acqArray = new string[] { "#" };
+                                    ackArray = new string[] { "#" };
                                     requestCommand = EthernetCommandParser.BuildCommand(EthernetCommandParser.EthernetCommand.bashCmd);
                                     break;
                             }
@@ -440,7 +440,7 @@ namespace calravia.DrariVel.Ethernet
                             switch (transferType)
                              {
                                 case CommonProtocolUtility.TransferType.enableLogging:
-                                    acqArray = new string[] { "#" };
+                                    ackArray = new string[] { "#" };
                                     requestCommand = EthernetCommandParser.BuildCommand(EthernetCommandParser.EthernetCommand.dirCmd);
                                     break;
                             }
@@ -450,7 +450,7 @@ namespace calravia.DrariVel.Ethernet
                             switch (transferType)
                              {
                                 case CommonProtocolUtility.TransferType.enableLogging:
-                                    acqArray = null;
+                                    ackArray = null;
                                     requestCommand = EthernetCommandParser.BuildCommand(EthernetCommandParser.EthernetCommand.createLogFileCmd);
                                     break;
                             }
@@ -460,7 +460,7 @@ namespace calravia.DrariVel.Ethernet
                             switch (transferType)
                              {
                                 case CommonProtocolUtility.TransferType.enableLogging:
-                                    acqArray = null;
+                                    ackArray = null;
                                     requestCommand = EthernetCommandParser.BuildCommand(EthernetCommandParser.EthernetCommand.tailCmd);
                                     break;
                             }
@@ -470,7 +470,7 @@ namespace calravia.DrariVel.Ethernet
                             switch (transferType)
                              {
                                 case CommonProtocolUtility.TransferType.enableLogging:
-                                    acqArray = null;
+                                    ackArray = null;
                                     requestCommand = EthernetCommandParser.BuildCommand(EthernetCommandParser.EthernetCommand.kernelCmd);
                                     break;
                             }
@@ -480,9 +480,9 @@ namespace calravia.DrariVel.Ethernet
                             switch (transferType)
                              {
 	                          case CommonProtocolUtility.TransferType.enableLogging:
-                              acqArray = null;
+                              ackArray = null;
                               // The reader thread is started and nothing is written, because
-                              // requestCommand stays empty. acqArray is null, so the loop ends
+                              // requestCommand stays empty. ackArray is null, so the loop ends
                               // right after this. ReadForLogging then owns the connection until
                               // DisableLoggingPending is set.
                               Thread exiThr =  new Thread(delegate () {EthernetProtocolUtility.ReadForLogging((EthernetManager)commManager);});
@@ -499,7 +499,7 @@ namespace calravia.DrariVel.Ethernet
                             requestCommand = EthernetCommandParser.BuildCommand(EthernetCommandParser.EthernetCommand.getDeviceStatus);
                             if (transferType == CommonProtocolUtility.TransferType.uploadExtra)
                             {
-                                extraIRQData = args[0];
+                                currentExtraDir = args[0];
                             }
                             break;
 
@@ -513,7 +513,7 @@ namespace calravia.DrariVel.Ethernet
                             break;
 
                         case DeviceCheckType.askRestartApp:
-                            acqArray = null;
+                            ackArray = null;
                             requestCommand = EthernetCommandParser.BuildCommand(EthernetCommandParser.EthernetCommand.askRestartApp);
                             break;
 
@@ -546,7 +546,7 @@ namespace calravia.DrariVel.Ethernet
 
                     #region attesa risposta/ACK
                     // Attesa comando ACK/NACK se previsto
-                    if (acqArray == null)
+                    if (ackArray == null)
                     {
                         // This break leaves the for loop, not the switch. A command with no ACK is
                         // written exactly once, whatever maxRetry says, and returnVal stays null.
@@ -557,7 +557,7 @@ namespace calravia.DrariVel.Ethernet
                     {
                         try
                         {
-                            dataRxFromDevice = commManager.Read(deviceReadTimeout, acqArray, nackArray);
+                            dataRxFromDevice = commManager.Read(deviceReadTimeout, ackArray, nackArray);
                         }
                         catch (BTException exc)
                         {
@@ -838,7 +838,7 @@ namespace calravia.DrariVel.Ethernet
                             devStatus = egdsResp.GetDeviceStatus();
                             string deviceCorruptedExtraDirs = egdsResp.CorruptedExtraDirs;
 
-                            ProtocolHelper.CheckIfCurrentOperationIsAllowed(devStatus, transferType, extraIRQData, 
+                            ProtocolHelper.CheckIfCurrentOperationIsAllowed(devStatus, transferType, currentExtraDir, 
                                                                             deviceCorruptedExtraDirs);
 
                             object[] x = new object[2];
