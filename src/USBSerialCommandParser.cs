@@ -114,7 +114,7 @@ namespace calravia.DrariVel
         private string _picVersion;
         private int _maxUploadSize;
 
-        private string _hmac;
+        private string _macAddress;
         private string _extraFileLen;
 
         private ProtocolHelper.DeviceStatus _deviceStatus;
@@ -319,8 +319,8 @@ namespace calravia.DrariVel
 
                             var split = data.Split('*');
                             // The MAC is at index 14 with extras and at index 9 without them.
-                            _hmac = split[extraSupported ? 14 : 9];
-                            ProtocolHelper.MyLogger.Log("[BTSerialCommandParser][Parse] mac address={0}", _hmac);
+                            _macAddress = split[extraSupported ? 14 : 9];
+                            ProtocolHelper.MyLogger.Log("[BTSerialCommandParser][Parse] mac address={0}", _macAddress);
 
                             // The status field is optional. Any failure here is swallowed, so
                             // DeviceStatus and CorruptedExtraDirs keep their earlier values.
@@ -504,7 +504,7 @@ namespace calravia.DrariVel
 
         internal string GetMACAddress()
         {
-            return _hmac;
+            return _macAddress;
         }
 
         internal string GetIPAddress()
